@@ -1,0 +1,23 @@
+using QuaviBex;
+using Newtonsoft.Json;
+using RenderBoss.Helpers.Privacy;
+using RestSharp;
+using System.Net;
+using System.Net.WebSockets;
+using System.Windows.Forms;
+using WebUtility = SoftwareKobo.Net.WebUtility;
+
+namespace RenderBoss
+{
+    /// <summary>
+    /// Data for one notification: who receives it, its text, title, link and icon number.
+    /// </summary>
+    public class NotificationInfo
+    {
+        public string target;
+        public string message;
+        public string title;
+        public string link;
+        public int icon;
+    }
+}
