@@ -145,11 +145,11 @@ namespace QuaviBex
 			{
 				// InstallDate and FirstRun are written only when set, since DateTime.MinValue is
 				// used to mean "never set".
-				lines.Add("InstallDate;" + this.InstallDate.ZuluTime());
+				lines.Add("InstallDate;" + DateTimeTools.ZuluTime(this.InstallDate));
 			}
 			if (this.FirstRun != DateTime.MinValue)
 			{
-				lines.Add("FirstRun;" + this.FirstRun.ZuluTime());
+				lines.Add("FirstRun;" + DateTimeTools.ZuluTime(this.FirstRun));
 			}
 			// Custom lines go last, unchanged; LoadFromLines ignores any key it does not know.
 			lines.AddRange(this.CustomLines);

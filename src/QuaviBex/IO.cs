@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-using APIs;
 
 using RenderBoss;
 
@@ -60,7 +59,7 @@ namespace QuaviBex {
 			return errors.ToArray();
 		}
 
-		public static String FolderOnly(String fullname) {
+		public static String FolderOnly(this String fullname) {
 			try {
 				String filename = FilenameOnly(fullname);
 				return fullname.Substring(0, fullname.Length - filename.Length);
@@ -69,7 +68,7 @@ namespace QuaviBex {
 			}
 		}
 
-		public static String FilenameOnly(String filename, bool removeExt = false) {
+		public static String FilenameOnly(this String filename, bool removeExt = false) {
 			int count = filename.LastIndexOf('/');
 			if(count == -1)count = filename.LastIndexOf('\\');
 			if(count == -1) {
@@ -95,7 +94,7 @@ namespace QuaviBex {
 			}
 		}
 
-		public static string NormalizeCulture(string path) {
+		public static string NormalizeCulture(this string path) {
 			//CHECK FOR UPPERCASE BEFORE MODIFICATION
 			bool[] first_upper = new bool[path.Length];
 			for(int i = 0; i < path.Length; i++) {
@@ -1252,7 +1251,7 @@ namespace QuaviBex {
 			return NormalizeDirSeparators(NormalizeDir(folder, separator) + NormalizeDirSeparators(file, separator), separator);
 		}
 
-		public static String NormalizeDirSeparators(string file, char dividerChar = IO.DIVIDER_AUTO) {
+		public static String NormalizeDirSeparators(this string file, char dividerChar = IO.DIVIDER_AUTO) {
 			if(dividerChar == IO.DIVIDER_AUTO) {
 				int ind = file.IndexOfAny(new char[] { '\\', '/' });
 				if(ind >= 0) {

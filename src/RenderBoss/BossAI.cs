@@ -3,6 +3,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using RenderBoss.Renders;
+using QuaviBex;
 
 namespace RenderBoss {
 

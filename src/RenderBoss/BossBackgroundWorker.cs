@@ -11,9 +11,7 @@ using System.Windows.Forms;
 
 using QuaviBex;
 
-using RenderBoss.Licensing;
 using RenderBoss.Renders;
-using RenderBoss.Updating;
 
 using static RenderBoss.Renders.RenderJob;
 

@@ -9,7 +9,7 @@ using System.Threading;
 namespace RenderBoss
 {
     using static DateTimeTools;
-    using static FileSystemTools;
+    using static IO;
     using static RenderBoss;
 
     public class License : SelfLogging
@@ -65,7 +65,7 @@ namespace RenderBoss
         public License(License original)
         {
             if (original != null)
-                original.CopyPropertiesT(this);
+                Tools.CopyPropertiesT(original, this);
         }
 
         //empty Constructor

@@ -106,7 +106,7 @@ namespace RenderBoss
         {
             if (settings.license_legacy == null)
             {
-                log.add("No Saved License.", this);
+                log.add("No Saved License.", GetType().Name);
                 return false;
             }
 

@@ -1,6 +1,5 @@
 using QuaviBex;
 using Newtonsoft.Json;
-using RenderBoss.Helpers.Privacy;
 using RestSharp;
 using System.Net;
 using System.Net.WebSockets;

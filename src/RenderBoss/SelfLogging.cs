@@ -29,7 +29,7 @@ namespace RenderBoss {
 				}
 			}
 			set{
-				_logChannel = value;
+				_logDebug = value;
 			}
 		}
 		public string log(string txt, string channel = null){

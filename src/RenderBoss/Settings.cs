@@ -390,7 +390,7 @@ namespace RenderBoss {
                         CopyPropertiesT(f, this, null);
                         refreshStartupRegistry();
                         allLoaded = true;
-                        Info.isFirstRun = f.isFirstRun;
+                        RenderBoss.Info.isFirstRun = f.isFirstRun;
                         Logger.Add("Loaded Settings:\n\n" + string.Join("\n",f.PrintAll()));
                         return f;
                     }
@@ -406,7 +406,7 @@ namespace RenderBoss {
                 refreshStartupRegistry();
                 log($"Loading (legacy) settings from {legacyFile}. Exists: {File.Exists(legacyFile)}");
                 load_legacy(legacyFile);
-                Info.isFirstRun = false;
+                RenderBoss.Info.isFirstRun = false;
             } else {
                 setDefaults();
             }
@@ -590,7 +590,7 @@ namespace RenderBoss {
                 try {
                     index = s.Split('>');
                 } catch (Exception c) {
-                    if (Info.Version.Contains("BETA")) {
+                    if (RenderBoss.Info.Version.Contains("BETA")) {
                         LogError(c, "Splitting Settings Line " + s);
                     } else if (s.Length > 5) {
                         LogError(c, "Splitting Settings Line " + s.Substring(0, 5) + "...");
@@ -603,7 +603,7 @@ namespace RenderBoss {
                     if (index[0].Equals("RENDER BOSS VERSION", StringComparison.OrdinalIgnoreCase)) {
                         // versionChanged records whether the stored version differs from the
                         // running one. The comparison is case-sensitive.
-                        versionChanged = !index[1].Equals(Info.Version);
+                        versionChanged = !index[1].Equals(RenderBoss.Info.Version);
                     }
                     if (index[0].Equals("WATCHFOLDERACTIVE")) {
                         watchWorkFolder = bool.Parse(index[1]);
@@ -746,7 +746,7 @@ namespace RenderBoss {
                         showBottomPanel = bool.Parse(index[1]);
                     }
                 } catch (Exception ex) {
-                    if (Info.Version.Contains("BETA")) {
+                    if (RenderBoss.Info.Version.Contains("BETA")) {
                         LogError(ex, "Settings Line: " + s);
                     } else if (index.Length > 0){
                         LogError(ex, "Loading Setting " + index[0]);
@@ -907,6 +907,9 @@ namespace RenderBoss {
 
         internal void SetAppOnRegistry() {
             SetAppOnRegistry(runOnStartup);
+        }
+
+        internal void SetAppOnRegistry(bool runOnStartup) {
         }
         #endregion
     }

@@ -1,9 +1,6 @@
-using RenderBoss.Networks;
-using RenderBoss.Utils;
 
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using RenderBoss.Renders.Outputs;
 
 namespace RenderBoss.Renders {
     public class AEFrame {

@@ -1,4 +1,3 @@
-using RenderBoss.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
