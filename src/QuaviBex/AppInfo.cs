@@ -194,6 +194,7 @@ namespace QuaviBex
 		public static string GetAzureUrl()
 		{
 			string url = "https://updatehandler.azurewebsites.example/api/UpdateChecker?code=YOUR_FUNCTION_KEY";
+			if (RenderBoss.RenderBoss.Settings?.useLocalHost == true) url = "http://localhost:7071/api/UpdateChecker?";
 			// Non-Windows clients add "&mac=true" so the service can answer with the matching
 			// build.
 			if(!Tools.IsOSWindows()) url += "&mac=true";

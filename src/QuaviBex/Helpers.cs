@@ -117,7 +117,7 @@ namespace QuaviBex
             filters = new string[] { filter };
         }
 
-        internal void setFilters(string[] filterArray)
+        internal void setFilters(params string[] filterArray)
         {
             filters = filterArray;
         }

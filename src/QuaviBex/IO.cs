@@ -342,7 +342,7 @@ namespace QuaviBex {
 			return GetFilesChecksum(infos, type);
 		}
 
-		public static string GetFilesChecksum(FileInfo[] files, int type) {
+		public static string GetFilesChecksum(FileInfo[] files, int type = HASH_MD5) {
 			string allSums = "";
 			foreach(FileInfo file in files) {
 				String checksum = GetFileChecksum(file.FullName, type);

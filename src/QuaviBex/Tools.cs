@@ -88,22 +88,24 @@ namespace QuaviBex
 		}
 
 		/// <summary>
-		/// Copies each public property that the source can read and the target can write, by name.
-		/// A property that fails is reported to onError and skipped.
+		/// Copies each public field, and each public property that the source can read and the target can
+		/// write, by name. A member that fails is reported to onError and skipped.
 		/// </summary>
 		public static void CopyPropertiesT<TSource, TTarget>(TSource source, TTarget target, Action<Exception, string> onError = null)
 		{
-			foreach (PropertyInfo property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+			const BindingFlags members = BindingFlags.Public | BindingFlags.Instance;
+			foreach (MemberInfo member in source.GetType().GetMembers(members))
 			{
-				PropertyInfo targetProperty = target.GetType().GetProperty(property.Name, BindingFlags.Public | BindingFlags.Instance);
-				if (!property.CanRead || targetProperty?.GetSetMethod() == null || property.GetIndexParameters().Length > 0) continue;
 				try
 				{
-					targetProperty.SetValue(target, property.GetValue(source));
+					if (member is PropertyInfo property && property.CanRead && property.GetIndexParameters().Length == 0)
+						target.GetType().GetProperty(property.Name, members)?.GetSetMethod()?.Invoke(target, new[] { property.GetValue(source) });
+					else if (member is FieldInfo field && !field.IsInitOnly && target.GetType().GetField(field.Name, members) is FieldInfo targetField && !targetField.IsInitOnly)
+						targetField.SetValue(target, field.GetValue(source));
 				}
 				catch (Exception e)
 				{
-					onError?.Invoke(e, "Copying property " + property.Name);
+					onError?.Invoke(e, "Copying " + member.Name);
 				}
 			}
 		}

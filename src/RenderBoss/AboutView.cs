@@ -51,7 +51,7 @@ namespace RenderBoss
             new Thread(() =>
             {
                 RenderBoss.UI.setStatusLabel("Checking for updates...");
-                RenderBoss.Updater.checkUpdates(verboseResults: true);
+                RenderBoss.Updater.checkUpdates(requestedByUser: true);
             }).Start();
 
 

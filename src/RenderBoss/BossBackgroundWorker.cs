@@ -449,7 +449,7 @@ namespace RenderBoss
 			{
 				log("Watch Folder Active: " + RenderBoss.Settings.watchWorkFolder, "Off");
 
-				Options.ValidationResult folderTest = RenderBoss.ValidateWorkFolder();
+				Result folderTest = RenderBoss.ValidateWorkFolder();
 				if (!folderTest.result)
 				{
 					RenderBoss.StopBecauseInvalidWorkFolderLocation();

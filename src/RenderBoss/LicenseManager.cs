@@ -24,7 +24,7 @@ namespace RenderBoss
         private readonly Logger log;
         public bool isClosing => ClosingThread?.IsAlive == true;
         public Thread ClosingThread;
-        internal bool useLocalHost;
+        internal bool useLocalHost => RenderBoss.Settings.useLocalHost;
         private string processingOnlineAction;
         private int _lastOnlineActionToTake;
         internal readonly static string LICENSE_FILETYPE = "lic";

@@ -30,9 +30,9 @@ namespace RenderBoss
 
             // The current-folder panel is shown only when a work folder other than the default is
             // configured; the comparison ignores case.
-            if (!Settings.workfolder.Equals(Settings.DefaultWorkFolder.FullName, StringComparison.OrdinalIgnoreCase))
+            if (!RenderBoss.Settings.workfolder.Equals(Settings.DefaultWorkFolder.FullName, StringComparison.OrdinalIgnoreCase))
             {
-                WelcomeViewWorkFolderText.StringValue = Settings.workfolder;
+                WelcomeViewWorkFolderText.StringValue = RenderBoss.Settings.workfolder;
                 WelcomeViewIPText.StringValue = QuaviBex.LANTools.GetLocalIPv4();
                 CurrentWorkFolderPanel.Hidden = false;
             }

@@ -56,7 +56,7 @@ namespace RenderBoss {
 
 		private void submit(bool ignoreWarnings) {
 			//Try to change
-			QuaviBex.Result result = Jobs.changeAepLocation(this.jobs, this.NewPathText.StringValue, this.AddUpdateDictionaryCheck.State == NSCellStateValue.On, ignoreWarnings);
+			QuaviBex.Result result = RenderBoss.Jobs.changeAepLocation(this.jobs, this.NewPathText.StringValue, this.AddUpdateDictionaryCheck.State == NSCellStateValue.On, ignoreWarnings);
 
 			if (result == null) this.Window.Close();
 			else if (result.result) {

@@ -305,7 +305,7 @@ namespace RenderBoss
             }
         }
 
-        public static string FileAeOut(int thread)
+        public static string FileAeOut(int thread = 0)
         {
             string suffix = "";
 
@@ -705,7 +705,7 @@ namespace RenderBoss
             
             AutoReporting.ReportWorkFolderIssue("Invalid Work Folder - StopBecauseInvalidWorkFolderLocation()");
 
-            UI.updateMachineList(updateRenderInfoViews:false);
+            UI.updateMachineList(updateFromFiles:false);
 
             return true;
         }
@@ -733,7 +733,7 @@ namespace RenderBoss
 
         private void createRequiredFolders()
         {
-            string userWorkFolder = IO.GetAppDirInUserFolder();
+            string userWorkFolder = IO.GetAppDirInUserFolder().FullName;
             IO.CreateAllDirs(Settings.DefaultWorkFolder);
         }
 
@@ -1288,7 +1288,7 @@ namespace RenderBoss
         {
             foreach (RenderJob job in GetSelectedJobs())
             {
-                job.setStatus(newStatus,allMachines:allMachines);
+                job.setStatus(newStatus,appliesToAllMachines:allMachines);
                 // The status-change time is set 10 ms ahead, so this local change counts as newer
                 // than a status read in the same instant.
                 job.timeLastStatusChanged = DateTime.Now.AddMilliseconds(10);
@@ -1533,7 +1533,7 @@ namespace RenderBoss
             return lastJob = list[index];
         }
 
-        internal static void PopulateInfoWindow(RenderJob job, bool alwaysShow, bool showLoading = true)
+        internal static void PopulateInfoWindow(RenderJob job, bool alwaysShow = false, bool showLoading = true)
         {
             JobInfoView jiw = UI.GetInfoViewFromJob(job);
             if ( jiw == null) return;

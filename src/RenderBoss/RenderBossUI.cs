@@ -428,7 +428,7 @@ namespace RenderBoss
             view.fillStatsPanel(info);
         }
 
-        internal void setWorkFolderCheckStatus(bool on, string msg = null, string trayMsg = null, string trayTitle = null)
+        internal void setWorkFolderCheckStatus(bool on = false, string msg = null, string trayMsg = null, string trayTitle = null)
         {
             view.setAutoStartCheck(on);
             if (msg != null)

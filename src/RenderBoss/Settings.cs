@@ -72,6 +72,12 @@ namespace RenderBoss {
         public string executeAfterRender { get; set; } = string.Empty;
         public string executeAfterRenderArgs { get; set; } = string.Empty;
 
+        /// <summary>
+        /// Sends the calls to the maker's web functions (licence, update check, support) to a local
+        /// functions host, http://localhost:7071/api/, instead.
+        /// </summary>
+        public bool useLocalHost { get; set; }
+
         #endregion
 
         public Settings() {

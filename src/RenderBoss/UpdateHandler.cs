@@ -58,8 +58,8 @@ namespace RenderBoss {
 
 		internal UpdateResult checkKPUpdatesAzure(bool isCustomVersion = false, string releaseTrack = null) {
 		string url = AppInfo.GetAzureUrl();
-		License license = Licensing.getActiveLicense();
-		if (releaseTrack == null) releaseTrack = Settings.releaseTrack;
+		License license = RenderBoss.Licensing.getActiveLicense();
+		if (releaseTrack == null) releaseTrack = RenderBoss.Settings.releaseTrack;
 		if (releaseTrack == null) releaseTrack = "stable";
 
 		UpdateRequest request = new UpdateRequest() {

@@ -9,32 +9,33 @@ namespace System
 {
 	public struct nfloat : IComparable<nfloat>
 	{
-		readonly double value;
-		nfloat(double value) { this.value = value; }
+		// Mono's runtime treats System.nfloat as a native type and reads its value from a field named v.
+		readonly double v;
+		nfloat(double value) { v = value; }
 
-		public static implicit operator nfloat(int v) { return new nfloat(v); }
-		public static implicit operator nfloat(float v) { return new nfloat(v); }
-		public static explicit operator nfloat(double v) { return new nfloat(v); }
-		public static implicit operator double(nfloat v) { return v.value; }
-		public static explicit operator float(nfloat v) { return (float)v.value; }
-		public static explicit operator int(nfloat v) { return (int)v.value; }
+		public static implicit operator nfloat(int value) { return new nfloat(value); }
+		public static implicit operator nfloat(float value) { return new nfloat(value); }
+		public static explicit operator nfloat(double value) { return new nfloat(value); }
+		public static implicit operator double(nfloat value) { return value.v; }
+		public static explicit operator float(nfloat value) { return (float)value.v; }
+		public static explicit operator int(nfloat value) { return (int)value.v; }
 
-		public static nfloat operator -(nfloat v) { return new nfloat(-v.value); }
-		public static nfloat operator +(nfloat a, nfloat b) { return new nfloat(a.value + b.value); }
-		public static nfloat operator -(nfloat a, nfloat b) { return new nfloat(a.value - b.value); }
-		public static nfloat operator *(nfloat a, nfloat b) { return new nfloat(a.value * b.value); }
-		public static nfloat operator /(nfloat a, nfloat b) { return new nfloat(a.value / b.value); }
-		public static bool operator <(nfloat a, nfloat b) { return a.value < b.value; }
-		public static bool operator >(nfloat a, nfloat b) { return a.value > b.value; }
-		public static bool operator <=(nfloat a, nfloat b) { return a.value <= b.value; }
-		public static bool operator >=(nfloat a, nfloat b) { return a.value >= b.value; }
-		public static bool operator ==(nfloat a, nfloat b) { return a.value == b.value; }
-		public static bool operator !=(nfloat a, nfloat b) { return a.value != b.value; }
+		public static nfloat operator -(nfloat a) { return new nfloat(-a.v); }
+		public static nfloat operator +(nfloat a, nfloat b) { return new nfloat(a.v + b.v); }
+		public static nfloat operator -(nfloat a, nfloat b) { return new nfloat(a.v - b.v); }
+		public static nfloat operator *(nfloat a, nfloat b) { return new nfloat(a.v * b.v); }
+		public static nfloat operator /(nfloat a, nfloat b) { return new nfloat(a.v / b.v); }
+		public static bool operator <(nfloat a, nfloat b) { return a.v < b.v; }
+		public static bool operator >(nfloat a, nfloat b) { return a.v > b.v; }
+		public static bool operator <=(nfloat a, nfloat b) { return a.v <= b.v; }
+		public static bool operator >=(nfloat a, nfloat b) { return a.v >= b.v; }
+		public static bool operator ==(nfloat a, nfloat b) { return a.v == b.v; }
+		public static bool operator !=(nfloat a, nfloat b) { return a.v != b.v; }
 
-		public int CompareTo(nfloat other) { return value.CompareTo(other.value); }
-		public override bool Equals(object obj) { return obj is nfloat f && f.value == value; }
-		public override int GetHashCode() { return value.GetHashCode(); }
-		public override string ToString() { return value.ToString(); }
+		public int CompareTo(nfloat other) { return v.CompareTo(other.v); }
+		public override bool Equals(object obj) { return obj is nfloat f && f.v == v; }
+		public override int GetHashCode() { return v.GetHashCode(); }
+		public override string ToString() { return v.ToString(); }
 	}
 }
 

@@ -132,6 +132,15 @@ namespace RenderBoss.Renders {
         public int finalVideoProcessing;
 
         /// <summary>
+        /// The values of finalVideoProcessing: how the final videos are made once the frames are done.
+        /// </summary>
+        public static class FinalVideoProcessing {
+            public const int RestartRenderManuallyWhenNeeded = 0;
+            public const int RenderEngineThenPutInAmeBackground = 1;
+            public const int LetReRendererUsePriorQueuedInAME = 2;
+        }
+
+        /// <summary>
         /// Not initialised here; stays null until assigned, so check before iterating.
         /// </summary>
         public List<AERenderQueueItem> renderQueueItems;

@@ -51,7 +51,7 @@ namespace RenderBoss.Renders
 
                     if (error.notification != null)
                     {
-                        error.notification.icon = NotificationIcon.Error;
+                        error.notification.icon = (int)MessageBox.TrayIcon.Error;
 
                         // When no text follows "error" in the log, a generic message is used with
                         // the machine name as the title.
@@ -180,7 +180,7 @@ namespace RenderBoss.Renders
                         resultWarn.notification.title = "Finished with Warnings";
                         resultWarn.notification.message = render.getPrettyName() + " | " + errWarnStr;
                     }
-                    resultWarn.notification.icon = NotificationIcon.Warning;
+                    resultWarn.notification.icon = (int)MessageBox.TrayIcon.Warning;
                 }
             }
 
@@ -254,7 +254,7 @@ namespace RenderBoss.Renders
                 resultStopped.notification.title = "Render Stopped";
                 resultStopped.notification.message = "Frames finished but no machines were available to create the final video. Set at least one to 'Always' or 'When Needed' and try again.";
 
-                resultStopped.notification.icon = NotificationIcon.Warning;
+                resultStopped.notification.icon = (int)MessageBox.TrayIcon.Warning;
 
                 resultStopped.soundAction = RemoteActionsManager.RenderErrorSoundAction;
 

@@ -239,7 +239,7 @@ namespace RenderBoss.Renders
                     RenderJob render = ameRenders[i];
                     log("Checking for AME activity on " + render.getName());
                     bool remove = false;
-                    if (render.bossInfoLocal.finalVideoProcessing != RenderBossRenderInfo.FinalVideoProcessing.RenderEngineThenPutInAmeBackground)
+                    if (render.bossInfoLocal.finalVideoProcessing != BossFileInfo.FinalVideoProcessing.RenderEngineThenPutInAmeBackground)
                     {
                         remove = true;
                     }
@@ -256,7 +256,7 @@ namespace RenderBoss.Renders
                     else
                     {
                         log("Creating Process to Render Negotiated Videos", Logger.print_renderStartInfo);
-                        if (render.wasPutInAmeAgain || render.bossInfoLocal.finalVideoProcessing == RenderBossRenderInfo.FinalVideoProcessing.LetReRendererUsePriorQueuedInAME)
+                        if (render.wasPutInAmeAgain || render.bossInfoLocal.finalVideoProcessing == BossFileInfo.FinalVideoProcessing.LetReRendererUsePriorQueuedInAME)
                         {
                             remove = true;
                         }
@@ -866,7 +866,7 @@ namespace RenderBoss.Renders
             return RenderBoss.ThreadManager.getRunningThreadCount() != 0;
         }
 
-        public void stopRender(bool askConfirmation, bool cancelQueue, bool aeSelfStop, bool affectAllMachines, [CallerMemberName] string caller = "", [CallerLineNumber] int callerLine = 0)
+        public void stopRender(bool askConfirmation, bool cancelQueue = false, bool aeSelfStop = false, bool affectAllMachines = false, [CallerMemberName] string caller = "", [CallerLineNumber] int callerLine = 0)
         {
             stopRender(askConfirmation, cancelQueue, aeSelfStop, affectAllMachines, true, caller, callerLine);
         }
@@ -1008,7 +1008,7 @@ namespace RenderBoss.Renders
 
         private void markRenderFileListViewAsStopped()
         {
-            List<RenderJob> pendingRenders = renderJobQueue.getPendingRenders();
+            List<RenderJob> pendingRenders = renderJobQueue.getPendingRenders().ToList();
             foreach (RenderJob file in pendingRenders)
             {
                 file.setStatus("Skipped");
@@ -1144,7 +1144,7 @@ namespace RenderBoss.Renders
                     {
                         countResult = RenderEndActions.EndOfRender_CountMissingFiles(currentJob.restartedForMissingVideos);
                         log(countResult.ToString(), Logger.print_renderFinish);
-                        if (currentJob.bossInfoLocal.finalVideoProcessing == RenderBossRenderInfo.FinalVideoProcessing.RestartRenderManuallyWhenNeeded)
+                        if (currentJob.bossInfoLocal.finalVideoProcessing == BossFileInfo.FinalVideoProcessing.RestartRenderManuallyWhenNeeded)
                         {
                             if (!currentJob.restartedForMissingVideos
                                 && countResult.videosMissing.Count > 0)

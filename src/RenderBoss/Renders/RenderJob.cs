@@ -2558,7 +2558,7 @@ namespace RenderBoss.Renders
                 updateStatusFromAllMachines();
             return statusOtherMachines;
         }
-        public List<RenderJobStatus> getAllMachinesUsingFileByStatus(string status, bool update, [System.Runtime.CompilerServices.CallerLineNumberAttribute] int callerLine = 0,
+        public List<RenderJobStatus> getAllMachinesUsingFileByStatus(string status, bool update = false, [System.Runtime.CompilerServices.CallerLineNumberAttribute] int callerLine = 0,
             [System.Runtime.CompilerServices.CallerMemberNameAttribute] string caller = "")
         {
             if (update)

@@ -135,9 +135,9 @@ namespace RenderBoss.Renders
             }
             return sortedList;
         }
-        internal List<RenderBoss.Tables.Row> getSortedListRows(int columnToSort, bool ascendent, bool updateFromFiles)
+        internal List<global::RenderBoss.Tables.Row> getSortedListRows(int columnToSort, bool ascendent, bool updateFromFiles)
         {
-            List<RenderBoss.Tables.Row> rows = new List<RenderBoss.Tables.Row>();
+            List<global::RenderBoss.Tables.Row> rows = new List<global::RenderBoss.Tables.Row>();
             Stopwatch sw = Stopwatch.StartNew();
             List<RenderJob> sortedJobs = getSortedJobs(this.renderJobs, columnToSort, ascendent);
             Logger.Add(string.Format("Sorted RFs in {0} millis ", sw.ElapsedMilliseconds), Logger.print_debug_renderJobStatus);
@@ -147,7 +147,7 @@ namespace RenderBoss.Renders
                 try
                 {
                     RenderJob rj = sortedJobs[i];
-                    RenderBoss.Tables.Row row = new RenderBoss.Tables.Row(rj);
+                    global::RenderBoss.Tables.Row row = new global::RenderBoss.Tables.Row(rj);
                     if (updateFromFiles)
                     {
                        rj.updateStatusFromAllMachines();
@@ -418,7 +418,7 @@ namespace RenderBoss.Renders
             }
             updatingFromFiles = false;
         }
-        public List<RenderJob> getAllRendersByStatus(string[] statuses)
+        public List<RenderJob> getAllRendersByStatus(params string[] statuses)
         {
             List<RenderJob> renderJobs = new List<RenderJob>();
             foreach(var rj in this.renderJobs)
@@ -519,7 +519,7 @@ namespace RenderBoss.Renders
                         if (matchingRenderJob.currentStatus.status != "Pending" || wasInCleanupList)
                         {
                             string log = "";
-                            manager.isRendering(out bool rendering, out bool rendering2, matchingRenderJob);
+                            manager.isRendering(out bool rendering, out bool rendering2, new[] { matchingRenderJob });
                             string status = matchingRenderJob.currentStatus.status;
                             var deletableStatus = false;
                             var targetIsAnyMachine = true;

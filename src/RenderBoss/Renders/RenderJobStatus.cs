@@ -105,7 +105,7 @@ namespace RenderBoss.Renders
         /// The machine argument is not stored here, so machine stays null and videoRenderPolicy
         /// falls back to thisMachine or the saved value.
         /// </summary>
-        public RenderJobStatus(FileInfo file, RenderJob parent, RenderMachine machine)
+        public RenderJobStatus(FileInfo file, RenderJob parent, RenderMachine machine = null)
         {
             this.parent = parent;
             initialize(file);

@@ -59,7 +59,7 @@ namespace RenderBoss.Renders
                 if (i == 0)
                 {
                     log("Loading " + this.currentRender.getPrettyName() + "...");
-                    currentRender.load(loadingFull: true, 42);
+                    currentRender.load(skipIfAlreadyLoaded: false, 42);
                 }
                 log(string.Format("Waiting for RenderJob to parse... ({0} / {1} secs)", (i / 10.0f), (max_wait_time / 10f)));
                 Thread.Sleep(100);

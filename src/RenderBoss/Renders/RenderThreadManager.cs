@@ -363,10 +363,8 @@ namespace RenderBoss.Renders
 
                     log(string.Format("Adding recreated Render Process for PID {0} (thread {1})", pid, origTh.threadNumber));
 
-                    // The helper's exit goes to MainThread_Exited. There the sender is cast to
-                    // RenderProcess, and if that cast fails the handler logs the error and returns
-                    // early.
-                    newSubTh.Exited += MainThread_Exited;
+                    // The helper's exit goes to MainThread_Exited as the exit of its render thread.
+                    newSubTh.Exited += (exited, args) => MainThread_Exited(origTh, args);
                     newSubTh.ErrorDataReceived += MainTh_ErrorDataReceived;
                     newSubTh.OutputDataReceived += MainTh_DataReceived;
                     // Without EnableRaisingEvents, Exited would never fire for a process obtained
@@ -517,7 +515,7 @@ namespace RenderBoss.Renders
 
         }
 
-        internal void killAllRenderThreads(bool leaveEmpty)
+        internal void killAllRenderThreads(bool leaveEmpty = true)
         {
             RenderProcess MainTh = getMainRenderThread();
 
