@@ -27,7 +27,7 @@ namespace RenderBoss {
 		public AERenderOutput[] outputs = new AERenderOutput[0];
 
 		internal long totalPixels => durationFrames * frameWidth * frameHeight;
-		internal string finalRenderMachine;
+		internal string finalRenderMachine = string.Empty;
 		internal List<string> missingFiles = new List<string>();
 		internal long absoluteFrameStart;
 		internal long absoluteVideoFrameStart = -1;

@@ -155,7 +155,8 @@ namespace RenderBoss
 		}
 
 		/// <summary>
-		/// The status; "offline" for another machine whose file is older than MINUTES_UNTIL_OFFLINE.
+		/// The status; "offline" for another machine whose file is older than MINUTES_UNTIL_OFFLINE, as it
+		/// is when read from such a file.
 		/// </summary>
 		public string getMachineStatus()
 		{
@@ -244,11 +245,12 @@ namespace RenderBoss
 		{
 			Name = info.name;
 			OS = info.os ?? string.Empty;
-			Status = info.status ?? "offline";
-			RenderName = info.rendering ?? string.Empty;
-			shortStatusUI = info.frames;
-			statusUI = info.label;
 			LastSeen = DateTime.TryParse(info.lastWriteTime, out DateTime seen) ? seen : DateTime.MinValue;
+			bool stale = (DateTime.Now - LastSeen).TotalMinutes > MINUTES_UNTIL_OFFLINE;
+			Status = stale ? "offline" : info.status ?? "offline";
+			RenderName = info.rendering ?? string.Empty;
+			shortStatusUI = stale ? null : info.frames;
+			statusUI = stale ? null : info.label;
 			IP = info.ip ?? string.Empty;
 			LocalIP = info.localIp ?? string.Empty;
 			AppVersion = info.version ?? string.Empty;

@@ -36,10 +36,9 @@ namespace AppKit
 		public static void Main(string[] args)
 		{
 			NSApplication app = SharedApplication;
-			Assembly program = Assembly.GetEntryAssembly();
-			app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(FindRegistered(program, "AppDelegate"));
+			app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(FindRegistered("AppDelegate"));
 			FillOutlets(app.Delegate);
-			app.mainController = (NSViewController)app.Show(FindRegistered(program, "ViewController"));
+			app.mainController = (NSViewController)app.Show(FindRegistered("ViewController"));
 			app.Delegate.DidFinishLaunching(new NSNotification());
 
 			new Thread(ReadStandardInput) { IsBackground = true, Name = "standard input" }.Start();
@@ -121,9 +120,13 @@ namespace AppKit
 			}
 		}
 
-		static Type FindRegistered(Assembly program, string name)
+		/// <summary>
+		/// The class registered under that name, in any assembly the program has loaded.
+		/// </summary>
+		static Type FindRegistered(string name)
 		{
-			return program.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == name)
+			return AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes)
+				.FirstOrDefault(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == name)
 				?? throw new ArgumentException("No class is registered as " + name);
 		}
 
@@ -163,6 +166,12 @@ namespace AppKit
 			}
 		}
 
+		static IEnumerable<Type> LoadableTypes(Assembly assembly)
+		{
+			try { return assembly.GetTypes(); }
+			catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+		}
+
 		static IEnumerable<PropertyInfo> Outlets(NSObject owner)
 		{
 			return owner.GetType().GetProperties(Members).Where(p => p.IsDefined(typeof(OutletAttribute)));
@@ -181,7 +190,7 @@ namespace AppKit
 				switch (words[0])
 				{
 					case "show":
-						Show(FindRegistered(Assembly.GetEntryAssembly(), words[1]));
+						Show(FindRegistered(words[1]));
 						break;
 					case "close":
 						lock (windows) if (windows.Count > 0) windows.Last().Close();

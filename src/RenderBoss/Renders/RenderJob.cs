@@ -408,7 +408,7 @@ namespace RenderBoss.Renders
 
         public string videoDistributionFile
         {
-            get => filepath.ToLower().Replace(RENDER_FILETYPE, VIDEO_NEGOTIATION_FILETYPE);
+            get => IO.GetFileInDir(this.file.Directory, this.file.Name.ToLower().Replace(RENDER_FILETYPE, VIDEO_NEGOTIATION_FILETYPE)).FullName;
             private set { }
         }
 
