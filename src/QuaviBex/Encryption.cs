@@ -56,11 +56,12 @@ namespace QuaviBex
 		}
 
 		/// <summary>
-		/// The legacy encoding: AES-256-CBC with a fixed IV, in base64. Text that it did not write throws
-		/// an ArgumentException.
+		/// The legacy encoding: AES-256-CBC with a fixed IV, in base64. Text that it did not write gives null;
+		/// no text throws an ArgumentNullException.
 		/// </summary>
 		public static string Decrypt(string text)
 		{
+			if (text == null) throw new ArgumentNullException(nameof(text));
 			try
 			{
 				using (Aes aes = Aes.Create())
@@ -70,9 +71,9 @@ namespace QuaviBex
 					return Encoding.UTF8.GetString(Transform(aes.CreateDecryptor(), Convert.FromBase64String(text.Trim())));
 				}
 			}
-			catch (Exception e) when (e is FormatException || e is CryptographicException)
+			catch (Exception)
 			{
-				throw new ArgumentException("Not in the legacy encoding", nameof(text), e);
+				return null;
 			}
 		}
 
