@@ -111,7 +111,7 @@ namespace RenderBoss.Tests
 
 		static string Tail(string text)
 		{
-			return text.Length > 6000 ? text.Substring(text.Length - 6000) : text;
+			return text.Length > 6000 ? text.Substring(0, 3000) + "\n...\n" + text.Substring(text.Length - 3000) : text;
 		}
 
 		/// <summary>
@@ -149,7 +149,7 @@ namespace RenderBoss.Tests
 	class Job
 	{
 		public string scriptVersion = "1.1.45", sourceMachine = Environment.MachineName, targetMachine = "", aeExe, name, aeVersion = "23.2",
-			sourceOs = "mac", targetOs = "all", aepFilepath, originalAepUri, outputHash = "";
+			sourceOs = "mac", targetOs = "all", aepFilepath, originalAepUri, sourceAepFilepath, sourceAepUri, outputHash = "";
 		public double aeMemoryUse = 100;
 		public object[] effectsUsed = new object[0];
 		public bool multimachinifyOnRender = true;
@@ -168,6 +168,7 @@ namespace RenderBoss.Tests
 			{
 				name = name, aeExe = aeExe ?? Path.Combine(ProgramRun.StandInAE, "aerender"), totalFrames = frames,
 				aepFilepath = Path.Combine(outputFolder, name + ".aep"), originalAepUri = Path.Combine(outputFolder, name + ".aep"),
+				sourceAepFilepath = Path.Combine(outputFolder, name + ".aep"), sourceAepUri = Path.Combine(outputFolder, name + ".aep"),
 				renderQueueItems = new[] { new Rqi { name = "Comp " + name, file = output, durationFrames = frames, endFrame = frames - 1, hasVideoOutputs = video, NeedsTempFrames = video,
 					outputs = new[] { new { filepath = output, name = Path.GetFileName(output), index = 1 } } } },
 			};

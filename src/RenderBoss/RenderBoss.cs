@@ -934,6 +934,7 @@ namespace RenderBoss
             Licensing.saveSharedLicense();
 
             Settings.workfolder = newWorkFolder;
+            UI.setWorkFolderLabel(Settings.workfolder);
 
             Licensing.saveSharedLicense(true);
 

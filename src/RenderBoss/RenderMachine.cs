@@ -207,7 +207,9 @@ namespace RenderBoss
 				FreeRam = PerformanceData.GetFreeRam();
 			}
 			string file = Filepath;
-			if (file == null || !Directory.Exists(Path.GetDirectoryName(file))) return;
+			// The Nodes folder is made in a work folder that exists; an unreachable work folder is left alone.
+			if (file == null || !Directory.Exists(Path.GetDirectoryName(Path.GetDirectoryName(file)))) return;
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
 			string json = JsonConvert.SerializeObject(ToSharedInfo(), Formatting.Indented);
 			File.WriteAllText(file + RenderMachineList.JSON_MACHINE_FILETYPE, json);
 			if (READS_WRITES_LEGACY_FILES) File.WriteAllText(file, json);

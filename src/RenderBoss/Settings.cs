@@ -382,6 +382,7 @@ namespace RenderBoss {
             if(!File.Exists(legacyFile) && !File.Exists(jsonFile)) {
                 isFirstRun = true;
                 setDefaults();
+                allLoaded = true;
                 return null;
             }
             if (File.Exists(jsonFile)) {
