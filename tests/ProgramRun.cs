@@ -40,11 +40,12 @@ namespace RenderBoss.Tests
 			Home = home ?? NewFolder();
 			WorkFolder = workFolder ?? Path.Combine(AppFolder, "Work Folder");
 			Directory.CreateDirectory(RenderItems);
+			Directory.CreateDirectory(AppFolder);
 			if (settings != null)
 				File.WriteAllText(Path.Combine(AppFolder, "info.jat"), JsonConvert.SerializeObject(settings));
 			string harness = Path.Combine(Folder, "RenderBoss.TestHarness.exe");
 			var start = hostname == null ? new ProcessStartInfo("mono", $"\"{harness}\"")
-				: new ProcessStartInfo("unshare", $"--uts sh -c \"hostname {hostname} && exec mono '{harness}'\"");
+				: new ProcessStartInfo("unshare", $"--uts --net sh -c \"ip link set lo up; hostname {hostname} && exec mono '{harness}'\"");
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
 			start.EnvironmentVariables["HOME"] = Home;
@@ -54,6 +55,19 @@ namespace RenderBoss.Tests
 			process.BeginOutputReadLine();
 			process.BeginErrorReadLine();
 			WaitFor(() => File.Exists(Path.Combine(Nodes, (hostname ?? Environment.MachineName) + ".rbn.json")), "the program's start");
+		}
+
+		/// <summary>
+		/// A copy of the After Effects stand-in, which Render Boss installs its scripts in: give it as the
+		/// settings' aeInstallationPath and the jobs' aeExe folder.
+		/// </summary>
+		public static string NewAE()
+		{
+			string folder = NewFolder();
+			File.Copy(Path.Combine(StandInAE, "aerender"), Path.Combine(folder, "aerender"));
+			new DirectoryInfo(Path.Combine(StandInAE, "Plug-ins")).GetFiles().ToList().ForEach(f => { Directory.CreateDirectory(Path.Combine(folder, "Plug-ins")); f.CopyTo(Path.Combine(folder, "Plug-ins", f.Name)); });
+			Process.Start("chmod", $"+x \"{Path.Combine(folder, "aerender")}\"").WaitForExit();
+			return folder;
 		}
 
 		public static string NewFolder()

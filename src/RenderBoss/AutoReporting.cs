@@ -27,10 +27,9 @@ namespace RenderBoss
             try
             {
                 // It deletes first because File.Copy without overwrite throws if the target
-                // exists. Both paths concatenate workfolder directly, so it must end in a
-                // separator.
-                System.IO.File.Delete(RenderBoss.Settings.workfolder + "Log " + MachineManager.ThisMachineName + ".txt");
-                System.IO.File.Copy(Logger.GetLogFile(), RenderBoss.Settings.workfolder + "Log " + MachineManager.ThisMachineName + ".txt");
+                // exists.
+                System.IO.File.Delete(QuaviBex.IO.FileInFolder(RenderBoss.Settings.workfolder, "Log " + MachineManager.ThisMachineName + ".txt"));
+                System.IO.File.Copy(Logger.GetLogFile(), QuaviBex.IO.FileInFolder(RenderBoss.Settings.workfolder, "Log " + MachineManager.ThisMachineName + ".txt"));
                 return "Logs Copied to the Work Folder.";
             }catch(Exception ex)
             {

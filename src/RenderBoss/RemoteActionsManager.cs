@@ -81,6 +81,7 @@ namespace RenderBoss
 		readonly RenderBoss boss;
 		readonly HashSet<string> seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		string watchedDir;
+		DateTime watchingSince = DateTime.UtcNow;
 
 		public RemoteActionsManager(RenderBoss boss)
 		{
@@ -185,24 +186,28 @@ namespace RenderBoss
 		#region Receiving
 
 		/// <summary>
-		/// Carries out the new actions addressed to this machine. The files already in a folder when it is
-		/// first watched are old news and are only marked as seen.
+		/// Carries out the new actions addressed to this machine: those written since the program started,
+		/// or since the work folder changed. Older files are old news.
 		/// </summary>
 		public void checkForNewActionFiles()
 		{
 			DirectoryInfo dir = RenderBoss.GetActionsDir();
 			if (dir == null || !dir.Exists) return;
-			FileInfo[] files = dir.GetFiles("action_*.rba").OrderBy(f => f.Name).ToArray();
 			if (!dir.FullName.Equals(watchedDir, StringComparison.OrdinalIgnoreCase))
 			{
+				if (watchedDir != null) watchingSince = DateTime.UtcNow;
 				watchedDir = dir.FullName;
 				seenFiles.Clear();
-				seenFiles.UnionWith(files.Select(f => f.Name));
-				return;
 			}
+			FileInfo[] files = dir.GetFiles("action_*.rba").OrderBy(f => f.Name).ToArray();
 			foreach (FileInfo file in files)
 			{
 				if (seenFiles.Contains(file.Name)) continue;
+				if (file.LastWriteTimeUtc < watchingSince)
+				{
+					seenFiles.Add(file.Name);
+					continue;
+				}
 				ActionFile action;
 				try
 				{

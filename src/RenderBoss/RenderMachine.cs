@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using QuaviBex;
 using RenderBoss.Renders;
@@ -41,7 +40,7 @@ namespace RenderBoss
 		public DateTime LastSeen { get; set; } = DateTime.MinValue;
 		public string[] Macs { get; set; } = new string[0];
 
-		string statusUI, shortStatusUI;
+		string statusUI, shortStatusUI, writtenChecksum;
 
 		/// <summary>
 		/// The status text for the UI, e.g. "Rendering job 45% - Remaining: 00:02:10"; the status when unset.
@@ -98,7 +97,7 @@ namespace RenderBoss
 			VideoRenderPolicy = RenderBoss.Settings?.videoRenderPolicy ?? 0;
 			try
 			{
-				Macs = NetworkInterface.GetAllNetworkInterfaces().Select(LANTools.GetMacAddress).Where(m => !string.IsNullOrEmpty(m)).Distinct().ToArray();
+				Macs = LANTools.GetAllMacAddresses();
 			}
 			catch (Exception e)
 			{
@@ -170,15 +169,15 @@ namespace RenderBoss
 		}
 
 		/// <summary>
-		/// A null uiText keeps the UI text. The file is written when anything changed, or when forceWrite.
+		/// A null uiText keeps the UI text. The file is written when anything in it changed since it was last
+		/// written (the video policy too), or when forceWrite.
 		/// </summary>
 		public void setStatus(string status, string uiText, string details = "", bool forceWrite = false)
 		{
-			bool changed = status != Status || details != StatusDetails || (uiText != null && uiText != StatusUI);
 			Status = status;
 			StatusDetails = details;
 			if (uiText != null) StatusUI = uiText;
-			if (changed || forceWrite) write();
+			if (forceWrite || Checksum != writtenChecksum) write();
 		}
 
 		public string videoRenderPolicyText()
@@ -211,6 +210,7 @@ namespace RenderBoss
 			if (file == null || !Directory.Exists(Path.GetDirectoryName(Path.GetDirectoryName(file)))) return;
 			Directory.CreateDirectory(Path.GetDirectoryName(file));
 			string json = JsonConvert.SerializeObject(ToSharedInfo(), Formatting.Indented);
+			writtenChecksum = Checksum;
 			File.WriteAllText(file + RenderMachineList.JSON_MACHINE_FILETYPE, json);
 			if (READS_WRITES_LEGACY_FILES) File.WriteAllText(file, json);
 		}
