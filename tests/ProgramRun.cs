@@ -85,6 +85,7 @@ namespace RenderBoss.Tests
 
 		public void Send(params string[] lines)
 		{
+			if (process.HasExited) Assert.Fail($"The program ended. Output:\n{Tail(Output)}\nErrors:\n{Tail(errors.ToString())}");
 			foreach (string line in lines) process.StandardInput.WriteLine(line);
 			process.StandardInput.Flush();
 		}
@@ -183,7 +184,7 @@ namespace RenderBoss.Tests
 				name = name, aeExe = aeExe ?? Path.Combine(ProgramRun.StandInAE, "aerender"), totalFrames = frames,
 				aepFilepath = Path.Combine(outputFolder, name + ".aep"), originalAepUri = Path.Combine(outputFolder, name + ".aep"),
 				sourceAepFilepath = Path.Combine(outputFolder, name + ".aep"), sourceAepUri = Path.Combine(outputFolder, name + ".aep"),
-				renderQueueItems = new[] { new Rqi { name = "Comp " + name, file = output, durationFrames = frames, endFrame = frames - 1, hasVideoOutputs = video, NeedsTempFrames = video,
+				renderQueueItems = new[] { new Rqi { name = "Comp " + name, file = output, durationFrames = frames, endFrame = frames - 1, hasVideoOutputs = video, NeedsTempFrames = video, skipExistingFrames = !video,
 					outputs = new[] { new { filepath = output, name = Path.GetFileName(output), index = 1 } } } },
 			};
 		}
@@ -193,7 +194,7 @@ namespace RenderBoss.Tests
 	{
 		public int rqIndex = 1, frameWidth = 1920, frameHeight = 1080;
 		public string name, file;
-		public bool enabled = true, enableCanChange = true, skipExistingFrames = true, hasVideoOutputs, NeedsTempFrames;
+		public bool enabled = true, enableCanChange = true, skipExistingFrames, hasVideoOutputs, NeedsTempFrames;
 		public long durationFrames, startFrame, endFrame;
 		public object[] outputs;
 	}

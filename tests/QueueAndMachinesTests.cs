@@ -11,7 +11,7 @@ namespace RenderBoss.Tests
 	/// </summary>
 	public class QueueAndMachinesTests
 	{
-		static string StatusFile(ProgramRun app, string job) => Path.Combine(app.RenderItems, job.ToLower() + "." + Environment.MachineName + ".machinestatus");
+		static string StatusFile(ProgramRun app, string job) => Path.Combine(app.RenderItems, job + "." + Environment.MachineName + ".machinestatus");
 
 		static void WriteStatus(ProgramRun app, string job, string status, DateTime finished)
 		{

@@ -58,7 +58,7 @@ namespace RenderBoss.Tests
 				AddJob(machines, "Everywhere");
 				machines.Here.Send("select RenderJobsTable 0", "JobContextClick_SkipOnAllMachines:");
 				machines.Node2.PrintUntil(@"\| Everywhere \| Skipped");
-				Assert.Contains("\"status\":\"Skipped\"", ProgramRun.ReadShared(Path.Combine(machines.Here.RenderItems, "everywhere.node2.machinestatus")));
+				Assert.Contains("\"status\":\"Skipped\"", ProgramRun.ReadShared(Path.Combine(machines.Here.RenderItems, "Everywhere.node2.machinestatus")));
 			}
 		}
 

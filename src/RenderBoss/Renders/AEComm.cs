@@ -42,7 +42,7 @@ namespace RenderBoss
 
         public AECommPacket[] readPending()
         {
-            if (!File.Exists(path)) return null;
+            if (!File.Exists(path)) return new AECommPacket[0];
             var packets = new List<AECommPacket>();
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {

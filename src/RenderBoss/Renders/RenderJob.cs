@@ -408,7 +408,7 @@ namespace RenderBoss.Renders
 
         public string videoDistributionFile
         {
-            get => IO.GetFileInDir(this.file.Directory, this.file.Name.ToLower().Replace(RENDER_FILETYPE, VIDEO_NEGOTIATION_FILETYPE)).FullName;
+            get => filepath.Replace(RENDER_FILETYPE, VIDEO_NEGOTIATION_FILETYPE);
             private set { }
         }
 
@@ -431,11 +431,11 @@ namespace RenderBoss.Renders
 
         public FileInfo statusFile
         {
-            get => IO.GetFileInDir(this.file.Directory, this.file.Name.ToLower().Replace(RENDER_FILETYPE, "." + MachineManager.ThisMachineName + RenderJob.MACHINE_STATUS_FILETYPE));
+            get => IO.GetFileInDir(this.file.Directory, this.file.Name.Replace(RENDER_FILETYPE, "." + MachineManager.ThisMachineName + RenderJob.MACHINE_STATUS_FILETYPE));
         }
         public FileInfo statusFileAllMachines
         {
-            get => IO.GetFileInDir(this.file.Directory, this.file.Name.ToLower().Replace(RENDER_FILETYPE, RenderJob.ALLMACHINES_FILEYPE));
+            get => IO.GetFileInDir(this.file.Directory, this.file.Name.Replace(RENDER_FILETYPE, RenderJob.ALLMACHINES_FILEYPE));
         }
 
         private List<RenderJobStatus> statusOtherMachines = new List<RenderJobStatus>();
