@@ -34,7 +34,7 @@ namespace RenderBoss.Tests
 		/// <summary>
 		/// settings are written as the settings file (info.jat), which the program reads as plain JSON too.
 		/// </summary>
-		public ProgramRun(string home = null, object settings = null, string hostname = null, string workFolder = null)
+		public ProgramRun(string home = null, object settings = null, string hostname = null, string workFolder = null, string temp = null)
 		{
 			ownsHome = home == null;
 			Home = home ?? NewFolder();
@@ -49,6 +49,7 @@ namespace RenderBoss.Tests
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
 			start.EnvironmentVariables["HOME"] = Home;
+			if (temp != null) start.EnvironmentVariables["TMPDIR"] = temp;
 			process = Process.Start(start);
 			process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
 			process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (errors) errors.AppendLine(e.Data); };

@@ -174,6 +174,7 @@ namespace RenderBoss
                     if (missingFieldsCount > 0)
                         errorMessage += " and ";
                     errorMessage += "\'Key\'";
+                    missingFieldsCount++;
                 }
                 errorMessage = errorMessage.Capitalize(false);
                 log("Can't validate license. "+ errorMessage + " are empty.", Logger.print_LicenseParsing);

@@ -139,6 +139,9 @@ namespace RenderBoss
 
 
             }
+            else if (!nameIsValid) setStatus("Please enter your name.");
+            else if (!emailIsValid) setStatus("Please enter a valid email address.");
+            else if (!messageIsValid) setStatus("Please describe the issue in a few more words.");
         }
 
         /// <summary>
