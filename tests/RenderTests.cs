@@ -174,10 +174,11 @@ namespace RenderBoss.Tests
 				node2.Send("checkWorkFolderForNextRender");
 				here.PrintUntil(@"\| Both \| Success", 90);
 				node2.PrintUntil(@"\| Both \| Success", 90);
-				string negotiation = File.ReadAllText(Path.Combine(here.RenderItems, "Both.rbneg"));
-				Assert.True(negotiation.Split('\n').Count(line => line.Contains(";,1,")) == 1, negotiation);
+				Assert.True(File.Exists(Path.Combine(here.RenderItems, "Both.rbneg")));
 				Assert.True(File.Exists(Path.Combine(output, "Both.mov")));
 				string framesHere = ProgramRun.ReadShared(Path.Combine(here.AppFolder, "ae1.out")), framesThere = ProgramRun.ReadShared(Path.Combine(node2.AppFolder, "ae1.out"));
+				// The negotiation gives the video to one machine.
+				Assert.Single(new[] { framesHere, framesThere }, frames => frames.Contains("\"renderingVideo\":true"));
 				Assert.Contains("\"frameNumber\"", framesHere);
 				Assert.Contains("\"frameNumber\"", framesThere);
 			}
