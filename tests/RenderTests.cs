@@ -108,22 +108,18 @@ namespace RenderBoss.Tests
 		{
 			using (var app = Start())
 			{
-				app.AddJob("Soft", MakeJob("Soft", 200, video: true));
-				app.AddJob("Hard", MakeJob("Hard", 200, video: true));
-				app.PrintUntil(@"\| Soft \| Pending");
-				app.Send("checkWorkFolderForNextRender");
-				app.PrintUntil(@"\| (Soft|Hard) \| Rendering", 60);
-				app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
-				app.Send("StopRenderClick:");
-				string first = app.PrintUntil(@"\| (Soft|Hard) \| Stopped", 60).Groups[1].Value;
-
-				app.Send("checkWorkFolderForNextRender");
-				string second = first == "Soft" ? "Hard" : "Soft";
-				app.PrintUntil($@"\| {second} \| Rendering", 60);
-				app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
-				app.Send("set ForceStopCheck on", "StopRenderClick:");
-				app.PrintUntil($@"\| {second} \| Stopped", 30);
-				Assert.True(Frames(Path.Combine(output, "." + second + ".mov_BossTMP_"), "*.png").Length < 200);
+				// Stopping also skips the jobs still pending, so each job is added once the one before is stopped.
+				foreach (string name in new[] { "Soft", "Hard" })
+				{
+					app.AddJob(name, MakeJob(name, 200, video: true));
+					app.PrintUntil($@"\| {name} \| Pending");
+					app.Send("checkWorkFolderForNextRender");
+					app.PrintUntil($@"\| {name} \| Rendering", 60);
+					app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
+					app.Send("set ForceStopCheck " + (name == "Hard" ? "on" : "off"), "StopRenderClick:");
+					app.PrintUntil($@"\| {name} \| Stopped", 60);
+					Assert.True(Frames(Path.Combine(output, "." + name + ".mov_BossTMP_"), "*.png").Length < 200);
+				}
 			}
 		}
 

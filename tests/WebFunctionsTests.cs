@@ -108,6 +108,8 @@ namespace RenderBoss.Tests
 				app.PrintUntil("StatusLabel: Key validation failed.", 90);
 				app.Send("close");
 				Assert.Contains("AutoStartCheckbox: off", app.Print());
+				// Lets the status write that follows a refused key land first.
+				System.Threading.Thread.Sleep(3000);
 				app.Send("show LicenseView", "ClearClick:");
 				string machineFile = Path.Combine(app.Nodes, Environment.MachineName + ".rbn.json");
 				app.WaitFor(() => ProgramRun.ReadShared(machineFile).Contains("\"status\": \"unlicensed\""), "this machine unlicensed");
