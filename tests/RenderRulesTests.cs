@@ -26,5 +26,23 @@ namespace RenderBoss.Tests
 			job.FramesImg = 50;
 			Assert.Equal(130 + 50 + 100 + 5, job.getTotalFramesFinishedByRQI(last, 5));
 		}
+	
+		[Fact]
+		public void AnEndedRenderIsAnErrorBeforeAWarningAndAStopBeforeEither()
+		{
+			string StatusOf(bool error, bool warning, bool stopped)
+			{
+				var job = new RenderJob { bossInfoLocal = new BossFileInfo { notifyErrors = false, notifyRenderDone = false }, currentStatus = new RenderJobStatus(),
+					aeExecuted = true, isLastMachineRendering = true, stopped = stopped };
+				job.outputAnalysis = new RenderOutputAnalyzer(job, false) { results = new OutputFileCountResult() };
+				if (error) job.linesWithErrors.Add("After Effects error: out of memory");
+				if (warning) job.linesWithWarnings.Add("After Effects warning: missing font");
+				return new EndOfRenderStatusCalculator(job).calculateAll().status;
+			}
+			Assert.Equal("Error", StatusOf(true, true, false));
+			Assert.Equal("Warning", StatusOf(false, true, false));
+			Assert.Equal("Stopped", StatusOf(true, true, true));
+			Assert.Equal("Success", StatusOf(false, false, false));
+		}
 	}
 }
