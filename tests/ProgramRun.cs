@@ -170,7 +170,7 @@ namespace RenderBoss.Tests
 		public object[] effectsUsed = new object[0];
 		public bool multimachinifyOnRender = true;
 		public long totalFrames;
-		public int outputCount = 1, finalVideoProcessing;
+		public int outputCount = 1, finalVideoProcessing = 0;
 		public Rqi[] renderQueueItems;
 
 		/// <summary>
@@ -196,7 +196,7 @@ namespace RenderBoss.Tests
 		public int rqIndex = 1, frameWidth = 1920, frameHeight = 1080;
 		public string name, file;
 		public bool enabled = true, enableCanChange = true, skipExistingFrames, hasVideoOutputs, NeedsTempFrames;
-		public long durationFrames, startFrame, endFrame;
+		public long durationFrames, startFrame = 0, endFrame;
 		public object[] outputs;
 	}
 }

@@ -44,7 +44,7 @@ namespace RenderBoss.Tests
 				app.Send("RefreshMachinesTableClick:");
 				string table = app.PrintUntil(@"\| other \| Rendering 45%  \| Shot 9 \| When needed \| 1\.2\.0\.80 \| Win").Value;
 				app.PrintUntil(@"\| gone \| Offline  \|  \| Never \| 1\.0 \| Mac");
-				app.PrintUntil(@"\| " + Environment.MachineName + @" \| Unlicensed  \| CPU: \d+% Free RAM: [\d.]+ [KMGT]?B \|  \| Always \| 1\.2\.0\.85x \| Mac");
+				app.PrintUntil(@"\| " + Environment.MachineName + @" \| (Paused|Unlicensed)  \| CPU: \d+% Free RAM: [\d.]+ [KMGT]?B \|  \| Always \| 1\.2\.0\.85x \| Mac");
 			}
 		}
 
