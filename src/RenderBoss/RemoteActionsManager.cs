@@ -78,14 +78,12 @@ namespace RenderBoss
 			public string sent;
 		}
 
-		readonly RenderBoss boss;
 		readonly HashSet<string> seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		string watchedDir;
 		DateTime watchingSince = DateTime.UtcNow;
 
 		public RemoteActionsManager(RenderBoss boss)
 		{
-			this.boss = boss;
 		}
 
 		public static string Comm(Command command)
