@@ -154,12 +154,16 @@ namespace RenderBoss
 		}
 
 		/// <summary>
-		/// The status; "offline" for another machine whose file is older than MINUTES_UNTIL_OFFLINE, as it
-		/// is when read from such a file.
+		/// Another machine whose file is older than MINUTES_UNTIL_OFFLINE.
+		/// </summary>
+		bool isStale => !isThisMachine && (DateTime.Now - LastSeen).TotalMinutes > MINUTES_UNTIL_OFFLINE;
+
+		/// <summary>
+		/// The status; "offline" for a stale machine, as it is when read from a stale file.
 		/// </summary>
 		public string getMachineStatus()
 		{
-			if (!isThisMachine && (DateTime.Now - LastSeen).TotalMinutes > MINUTES_UNTIL_OFFLINE) return "offline";
+			if (isStale) return "offline";
 			return Status;
 		}
 
@@ -248,7 +252,7 @@ namespace RenderBoss
 			Name = info.name;
 			OS = info.os ?? string.Empty;
 			LastSeen = DateTime.TryParse(info.lastWriteTime, out DateTime seen) ? seen : DateTime.MinValue;
-			bool stale = (DateTime.Now - LastSeen).TotalMinutes > MINUTES_UNTIL_OFFLINE;
+			bool stale = isStale;
 			Status = stale ? "offline" : info.status ?? "offline";
 			RenderName = info.rendering ?? string.Empty;
 			shortStatusUI = stale ? null : info.frames;

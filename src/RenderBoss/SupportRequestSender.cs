@@ -66,7 +66,7 @@ namespace RenderBoss
 
         async Task<bool> upload(string fileName, byte[] content)
         {
-            string url = (RenderBoss.Settings.useLocalHost ? LocalSupportUrl : SupportUrl + "&") + "blob=" + Uri.EscapeDataString(blobName) + "&name=" + Uri.EscapeDataString(fileName);
+            string url = (RenderBoss.Settings.useLocalHost ? LocalSupportUrl : SupportUrl + "&") + "blob=" + blobName.UrlEncode() + "&name=" + fileName.UrlEncode();
             try
             {
                 using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
