@@ -28,6 +28,16 @@ namespace RenderBoss.Tests
 			return Job.Make(name, output, frames, video, Path.Combine(ae, "aerender"));
 		}
 
+		/// <summary>
+		/// Adds the job and, once it shows as pending, starts the next job as Auto-Start would.
+		/// </summary>
+		static void QueueAndStart(ProgramRun app, string name, Job job)
+		{
+			app.AddJob(name, job);
+			app.PrintUntil($@"\| {name} \| Pending");
+			app.Send("checkWorkFolderForNextRender");
+		}
+
 		static string[] Frames(string folder, string pattern) => Directory.Exists(folder) ? Directory.GetFiles(folder, pattern) : new string[0];
 
 		[Fact]
@@ -36,9 +46,7 @@ namespace RenderBoss.Tests
 			string ran = Path.Combine(output, "post-render ran");
 			using (var app = Start(executeAfterRender: "/bin/sh", executeAfterRenderArgs: $"-c \"touch '{ran}'\""))
 			{
-				app.AddJob("Frames", MakeJob("Frames", 6));
-				app.PrintUntil(@"\| Frames \| Pending");
-				app.Send("checkWorkFolderForNextRender");
+				QueueAndStart(app, "Frames", MakeJob("Frames", 6));
 				app.PrintUntil(@"\| Frames \| Success \|", 60);
 				Assert.Equal(6, Frames(output, "Frames_*.png").Length);
 				Assert.All(Frames(output, "Frames_*.png"), f => Assert.Equal(2048, new FileInfo(f).Length));
@@ -73,9 +81,7 @@ namespace RenderBoss.Tests
 		{
 			using (var app = Start())
 			{
-				app.AddJob("Threads", MakeJob("Threads", 200, video: true));
-				app.PrintUntil(@"\| Threads \| Pending");
-				app.Send("checkWorkFolderForNextRender");
+				QueueAndStart(app, "Threads", MakeJob("Threads", 200, video: true));
 				app.PrintUntil(@"\| Threads \| Rendering", 60);
 				app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
 				app.Send("AddThreadClick:");
@@ -96,9 +102,7 @@ namespace RenderBoss.Tests
 		{
 			using (var app = Start(threadStyle: 3))
 			{
-				app.AddJob("Auto", MakeJob("Auto", 200, video: true));
-				app.PrintUntil(@"\| Auto \| Pending");
-				app.Send("checkWorkFolderForNextRender");
+				QueueAndStart(app, "Auto", MakeJob("Auto", 200, video: true));
 				app.WaitFor(() => Regex.IsMatch(app.Log, @"Requested thread change \(Current Threads:1 New Target:[2-9]"), "Boss AI's request", 90);
 			}
 		}
@@ -111,9 +115,7 @@ namespace RenderBoss.Tests
 				// Stopping also skips the jobs still pending, so each job is added once the one before is stopped.
 				foreach (string name in new[] { "Soft", "Hard" })
 				{
-					app.AddJob(name, MakeJob(name, 200, video: true));
-					app.PrintUntil($@"\| {name} \| Pending");
-					app.Send("checkWorkFolderForNextRender");
+					QueueAndStart(app, name, MakeJob(name, 200, video: true));
 					app.PrintUntil($@"\| {name} \| Rendering", 60);
 					app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
 					app.Send("set ForceStopCheck " + (name == "Hard" ? "on" : "off"), "StopRenderClick:");
@@ -133,9 +135,7 @@ namespace RenderBoss.Tests
 				File.WriteAllText(blocked, "a file where the output folder should be");
 				job.renderQueueItems[0].file = Path.Combine(blocked, "Blocked_[####].png");
 				job.renderQueueItems[0].outputs = new[] { new { filepath = job.renderQueueItems[0].file, name = "Blocked_[####].png", index = 1 } };
-				app.AddJob("Blocked", job);
-				app.PrintUntil(@"\| Blocked \| Pending");
-				app.Send("checkWorkFolderForNextRender");
+				QueueAndStart(app, "Blocked", job);
 				app.PrintUntil(@"\| Blocked \| 1 Error\(s\) - Render had 4 errors \|", 60);
 			}
 		}
@@ -145,9 +145,7 @@ namespace RenderBoss.Tests
 		{
 			using (var app = Start())
 			{
-				app.AddJob("Crash", MakeJob("Crash", 200, video: true));
-				app.PrintUntil(@"\| Crash \| Pending");
-				app.Send("checkWorkFolderForNextRender");
+				QueueAndStart(app, "Crash", MakeJob("Crash", 200, video: true));
 				app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
 				string pid = File.ReadAllLines(Path.Combine(app.AppFolder, "pid.out")).Last().Split(';')[0];
 				Process.GetProcessById(int.Parse(pid)).Kill();
