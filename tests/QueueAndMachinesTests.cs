@@ -24,11 +24,15 @@ namespace RenderBoss.Tests
 			using (var app = new ProgramRun())
 			{
 				string output = ProgramRun.NewFolder();
+				// A job file still being written is left out until it can be read.
+				File.WriteAllText(Path.Combine(app.RenderItems, "Late.jboss"), "");
 				app.AddJob("Ready", Job.Make("Ready", output, 4));
 				var missing = Job.Make("Missing", output, 4);
 				File.WriteAllText(Path.Combine(app.RenderItems, "Missing.jboss"), JsonConvert.SerializeObject(missing));
 				app.PrintUntil(@"\| Ready \| Pending \| " + Environment.MachineName);
 				app.PrintUntil(@"\| Missing \| Errors - No AE file found \|");
+				app.AddJob("Late", Job.Make("Late", output, 4));
+				app.PrintUntil(@"\| Late \| Pending \|");
 			}
 		}
 
@@ -136,6 +140,14 @@ namespace RenderBoss.Tests
 				WriteStatus(app, "RecentDone", "Success", DateTime.Now);
 				app.WaitFor(() => !File.Exists(old), "the job finished an hour ago to be cleaned up", 60);
 				Assert.True(File.Exists(recent) && File.Exists(pending));
+				string failed = app.AddJob("Failed", Job.Make("Failed", output, 4));
+				WriteStatus(app, "Failed", "Error", DateTime.Now.AddHours(-1));
+				app.Send("show OptionsView", "set Dropdown_TempFilePolicy 2", "Click_OK:");
+				app.WaitFor(() => !File.Exists(recent), "the successful job to be cleaned up while the failed one is kept", 60);
+				Assert.True(File.Exists(failed));
+				app.Send("show OptionsView", "set Dropdown_TempFilePolicy 3", "Click_OK:");
+				app.WaitFor(() => File.Exists(Path.Combine(app.WorkFolder, "Finished After Effects Files", "Failed.aep")), "the failed job to be archived", 60);
+				Assert.True(File.Exists(Path.Combine(app.WorkFolder, "Finished Boss Files", "Failed.jboss")));
 			}
 		}
 

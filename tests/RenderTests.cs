@@ -53,7 +53,11 @@ namespace RenderBoss.Tests
 				Assert.True(File.Exists(Path.Combine(app.RenderItems, "Frames.jboss." + Environment.MachineName + ".outputResults")));
 				Assert.Contains("Starting composition", File.ReadAllText(Path.Combine(app.AppFolder, "AE Console.txt")));
 				var archive = Directory.GetFiles(Path.Combine(app.AppFolder, "Render Archives"), "Frames_*.zip").Single();
-				using (var zip = ZipFile.OpenRead(archive)) Assert.Contains(zip.Entries, e => e.Name == "Frames.jboss");
+				using (var zip = ZipFile.OpenRead(archive))
+				{
+					Assert.Contains(zip.Entries, e => e.Name == "Frames.jboss");
+					Assert.Contains(zip.Entries, e => e.Name == "ae1.out");
+				}
 				app.WaitFor(() => File.Exists(ran), "the post-render program");
 			}
 		}
@@ -120,6 +124,10 @@ namespace RenderBoss.Tests
 					app.PrintUntil(@"RenderProgressBar: [1-9]", 60);
 					app.Send("set ForceStopCheck " + (name == "Hard" ? "on" : "off"), "StopRenderClick:");
 					app.PrintUntil($@"\| {name} \| Stopped", 60);
+					// A hard stop kills the renderer, which so never writes its finishing lines.
+					int pid = int.Parse(File.ReadAllLines(Path.Combine(app.AppFolder, "pid.out")).Last().Split(';')[0]);
+					app.WaitFor(() => !Process.GetProcesses().Any(p => p.Id == pid), "the renderer to end");
+					Assert.Equal(name == "Soft", ProgramRun.ReadShared(Path.Combine(app.AppFolder, "ae1.out")).Contains("finishNow"));
 					Assert.True(Frames(Path.Combine(output, "." + name + ".mov_BossTMP_"), "*.png").Length < 200);
 				}
 			}
@@ -137,6 +145,8 @@ namespace RenderBoss.Tests
 				job.renderQueueItems[0].outputs = new[] { new { filepath = job.renderQueueItems[0].file, name = "Blocked_[####].png", index = 1 } };
 				QueueAndStart(app, "Blocked", job);
 				app.PrintUntil(@"\| Blocked \| 1 Error\(s\) - Render had 4 errors \|", 60);
+				// The output analysis lists each missing frame once.
+				Assert.Contains("Blocked_0000.png", ProgramRun.ReadShared(Path.Combine(app.RenderItems, "Blocked.jboss." + Environment.MachineName + ".outputResults")));
 			}
 		}
 

@@ -522,9 +522,9 @@ namespace RenderBoss.Renders
                 //this keeps it in the render list when we refresh the window
                 normalCleanup = false;
             }
-            else if (optionSelected == Mode.KeepOnErrors && item.currentStatus.status != "Error")
+            else if (optionSelected == Mode.KeepOnErrors && item.currentStatus.status == "Error")
             {
-                normalCleanup = true;
+                normalCleanup = false;
             }
             else if (optionSelected == Mode.NeverDelete)
             {
@@ -655,8 +655,8 @@ namespace RenderBoss.Renders
             Directory.CreateDirectory(aepArcDir);
             Directory.CreateDirectory(aepArcDir2);
 
-            var toMoveFile = aepArcDir + renderToArchive.getFilename(true, true);
-            var toMoveFile2 = aepArcDir2 + renderToArchive.getFilename(true, true).Replace(".jboss", ".aep");
+            var toMoveFile = aepArcDir + renderToArchive.getFilename(true, false);
+            var toMoveFile2 = aepArcDir2 + renderToArchive.getFilename(true, false).Replace(".jboss", ".aep");
             var toMoveDir = toMoveFile2 + " Logs";
 
             try

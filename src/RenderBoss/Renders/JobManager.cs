@@ -973,7 +973,7 @@ namespace RenderBoss.Renders
                 {
                     currentJob.stopped = true;
                 }
-                RenderBoss.ThreadManager.killRenderThreads();
+                RenderBoss.ThreadManager.killRenderThreads(true);
                 this.finishRender(true);
                 RenderBoss.UI.ProgressBarValue = 0;
             }

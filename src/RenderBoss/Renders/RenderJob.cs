@@ -3018,7 +3018,7 @@ namespace RenderBoss.Renders
             var renderStart = this.file.CreationTime;
             try
             {
-                var bossDir = IO.GetSubDirInUserAppFolder("");
+                var bossDir = IO.GetAppDirInUserFolder();
                 foreach (var ft in fileTemplates)
                 {
                     var tempFiles = bossDir.GetFiles(ft);

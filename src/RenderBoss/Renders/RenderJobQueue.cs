@@ -474,6 +474,9 @@ namespace RenderBoss.Renders
                 {
                     matchingRenderJob = new RenderJob();
                     matchingRenderJob.initialize(fromjobsfolder[j], this.manager);
+                    // A job file that can't be read yet is left out until a later pass reads it.
+                    if (matchingRenderJob.bossInfoLocal == null)
+                        continue;
                     FileInfo item = fromjobsfolder[j];
                     try
                     {

@@ -129,7 +129,6 @@ namespace RenderBoss.Renders
                     }
                     else
                     {
-                        AEFrame af = new AEFrame() { rqi = rqi, output = output };
                         // The bracket pair is two characters, so "[####]" yields 4 digits of zero
                         // padding.
                         int minFrameDigits = match.Length - 2;
@@ -178,11 +177,7 @@ namespace RenderBoss.Renders
                                     // videos, reach maxFrames. Negative maxFrames means no limit.
                                     if (maxFrames >= 0 && frameCountSoFar - (int)rqi.durationFrames + frames.Count - r.totalVideos >= maxFrames)
                                         break;
-                                    // The same AEFrame object is added for every frame number, so
-                                    // all entries in the list share the last number and path set.
-                                    af.number = i;
-                                    af.filepath = newFilePath;
-                                    frames.Add(af);
+                                    frames.Add(new AEFrame() { rqi = rqi, output = output, number = i, filepath = newFilePath });
                                 }
                             }
                         }

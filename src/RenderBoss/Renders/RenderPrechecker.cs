@@ -187,7 +187,7 @@ namespace RenderBoss.Renders
 
                 if (currentRender.missingEffects.Count == 1)
                 {
-                    reasonMissingEffects = $"missing effect '{currentRender.missingEffects[0]}'";
+                    reasonMissingEffects = $"missing effect '{currentRender.missingEffects[0].name}'";
                 }
 
                 log($"  Did not render because of " + reasonMissingEffects + " | " + myName + " ");

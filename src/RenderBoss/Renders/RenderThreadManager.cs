@@ -456,13 +456,11 @@ namespace RenderBoss.Renders
             RenderProcess MainTh = getMainRenderThread();
             int numberOfThreads = renderThreads.Count;
 
-            // Each pass examines index 0. Nothing is removed in the loop body, so the same entry
-            // is passed to killThread on every pass, up to the original count.
             for (int i = 0; i < numberOfThreads; i++)
             {
-                if (renderThreads.Count > 0 && ((renderThreads[0] != MainTh) | (includeMainThread)))
+                if (renderThreads.Count > i && ((renderThreads[i] != MainTh) | (includeMainThread)))
                 {
-                    killThread(renderThreads[0]);
+                    killThread(renderThreads[i]);
                 }
             }
         }
