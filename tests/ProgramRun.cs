@@ -114,6 +114,15 @@ namespace RenderBoss.Tests
 			return match;
 		}
 
+		/// <summary>
+		/// Selects that machine in the machines table.
+		/// </summary>
+		public void SelectMachine(string name)
+		{
+			string table = PrintUntil($@"(?s)MachinesTable: selected \[.*?\]\n(  \|.*\n)*?  \| {name} \|").Value;
+			Send("select MachinesTable " + table.Replace("\r", "").Split('\n').Where(l => l.StartsWith("  | ")).Skip(1).ToList().FindIndex(l => l.StartsWith($"  | {name} |")));
+		}
+
 		public void WaitFor(Func<bool> condition, string what, int seconds = 30)
 		{
 			DateTime until = DateTime.Now.AddSeconds(seconds);

@@ -39,7 +39,7 @@ namespace RenderBoss.Tests
 		[Fact]
 		public void TheMachinesTableListsThisMachineAndEachMachineFileWithItsStatus()
 		{
-			using (var app = new ProgramRun())
+			using (var app = new ProgramRun(settings: new { videoRenderPolicy = 2 }))
 			{
 				File.WriteAllText(Path.Combine(app.Nodes, "other.rbn.json"), JsonConvert.SerializeObject(new { name = "other", os = "win", status = "rendering",
 					rendering = "Shot 9", frames = "Rendering 45%", lastWriteTime = DateTime.UtcNow.ToString("s") + "Z", version = "1.2.0.80", videoPolicy = 1 }));
@@ -48,7 +48,10 @@ namespace RenderBoss.Tests
 				app.Send("RefreshMachinesTableClick:");
 				string table = app.PrintUntil(@"\| other \| Rendering 45%  \| Shot 9 \| When needed \| 1\.2\.0\.80 \| Win").Value;
 				app.PrintUntil(@"\| gone \| Offline  \|  \| Never \| 1\.0 \| Mac");
-				app.PrintUntil(@"\| " + Environment.MachineName + @" \| (Paused|Unlicensed)  \| CPU: \d+% Free RAM: [\d.]+ [KMGT]?B \|  \| Always \| 1\.2\.0\.85x \| Mac");
+				app.SelectMachine("gone");
+				app.Send("RemoveSelectedMachinesClick:");
+				app.WaitFor(() => !app.Print().Contains("| gone |"), "the removed machine's row to go");
+				app.PrintUntil(@"\| " + Environment.MachineName + @" \| (Paused|Unlicensed)  \| CPU: \d+% Free RAM: [\d.]+ [KMGT]?B \|  \| Never \| 1\.2\.0\.85x \| Mac");
 			}
 		}
 

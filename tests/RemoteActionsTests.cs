@@ -24,16 +24,6 @@ namespace RenderBoss.Tests
 				Node2 = new ProgramRun(settings: settings, workFolder: WorkFolder, hostname: "node2");
 			}
 
-			/// <summary>
-			/// Selects node2 in this machine's machines table.
-			/// </summary>
-			public void SelectNode2()
-			{
-				string table = Here.PrintUntil(@"(?s)MachinesTable: selected \[.*?\]\n(  \|.*\n)*?  \| node2 \|").Value;
-				int row = table.Replace("\r", "").Split('\n').Where(l => l.StartsWith("  | ")).Skip(1).ToList().FindIndex(l => l.StartsWith("  | node2 |"));
-				Here.Send("select MachinesTable " + row);
-			}
-
 			public void Dispose()
 			{
 				Here.Dispose();
@@ -70,7 +60,7 @@ namespace RenderBoss.Tests
 				AddJob(machines, "Long", 400);
 				machines.Node2.Send("checkWorkFolderForNextRender");
 				machines.Node2.PrintUntil(@"\| Long \| Rendering", 60);
-				machines.SelectNode2();
+				machines.Here.SelectMachine("node2");
 				machines.Here.Send("StopQueueForceStopClick:");
 				machines.Node2.PrintUntil(@"\| Long \| (Stopped|Skipped|Error)", 60);
 				Assert.Contains("'stop queue now'", machines.Node2.Log);
@@ -82,7 +72,7 @@ namespace RenderBoss.Tests
 		{
 			using (var machines = new TwoMachines())
 			{
-				machines.SelectNode2();
+				machines.Here.SelectMachine("node2");
 				machines.Here.Send("ToggleAutoStartOnClick:");
 				machines.Node2.PrintUntil("StatusLabel: Can't Turn On: .+");
 				machines.Here.Send("ToggleAutoStartOffClick:");
@@ -96,7 +86,7 @@ namespace RenderBoss.Tests
 		{
 			using (var machines = new TwoMachines())
 			{
-				machines.SelectNode2();
+				machines.Here.SelectMachine("node2");
 				machines.Here.Send("SendCopyLogToWorkFolderClick:");
 				string copy = Path.Combine(machines.WorkFolder, "Log node2.txt");
 				machines.Here.WaitFor(() => File.Exists(copy), "node2's log in the work folder");
@@ -110,7 +100,7 @@ namespace RenderBoss.Tests
 		{
 			using (var machines = new TwoMachines())
 			{
-				machines.SelectNode2();
+				machines.Here.SelectMachine("node2");
 				machines.Here.Send("ProcessVideoClick_Never:");
 				machines.Here.PrintUntil(@"\| node2 \|.*\| Never \|");
 				Assert.Contains("\"videoPolicy\": 2", ProgramRun.ReadShared(Path.Combine(machines.WorkFolder, "Nodes", "node2.rbn.json")));

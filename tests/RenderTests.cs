@@ -16,10 +16,10 @@ namespace RenderBoss.Tests
 	{
 		readonly string ae = ProgramRun.NewAE(), output = ProgramRun.NewFolder();
 
-		ProgramRun Start(string workFolder = null, string hostname = null, int threadStyle = 0, string executeAfterRender = "", string executeAfterRenderArgs = "")
+		ProgramRun Start(string workFolder = null, string hostname = null, int threadStyle = 0, string executeAfterRender = "", string executeAfterRenderArgs = "", int videoRenderPolicy = 0)
 		{
 			var settings = new { aeInstallationPath = ae, autoUpdate = false, threadManagementPolicy = threadStyle, averageAeBootTime = 1, executeAfterRender, executeAfterRenderArgs,
-				workfolder = workFolder };
+				workfolder = workFolder, videoRenderPolicy };
 			return new ProgramRun(settings: settings, hostname: hostname, workFolder: workFolder);
 		}
 
@@ -48,6 +48,7 @@ namespace RenderBoss.Tests
 			{
 				QueueAndStart(app, "Frames", MakeJob("Frames", 6));
 				app.PrintUntil(@"\| Frames \| Success \|", 60);
+				app.WaitFor(() => !ProgramRun.ReadShared(Path.Combine(app.Nodes, Environment.MachineName + ".rbn.json")).Contains("Frames"), "the machine file to stop naming the job");
 				Assert.Equal(6, Frames(output, "Frames_*.png").Length);
 				Assert.All(Frames(output, "Frames_*.png"), f => Assert.Equal(2048, new FileInfo(f).Length));
 				Assert.True(File.Exists(Path.Combine(app.RenderItems, "Frames.jboss." + Environment.MachineName + ".outputResults")));
@@ -77,6 +78,8 @@ namespace RenderBoss.Tests
 				Assert.Matches(@"stats_Remaining: \d", window);
 				app.PrintUntil(@"\| Shot \| Success \|", 60);
 				Assert.True(File.Exists(Path.Combine(output, "Shot.mov")));
+				app.Send("select RenderJobsTable 0", "JobListAction:", "click JobContext_OpenRenderedFileMenu");
+				app.WaitFor(() => app.Output.Contains("[open] " + Path.Combine(output, "Shot.mov")), "the rendered file to open");
 			}
 		}
 
@@ -168,7 +171,7 @@ namespace RenderBoss.Tests
 		{
 			string workFolder = ProgramRun.NewFolder();
 			using (var here = Start(workFolder))
-			using (var node2 = Start(workFolder, "node2"))
+			using (var node2 = Start(workFolder, "node2", videoRenderPolicy: 2))
 			{
 				var job = MakeJob("Both", 40, video: true);
 				here.AddJob("Both", job);
@@ -181,8 +184,9 @@ namespace RenderBoss.Tests
 				Assert.True(File.Exists(Path.Combine(here.RenderItems, "Both.rbneg")));
 				Assert.True(File.Exists(Path.Combine(output, "Both.mov")));
 				string framesHere = ProgramRun.ReadShared(Path.Combine(here.AppFolder, "ae1.out")), framesThere = ProgramRun.ReadShared(Path.Combine(node2.AppFolder, "ae1.out"));
-				// The negotiation gives the video to one machine.
-				Assert.Single(new[] { framesHere, framesThere }, frames => frames.Contains("\"renderingVideo\":true"));
+				// The negotiation gives the video to the machine whose policy allows it.
+				Assert.Contains("\"renderingVideo\":true", framesHere);
+				Assert.DoesNotContain("\"renderingVideo\":true", framesThere);
 				Assert.Contains("\"frameNumber\"", framesHere);
 				Assert.Contains("\"frameNumber\"", framesThere);
 			}

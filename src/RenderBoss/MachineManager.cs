@@ -146,6 +146,7 @@ namespace RenderBoss
 			{
                 Console.WriteLine("Machine File: "+machine.Filepath);
 				machine.deleteFiles();
+				machineList.machines.Remove(machine);
 
 			}
             RenderBoss.UI.setMachineListToUpdate();

@@ -363,8 +363,8 @@ namespace RenderBoss
                     existingMachine.AddName(name);
                 }
             }
-            // This is true when the checksum changed.
-            existingMachine.propertiesChanged = !existingMachine.Checksum.Equals(checksum);
+            // This is true when the checksum did not change.
+            existingMachine.propertiesChanged = existingMachine.Checksum.Equals(checksum);
             return existingMachine;
         }
         /// <summary>

@@ -395,6 +395,7 @@ namespace RenderBoss {
                         // it see the loaded values. Note that deserializing also runs the
                         // constructor, which applies setDefaults before the JSON values.
                         CopyPropertiesT(f, this, null);
+                        thisMachine.VideoRenderPolicy = videoRenderPolicy;
                         refreshStartupRegistry();
                         allLoaded = true;
                         RenderBoss.Info.isFirstRun = f.isFirstRun;

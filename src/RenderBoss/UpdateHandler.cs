@@ -84,8 +84,7 @@ namespace RenderBoss {
 		Func<string> GetRunUpdateFunction(string fileToUse, string messageToAsk = null, bool deleteFileIfNotRun = false){
 		Func<string> runUpdateFunction = () => {
 			if ((messageToAsk != null && MessageBox.Show(messageToAsk, Info.Name, MessageBox.Buttons.YesNo, MessageBox.Icons.Information) == MessageBox.Result.Yes) || messageToAsk == null){
-				Process updateProcess = new Process{ StartInfo = { FileName = fileToUse } };
-				updateProcess.Start();
+				MacTools.OpenFile(fileToUse);
 			} else if (deleteFileIfNotRun){
 				IO.TryDeleteFile(fileToUse);
 			}

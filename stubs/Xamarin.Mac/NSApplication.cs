@@ -202,6 +202,10 @@ namespace AppKit
 						var rows = (words.Length > 2 ? words[2] : "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
 						((NSTableView)FindOutlet(words[1])).SelectRows(new NSIndexSet(rows), false);
 						break;
+					case "click":
+						var menuItem = (NSMenuItem)FindOutlet(words[1]);
+						(words.Length > 2 ? menuItem.Submenu.Items.First(i => i.Title == words[2]) : menuItem).PerformActivate();
+						break;
 					case "print":
 						Print(FrontObject);
 						break;
@@ -261,7 +265,7 @@ namespace AppKit
 			}
 		}
 
-		/// <summary>Prints the front window: each outlet with its value, each table's rows, a web view's HTML.</summary>
+		/// <summary>Prints the front window: each outlet with its value, each table's rows, a menu's items, a web view's HTML.</summary>
 		static void Print(NSObject owner)
 		{
 			Console.WriteLine($"== {owner.GetType().Name} ==");
@@ -283,7 +287,10 @@ namespace AppKit
 					case NSText text: Console.WriteLine($"{outlet.Name}{hidden}:\n{text.String}"); break;
 					case NSCell cell: Console.WriteLine($"{outlet.Name}: {cell.StringValue}{(cell.Enabled ? "" : " (disabled)")}"); break;
 					case NSProgressIndicator progress: Console.WriteLine($"{outlet.Name}{hidden}: {progress.DoubleValue}"); break;
-					case NSMenuItem item: Console.WriteLine($"{outlet.Name}: {item.Title}{(item.Enabled ? "" : " (disabled)")}"); break;
+					case NSMenuItem item:
+						Console.WriteLine($"{outlet.Name}: {item.Title}{(item.Enabled ? "" : " (disabled)")}");
+						foreach (NSMenuItem sub in item.Submenu?.Items ?? new NSMenuItem[0]) Console.WriteLine($"  - {sub.Title}{(sub.Enabled ? "" : " (disabled)")}");
+						break;
 					case NSView view: Console.WriteLine($"{outlet.Name}{hidden}"); break;
 				}
 			}

@@ -802,6 +802,7 @@ namespace RenderBoss.Renders
             currentJob.aeConsoleLog = string.Empty;
             thisMachine.StatusUI = null;
             thisMachine.ShortStatusUI = null;
+            thisMachine.RenderName = string.Empty;
             RenderBoss.UI.ProgressBarValue = 0;
             RenderBoss.UI.setThreadButtonsEnabled(false);
             RenderBoss.UI.setStopButtonsEnabled(false);
@@ -1225,6 +1226,7 @@ namespace RenderBoss.Renders
             log("Updating UI", Logger.print_renderFinish);
             thisMachine.StatusUI = null;
             thisMachine.ShortStatusUI = null;
+            thisMachine.RenderName = string.Empty;
 
             RenderBoss.UI.ProgressBarValue = 0;
             RenderBoss.UI.setCurrentThreadsText("");

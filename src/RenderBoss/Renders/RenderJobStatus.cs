@@ -101,13 +101,10 @@ namespace RenderBoss.Renders
 
         public RenderJobStatus() { }
 
-        /// <summary>
-        /// The machine argument is not stored here, so machine stays null and videoRenderPolicy
-        /// falls back to thisMachine or the saved value.
-        /// </summary>
         public RenderJobStatus(FileInfo file, RenderJob parent, RenderMachine machine = null)
         {
             this.parent = parent;
+            this.machine = machine;
             initialize(file);
         }
 
@@ -467,8 +464,8 @@ namespace RenderBoss.Renders
         internal string statusSumForHash { get { return status + reason + timeAdded + timeStarted + timeFinished; } private set { } }
 
         /// <summary>
-        /// Priority order is the job's machine, then this machine, then the stored value, which is
-        /// -1 if nothing was set.
+        /// Priority order is the job's machine, then the stored value (another machine's, read from
+        /// its file), then this machine.
         /// </summary>
         public int videoRenderPolicy
         {
@@ -478,7 +475,7 @@ namespace RenderBoss.Renders
                 {
                     return machine.VideoRenderPolicy;
                 }
-                if (RenderBoss.thisMachine != null)
+                if (_videoRenderPolicy == -1 && RenderBoss.thisMachine != null)
                 {
                     return RenderBoss.thisMachine.VideoRenderPolicy;
                 }
