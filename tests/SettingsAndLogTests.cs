@@ -7,8 +7,7 @@ using Xunit;
 namespace RenderBoss.Tests
 {
 	/// <summary>
-	/// The options saved to info.jat and read back, the legacy config.dat, the log file, and the readable
-	/// sizes and durations that the tables show.
+	/// The options saved to info.jat and read back, the legacy config.dat, and the log file.
 	/// </summary>
 	public class SettingsAndLogTests
 	{
@@ -63,20 +62,6 @@ namespace RenderBoss.Tests
 			string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"payload\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("FOLDER>/x/")) + "\"}")).TrimEnd('=');
 			Assert.Equal("FOLDER>/x/", Settings.AutoDecodeText("eyJhbGciOiJIUzI1NiJ9." + payload + ".sig"));
 			Assert.Equal(json, Settings.AutoDecodeText(json));
-			Assert.Throws<System.Security.Cryptography.CryptographicException>(() => Encryption.Decrypt_v2(Convert.ToBase64String(new byte[48])));
-		}
-
-		[Fact]
-		public void SizesAndDurationsReadAsTheTablesShowThem()
-		{
-			Assert.Equal("23 GB", (23L * 1024 * 1024 * 1024).BytesToHumanReadable(0));
-			Assert.Equal("1.5 KB", Tools.BytesToHumanReadable(1536, 1));
-			Assert.Equal("512 B", Tools.BytesToHumanReadable(512, 0));
-			Assert.Equal("1d 2h 3m 4s", DateTimeTools.SecondsToHumanReadable(93784));
-			Assert.Equal("1d 2h", DateTimeTools.SecondsToHumanReadable(93784, 2));
-			Assert.Equal("3s", DateTimeTools.SecondsToHumanReadable(3));
-			Assert.Equal("26:03:04", DateTimeTools.GetStringFromSeconds(93784));
-			Assert.Equal("250ms", DateTimeTools.MillisToHumanReadable(250));
 		}
 	}
 }

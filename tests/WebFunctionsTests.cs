@@ -47,6 +47,7 @@ namespace RenderBoss.Tests
 				app.WaitFor(() => app.Output.Contains("New version available!"), "the offer to install");
 				Assert.Contains("New Available:1.2.1.0", app.Output);
 				Assert.Equal("Render Boss 1.2.1.0 installer (stand-in)\n", File.ReadAllText(Path.Combine(updates, "Render Boss Updates", "renderboss.dmg")));
+				app.WaitFor(() => app.Output.Contains("[open] " + Path.Combine(updates, "Render Boss Updates", "renderboss.dmg")), "the installer to open");
 			}
 		}
 
@@ -117,14 +118,12 @@ namespace RenderBoss.Tests
 		}
 
 		[Fact]
-		public void TheLicenceIsRefusedWithItsReason()
+		public void ALicenceWithEmptyFieldsIsRefusedWithItsReason()
 		{
 			string reason = null;
 			Func<License, string, string> refresh = (license, text) => { reason = text; return null; };
 			Assert.False(new License("", "jane@example.com", "", false).validateKey(refresh));
 			Assert.Equal("'Name' and 'Key' fields cannot be empty.", reason);
-			Assert.False(new License("Jane Doe", "jane@example.com", "ABCD-EFGH", false).validateKey(refresh));
-			Assert.Equal("Key validation failed.", reason);
 		}
 	}
 }

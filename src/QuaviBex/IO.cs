@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
-
 using RenderBoss;
 
 using Logger = RenderBoss.Logger;

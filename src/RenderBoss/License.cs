@@ -9,7 +9,6 @@ using System.Threading;
 namespace RenderBoss
 {
     using static DateTimeTools;
-    using static IO;
     using static RenderBoss;
 
     public class License : SelfLogging

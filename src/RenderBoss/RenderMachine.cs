@@ -57,7 +57,7 @@ namespace RenderBoss
 		internal DateTime lastUpdatedByRemote { get; set; } = DateTime.MinValue;
 
 		/// <summary>
-		/// Set when the machine's details changed in its last update from its file.
+		/// Set by RenderMachineList.UpdateMachineInfo when the machine is updated from its file.
 		/// </summary>
 		internal bool propertiesChanged { get; set; }
 

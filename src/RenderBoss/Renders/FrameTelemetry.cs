@@ -134,7 +134,7 @@ namespace RenderBoss
         }
 
         /// <summary>
-        /// Writes the samples, ordered by thread count, beside the job's files: "&lt;job&gt;.jboss.&lt;MACHINE&gt;.telemetry".
+        /// Writes the samples, ordered by thread count, into the app folder: "&lt;job&gt;.jboss.telemetry".
         /// </summary>
         public void export()
         {
@@ -142,7 +142,7 @@ namespace RenderBoss
             {
                 string json;
                 lock (AllSamples) json = JsonConvert.SerializeObject(new { job = job.getName(), machine = MachineManager.ThisMachineName, samples = samplesByThreadCount }, Formatting.Indented);
-                File.WriteAllText(job.filepath + "." + MachineManager.ThisMachineName + ".telemetry", json);
+                File.WriteAllText(QuaviBex.IO.GetFileInAppFolder(job.file.Name + ".telemetry"), json);
             }
             catch (Exception e)
             {
