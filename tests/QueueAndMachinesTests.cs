@@ -46,7 +46,7 @@ namespace RenderBoss.Tests
 				File.WriteAllText(Path.Combine(app.Nodes, "gone.rbn.json"), JsonConvert.SerializeObject(new { name = "gone", os = "mac", status = "ready",
 					lastWriteTime = "2020-01-01T00:00:00Z", version = "1.0", videoPolicy = 2 }));
 				app.Send("RefreshMachinesTableClick:");
-				string table = app.PrintUntil(@"\| other \| Rendering 45%  \| Shot 9 \| When needed \| 1\.2\.0\.80 \| Win").Value;
+				app.PrintUntil(@"\| other \| Rendering 45%  \| Shot 9 \| When needed \| 1\.2\.0\.80 \| Win");
 				app.PrintUntil(@"\| gone \| Offline  \|  \| Never \| 1\.0 \| Mac");
 				app.SelectMachine("gone");
 				app.Send("RemoveSelectedMachinesClick:");

@@ -1225,15 +1225,16 @@ namespace RenderBoss
                     catch (Exception E) { LogError(E, "Invoking Exit Function '" + func.Key + "'", true); }
                 }
 
-                // Killing the process ends it without a normal shutdown. Everything that must be
-                // saved has to be finished before this line, which is why both wait loops come
-                // first.
                 if (startAgain)
                 {
                     // A restart starts the program again as it was started, with its arguments.
                     string[] args = Environment.GetCommandLineArgs();
                     Process.Start(new ProcessStartInfo(args[0], string.Join(" ", args.Skip(1).Select(a => "\"" + a + "\""))) { UseShellExecute = false });
                 }
+
+                // Killing the process ends it without a normal shutdown. Everything that must be
+                // saved has to be finished before this line, which is why both wait loops come
+                // first.
                 Process.GetCurrentProcess().Kill();
             }).Start();
         }
