@@ -62,7 +62,7 @@ public class FolderCache
     /// </summary>
     public void clear()
     {
-        entries.Clear();
+        entries?.Clear();
         entries = null;
     }
 
@@ -149,7 +149,8 @@ public class FolderCache
     public void retrieve()
     {
         entries = new List<string>();
-        entries.AddRange(File.ReadAllLines(file));
+        // A cache file that was never written gives an empty list.
+        if (File.Exists(file)) entries.AddRange(File.ReadAllLines(file));
     }
 
     public List<string> getAll()

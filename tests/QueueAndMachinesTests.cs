@@ -190,7 +190,11 @@ namespace RenderBoss.Tests
 		[Fact]
 		public void FolderDictionaryEntriesAreAddedDeletedExportedAndImported()
 		{
-			using (var app = new ProgramRun())
+			// A dictionary file cut short, as by an interrupted save, is read as an empty dictionary.
+			string home = ProgramRun.NewFolder();
+			Directory.CreateDirectory(Path.Combine(home, "Render Boss"));
+			File.WriteAllText(Path.Combine(home, "Render Boss", "folder.dict"), "{\"/Volumes/Old/\": \"/mnt/");
+			using (var app = new ProgramRun(home))
 			{
 				string export = Path.Combine(ProgramRun.NewFolder(), "paths.rbdict");
 				app.Send("show FolderDictionaryView", "set IncomingPathText /Volumes/Projects/", "set LocalPathText /mnt/projects/", "AddUpdateEntryClick:");

@@ -28,6 +28,15 @@ namespace RenderBoss.Tests
 		}
 	
 		[Fact]
+		public void VideoTimeIsFittedThroughTheTwoStoredResolutionsNearestThePixelCount()
+		{
+			var telemetry = new VideoTelemetry();
+			telemetry.averageMillisPerVideoFrame[1280 * 720] = new MillisPerVideoFrameSample(1280, 720, 50);
+			telemetry.calculateSlopeAndOffset(1920 * 1080 + 1, out double slope, out double offset);
+			Assert.Equal((200 - 50) / (double)(1920 * 1080 - 1280 * 720), slope, 12);
+		}
+
+		[Fact]
 		public void AnEndedRenderIsAnErrorBeforeAWarningAndAStopBeforeEither()
 		{
 			string StatusOf(bool error, bool warning, bool stopped)

@@ -111,6 +111,8 @@ namespace RenderBoss.Tests
 			{
 				QueueAndStart(app, "Auto", MakeJob("Auto", 200, video: true));
 				app.WaitFor(() => Regex.IsMatch(app.Log, @"Requested thread change \(Current Threads:1 New Target:[2-9]"), "Boss AI's request", 90);
+				// The suggestion keeps the direction it was made in.
+				Assert.Matches(@"New thread suggestion: \d+ \(-?1\)", app.Log);
 			}
 		}
 

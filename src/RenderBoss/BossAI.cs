@@ -62,6 +62,8 @@ namespace RenderBoss {
 		if (telemetry.AllSamples.Count == 0) {canChangeThreads = false; return null;}
 
 		running = true;
+		// Any exception below still clears running, so later recalculations are not locked out.
+		try {
 
 		FrameTelemetrySnapshot snap = telemetry.lastSnap;
 
@@ -104,6 +106,7 @@ namespace RenderBoss {
 
 		running = false;
 		return newSuggestion;
+		} finally { running = false; }
 		}
 
 		bool hasTestedThreadCount(int threadCount){

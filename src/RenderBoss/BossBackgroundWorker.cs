@@ -65,7 +65,10 @@ namespace RenderBoss
 
 		internal void startMasterLoop()
 		{
-			if (RenderLoopThread != null && RenderLoopThread.ThreadState == ThreadState.Running)
+			// Set before the thread starts, so a stop right after this start is not lost, and a
+			// start right after a stop keeps the loop that is still alive running.
+			active = true;
+			if (RenderLoopThread != null && RenderLoopThread.IsAlive)
 			{
 				log("Master loop is already running.");
 				return;
@@ -76,10 +79,6 @@ namespace RenderBoss
 			// We start here. From here on, all masterloop code is encapsuled.
 			RenderLoopThread = new Thread(() =>
 			{
-				// The active flag is set inside the thread. IsRunning therefore reads false until
-				// the thread has actually begun.
-				active = true;
-
 				while (!RenderBoss.Exiting && active)
 				{
 					// Pace to end this.

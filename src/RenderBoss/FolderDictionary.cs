@@ -17,7 +17,7 @@ namespace RenderBoss
         // Stores folder matching translations, from incoming paths to local ones.
         // For instance: `/Volumes/Backups/media/ -> D:\Media\`
 
-        private Dictionary<string, string> entries;
+        private Dictionary<string, string> entries = new Dictionary<string, string>();
         internal FileInfo file { get; private set; }
 
         private static string DefaultFilepath => GetFileInAppFolder("folder.dict");
@@ -28,7 +28,8 @@ namespace RenderBoss
 
         /// <summary>
         /// A null or blank path falls back to the default file in the app folder. If the file does
-        /// not exist yet, the map starts empty and is only written when save is called.
+        /// not exist yet or cannot be read, the map starts empty and is only written when save is
+        /// called.
         /// </summary>
         public FolderDictionary(string filepath = null)
         {
@@ -71,7 +72,17 @@ namespace RenderBoss
                 string fileContents = TryReadFileText(source.FullName);
                 if (fileContents == null)
                     return false;
-                entries = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContents);
+                try
+                {
+                    var loaded = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContents);
+                    if (loaded == null)
+                        return false;
+                    entries = loaded;
+                }
+                catch (JsonException)
+                {
+                    return false;
+                }
                 return true;
             }
             return false;

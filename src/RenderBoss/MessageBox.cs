@@ -68,7 +68,7 @@ namespace RenderBoss
 		     Summary:
 			     The message box contains an exclamation-point icon.
 		     */
-            Exclamation = 64,
+            Exclamation = 48,
             //
             // Summary:
             //     The message box contains a symbol consisting of white X in a circle with a red
@@ -158,8 +158,8 @@ namespace RenderBoss
       }
 
         /// <summary>
-        /// Keyed by the Icons value as an int. Exclamation shares 64 with Information, so it maps
-        /// to the informational style as well.
+        /// Keyed by the Icons value as an int. Exclamation shares 48 with Warning, so it maps to
+        /// the warning style as well.
         /// </summary>
         public static readonly Dictionary<int, NSAlertStyle> AlertStyle = new Dictionary<int, NSAlertStyle>
         {

@@ -824,9 +824,9 @@ namespace RenderBoss
                 catch (Exception) { }
             }).Start();
             
-            // A null ReleaseTrack would throw here. runDeploymentChecks has already replaced Info
-            // when a resource AppInfo could be parsed.
-            UI.showHideDevOptions(Settings.devOptionsVisible || Info.ReleaseTrack.Equals("Developer", StringComparison.InvariantCultureIgnoreCase));
+            // runDeploymentChecks has already replaced Info when a resource AppInfo could be parsed;
+            // its ReleaseTrack may be null.
+            UI.showHideDevOptions(Settings.devOptionsVisible || "Developer".Equals(Info.ReleaseTrack, StringComparison.InvariantCultureIgnoreCase));
             UI.ShowFirstTimeNotice(Settings.isFirstRun);
 
             initLicensing();

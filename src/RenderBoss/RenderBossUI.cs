@@ -83,6 +83,8 @@ namespace RenderBoss
             PlaySound("Render Warning.wav");
         }
 
+        static AVFoundation.AVAudioPlayer player;
+
         /// <summary>
         /// Does nothing when sounds are disabled in settings. Playback runs on a new thread. A
         /// missing file is skipped silently, and other failures are only logged.
@@ -104,7 +106,9 @@ namespace RenderBoss
                     // This builds a file URL for the resource's full path on localhost.
                     using (var url = new NSUrl("file", "localhost", fi.FullName))
                     {
-                        new AVFoundation.AVAudioPlayer(url, "wav", out var error).Play();
+                        // Kept in a field, so the player is not collected while it plays.
+                        player = new AVFoundation.AVAudioPlayer(url, "wav", out var error);
+                        player.Play();
                     }
                 }
                 catch (Exception ex)

@@ -131,16 +131,16 @@ namespace RenderBoss
                                 compered = Versioning.CompareVersions(v1, v2);
                                 break;
                         }
-                        // Only an exact -1 moves a machine; a comparer returning another negative
-                        // value leaves the pair as it is.
-                        if (compered == -1)
+                        // A pair out of order for the direction moves the later machine in front;
+                        // any positive value from the comparer counts.
+                        if (compered > 0)
                         {
                             RenderMachine temp = machine2;
                             if (!ascendent)
                             {
                                 temp = machine1;
                             }
-                            // Removing and reinserting at k moves the smaller machine in front of
+                            // Removing and reinserting at k moves the later machine in front of
                             // its neighbour; the outer loop repeats passes until the order
                             // settles.
                             newlist.Remove(temp);
@@ -363,8 +363,8 @@ namespace RenderBoss
                     existingMachine.AddName(name);
                 }
             }
-            // This is true when the checksum did not change.
-            existingMachine.propertiesChanged = existingMachine.Checksum.Equals(checksum);
+            // This is true when the checksum changed.
+            existingMachine.propertiesChanged = !existingMachine.Checksum.Equals(checksum);
             return existingMachine;
         }
         /// <summary>

@@ -121,6 +121,7 @@ namespace RenderBoss
             ramBaseline = (int)PerformanceData.GetFreeRam();
 
             lastAddedRemovedThread = DateTime.Now;
+            startTime = DateTime.Now;
             currentRender = rendering;
             aeBooted = false;
             targetThreads = targetTh;
@@ -146,8 +147,6 @@ namespace RenderBoss
         /// </summary>
         public bool isSafeToAddThread(double safetyFactor)
         {
-            bottleneck = "";
-
             // No current job, more rendered frames than FramesMM, or a video-only job always
             // refuse a new process before any resource check.
             if (currentRender == null) return false;

@@ -18,9 +18,9 @@ namespace RenderBoss
     {
         private Renders.RenderJob parent;
         /// <summary>
-        /// Several streams can pile up because the setter only appends. The getter prefers the
-        /// first writable stream, else the last readable one, else null, so whether this machine is
-        /// head comes from any writable handle it holds.
+        /// The setter closes the streams held before and keeps only the new one. The getter
+        /// prefers the first writable stream, else the last readable one, else null, so whether
+        /// this machine is head comes from any writable handle it holds.
         /// </summary>
         private FileStream fileStream { get { 
                 if(_fs.Count == 0) { return null; } else {
@@ -32,7 +32,7 @@ namespace RenderBoss
                     }
                     return r; // if none can write, return last readable or null if none.
                 }
-            } set { if (value != null) { _fs.Add(value); } } }
+            } set { if (value != null) { _fs.ForEach(f => f.Close()); _fs.Clear(); _fs.Add(value); } } }
 
         internal bool warnedAboutNoRenderMachines;
         internal bool busy;
@@ -799,8 +799,9 @@ namespace RenderBoss
             }
             else
             {
-                // Picks two stored resolutions by distance to Px, since 0 marks an empty slot.
-                // When both points share a pixel count, the default line is kept.
+                // Picks two stored resolutions by distance to Px; 0 marks an empty slot, and each
+                // of the first two resolutions fills one slot. When both points share a pixel
+                // count, the default line is kept.
                 foreach (KeyValuePair<long, MillisPerVideoFrameSample> pair in averageMillisPerVideoFrame)
                 {
                     for (int i = 0; i < pixelsLeftAndRight.Length; i++)
@@ -809,13 +810,14 @@ namespace RenderBoss
                         {
                             pixelsLeftAndRight[i] = pair.Key;
                             millisForLeftAndRight[i] = pair.Value.millis;
+                            break;
                         }
                         else
                         {
                             int inv = 1 - i; // Index of value that is already there.
                             long first = Math.Abs((long)Px - (long)pixelsLeftAndRight[i]);
                             long second = Math.Abs((long)Px - (long)pair.Key);
-                            if (pixelsLeftAndRight[inv] != pair.Key && second < first)
+                            if (pixelsLeftAndRight[inv] != 0 && pixelsLeftAndRight[inv] != pair.Key && second < first)
                             {
                                 pixelsLeftAndRight[i] = pixelsLeftAndRight[inv];
                                 millisForLeftAndRight[i] = millisForLeftAndRight[inv];

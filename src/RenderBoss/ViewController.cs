@@ -900,11 +900,10 @@ namespace RenderBoss
 				if (maxFrame <= minFrame) maxFrame = minFrame + 1;
 
 				float xOffsetDelta = width / performanceHistoryChartScaleStepCountX;
-				// The label step divides by one more than the number of gaps, so the last label
-				// falls short of maxFrame. Example: frames 1..91 with 8 steps gives (90)/9 = 10,
-				// so labels read 1, 11 … 81. Integer division gives 0 when the span is under 9
-				// frames, and then every label repeats minFrame.
-				int offsetValueDelta = (maxFrame - minFrame) / (performanceHistoryChartScaleStepCountX+1);
+				// The label step divides the span by the number of gaps, so the last label reads
+				// maxFrame. Example: frames 1..81 with 8 steps gives 80/8 = 10, so labels read 1,
+				// 11 … 81.
+				float offsetValueDelta = (maxFrame - minFrame) / (float)performanceHistoryChartScaleStepCountX;
 
 				CGRect normalBar = new CGRect(0, 0, width, 1);
 
@@ -916,7 +915,7 @@ namespace RenderBoss
 
 					int yLabelXAdjusted = yLegendHeight + 1;
 					NSTextAlignment alignment = NSTextAlignment.Center;
-					identif刻度 = minFrame + (i * offsetValueDelta);
+					identif刻度 = minFrame + (int)(i * offsetValueDelta);
 
 					if (i == performanceHistoryChartScaleStepCountX)
 					{
@@ -1050,11 +1049,12 @@ namespace RenderBoss
                 {
 					LinePoint lp = performanceHistoryChartPoints[i];
 					normalBarWidth = (int)(i * identifyWidth2 + widthAvailable);
-					// The y position divides by yScaleMax, which is maxChartPoint. That is the
-					// largest speed truncated to an int plus one, so the highest point stays just
-					// below the top. Example: max speed 41.7, height 200 gives yScaleMax 42, and
-					// that point sits about 198.6 px above the bottom padding.
-					normalBarHeight = (int)(lp.speed * height / yScaleMax + heightAvailable);
+					// The y position runs from minChartPoint, where the y labels start, to
+					// yScaleMax, which is maxChartPoint: the largest speed truncated to an int plus
+					// one, so the highest point stays just below the top. Example: speeds 10 to
+					// 41.7, height 200 give yScaleMax 42, and that point sits about 198.1 px above
+					// the bottom padding.
+					normalBarHeight = (int)((lp.speed - minChartPoint) * height / (yScaleMax - minChartPoint) + heightAvailable);
 
 					CGRect lpFrame = new CGRect(normalBarWidth, normalBarHeight, identifyWidth, 1);
 

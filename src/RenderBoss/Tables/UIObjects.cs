@@ -369,6 +369,10 @@ namespace RenderBoss.Tables
         view.Selectable = false;
         view.Editable = false;
       }
+      // A reused view is cleared of the text and colors of the row it showed before.
+      view.StringValue = string.Empty;
+      view.BackgroundColor = NSColor.Clear;
+      view.TextColor = NSColor.LabelColor;
 
       int colIndex = this.getIndexOfColumn(tableView, tableColumn);
       Cell cellObject = null;
