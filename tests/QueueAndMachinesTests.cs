@@ -29,8 +29,18 @@ namespace RenderBoss.Tests
 				app.AddJob("Ready", Job.Make("Ready", output, 4));
 				var missing = Job.Make("Missing", output, 4);
 				File.WriteAllText(Path.Combine(app.RenderItems, "Missing.jboss"), JsonConvert.SerializeObject(missing));
+				// A finished job keeps its status when its project is gone, and a job aimed at another
+				// machine stays skipped here whatever status the machines share.
+				WriteStatus(app, "Done", "Success", DateTime.Now);
+				File.WriteAllText(Path.Combine(app.RenderItems, "Done.jboss"), JsonConvert.SerializeObject(Job.Make("Done", output, 4)));
+				var aimed = Job.Make("Aimed", output, 4);
+				aimed.targetMachine = "elsewhere";
+				File.WriteAllText(Path.Combine(app.RenderItems, "Aimed.status"), JsonConvert.SerializeObject(new { status = "Pending" }));
+				app.AddJob("Aimed", aimed);
 				app.PrintUntil(@"\| Ready \| Pending \| " + Environment.MachineName);
 				app.PrintUntil(@"\| Missing \| Errors - No AE file found \|");
+				app.PrintUntil(@"\| Aimed \| Skipped");
+				Assert.Contains("| Done | Success", app.PrintUntil(@"\| Done \| \w+").Value);
 				app.AddJob("Late", Job.Make("Late", output, 4));
 				app.PrintUntil(@"\| Late \| Pending \|");
 			}

@@ -25,8 +25,42 @@ namespace RenderBoss.Tests
 			job.FramesMM = 130;
 			job.FramesImg = 50;
 			Assert.Equal(130 + 50 + 100 + 5, job.getTotalFramesFinishedByRQI(last, 5));
+
+			// A job file's enabled items keep their render order.
+			var first = new AERenderQueueItem { durationFrames = 100, enabled = true };
+			job.setBossInfo(new BossFileInfo { renderQueueItems = new System.Collections.Generic.List<AERenderQueueItem> { first, new AERenderQueueItem { durationFrames = 10 },
+				new AERenderQueueItem { durationFrames = 50, enabled = true } } });
+			Assert.Equal(new[] { first }, job.getRQIsUpToFrame(50));
 		}
 	
+		[Fact]
+		public void AnAfterEffectsErrorIsIgnoredOnlyForTheKindOfRenderItsEntryNames()
+		{
+			RenderBoss.Jobs = new JobManager(null) { currentJob = new RenderJob { bossInfoLocal = new BossFileInfo(), currentStatus = new RenderJobStatus() } };
+			// The frame synchronization entry applies to video renders only.
+			Assert.Equal(1, AdobeOps.Process_AELineWarningsAndErrors("After Effects error: (3 :: 6) frame sync"));
+			RenderBoss.Jobs.currentJob.isRenderingVideos = true;
+			Assert.Equal(-1, AdobeOps.Process_AELineWarningsAndErrors("After Effects error: (3 :: 6) frame sync"));
+		}
+
+		[Fact]
+		public void AStatusFileIsReadAgainAsItIsNowAndAJobFileThatIsNotAJobEndsItsLoad()
+		{
+			string folder = ProgramRun.NewFolder();
+			var file = new System.IO.FileInfo(System.IO.Path.Combine(folder, "Shot.other.machinestatus"));
+			var status = new RenderJobStatus(file, null);
+			System.IO.File.WriteAllText(file.FullName, "{\"status\":\"Success\",\"activity\":[\"First Added\"]}");
+			status.read();
+			status.read();
+			Assert.Equal("Success", status.status);
+			Assert.Equal(new[] { "First Added" }, status.activity);
+
+			System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Text.jboss"), "this is not a job file at all");
+			var job = new RenderJob();
+			job.initialize(new System.IO.FileInfo(System.IO.Path.Combine(folder, "Text.jboss")), null);
+			Assert.False(job.loading);
+		}
+
 		[Fact]
 		public void VideoTimeIsFittedThroughTheTwoStoredResolutionsNearestThePixelCount()
 		{

@@ -60,7 +60,7 @@ namespace RenderBoss.Renders
             // CHECK TO SEE IF IT'S A KNOWN ERROR TO IGNORE
             foreach (ErrorOrWarningToIgnore errorToIgnore in errorsToIgnore)
             {
-                if (lower.Contains(errorToIgnore.triggerText.ToLower()))
+                if (lower.Contains(errorToIgnore.triggerText.ToLower()) && errorToIgnore.appliesTo(currentJob))
                 {
                     Log("Error Ignored: " + newLine);
                     if (errorToIgnore.description != null)
@@ -94,7 +94,6 @@ namespace RenderBoss.Renders
                 if (lower.Contains(knownWarn.triggerText))
                 {
                     Log("Known Warning Found: " + newLine);
-                    currentJob.linesWithWarnings.Add(newLine);
                     warning = true;
                 }
             }
@@ -111,7 +110,7 @@ namespace RenderBoss.Renders
                 // IGNORED WARNINGS
                 foreach (ErrorOrWarningToIgnore s in warningsToIgnore)
                 {
-                    if (lower.Contains(s.triggerText.ToLower()))
+                    if (lower.Contains(s.triggerText.ToLower()) && s.appliesTo(currentJob))
                     {
                         Log("Ignoning Warning Line: " + newLine);
                         return -1;
@@ -205,9 +204,9 @@ namespace RenderBoss.Renders
         {
             string effectName = "";
             // The effect name is the text after the last 0x01 character, or else after the last
-            // '}'. If neither is present, j ends up 0 or -1 and an empty name is still added.
-            int j = newLine.LastIndexOf((char)0x01);
-            if (j < 0) j = newLine.LastIndexOf('}') + 1;
+            // '}'. If neither is present, j ends up 0 and an empty name is still added.
+            int j = newLine.LastIndexOf((char)0x01) + 1;
+            if (j < 1) j = newLine.LastIndexOf('}') + 1;
             if (j > 0)
             {
                 effectName = newLine.Substring(j);
@@ -245,6 +244,11 @@ namespace RenderBoss.Renders
             this.ignoreIfRenderingVideo = onVideo;
             this.ignoreIfRenderingFrames = onFrames;
             this.description = description;
+        }
+
+        internal bool appliesTo(RenderJob job)
+        {
+            return job.isRenderingVideos ? ignoreIfRenderingVideo : ignoreIfRenderingFrames;
         }
     }
 }

@@ -47,29 +47,32 @@ namespace RenderBoss.Renders
         //METHODS
         public string[] getRenderNames()
         {
-            var tempm = new string[this.pendingCleanQueue.Count];
-
-            for (int i = 0; i < this.pendingCleanQueue.Count; i++)
+            lock (pendingCleanQueue)
             {
-                tempm[i] = this.pendingCleanQueue[i].getName();
-            }
+                var tempm = new string[this.pendingCleanQueue.Count];
 
-            return tempm;
+                for (int i = 0; i < this.pendingCleanQueue.Count; i++)
+                {
+                    tempm[i] = this.pendingCleanQueue[i].getName();
+                }
+
+                return tempm;
+            }
         }
 
         public int Count()
         {
-            return this.pendingCleanQueue.Count;
+            lock (pendingCleanQueue) return this.pendingCleanQueue.Count;
         }
 
         public void Clear()
         {
-            this.pendingCleanQueue.Clear();
+            lock (pendingCleanQueue) this.pendingCleanQueue.Clear();
         }
 
         public bool Contains(RenderJob render) 
         {
-            return this.pendingCleanQueue.Contains(render);
+            lock (pendingCleanQueue) return this.pendingCleanQueue.Contains(render);
         }
 
         Thread CleanupThread;
@@ -97,17 +100,20 @@ namespace RenderBoss.Renders
 
                 var itemName = renderJob.getName();
                 var myLoc = renderJob.filepath;
-                foreach (RenderJob pendingItem in pendingCleanQueue)
+                lock (pendingCleanQueue)
                 {
-                    if (myLoc.Equals(pendingItem.filepath, StringComparison.OrdinalIgnoreCase))
+                    foreach (RenderJob pendingItem in pendingCleanQueue)
                     {
-                        return;
+                        if (myLoc.Equals(pendingItem.filepath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return;
+                        }
                     }
+
+                    log("Adding to cleaning list: " + IO.FilenameOnly(renderJob.filepath, false));
+
+                    pendingCleanQueue.Add(renderJob);
                 }
-
-                log("Adding to cleaning list: " + IO.FilenameOnly(renderJob.filepath, false));
-
-                pendingCleanQueue.Add(renderJob);
             }
             catch (Exception e)
             {
@@ -232,7 +238,7 @@ namespace RenderBoss.Renders
                     // first keeps removals from breaking the iteration.
                     if (jobs == null)
                     {
-                        toClean.AddRange(pendingCleanQueue);
+                        lock (pendingCleanQueue) toClean.AddRange(pendingCleanQueue);
                     }
                     else
                     {
@@ -265,22 +271,22 @@ namespace RenderBoss.Renders
 
                     foreach (var item in cleanedQueue)
                     {
-                        pendingCleanQueue.Remove(item);
+                        lock (pendingCleanQueue) pendingCleanQueue.Remove(item);
                     }
 
                     manager.autoSetMachineStatus();
 
 
                     // The thread handle is cleared before the orphan scan, so a new clean() can
-                    // start while orphan cleanup is still running. If an exception occurs earlier,
-                    // the handle is never cleared and later clean() calls return without doing
-                    // anything.
+                    // start while orphan cleanup is still running. An exception clears it too, so
+                    // later clean() calls still run.
                     CleanupThread = null;
 
                     cleanOrphanFiles();
                 }
                 catch (Exception e)
                 {
+                    CleanupThread = null;
                     Logger.Add(e, "Cleaning Files");
                 }
 
@@ -305,7 +311,7 @@ namespace RenderBoss.Renders
         {
             // Keeps the job from being re-added by Add() until the delay has passed.
             itemToRemove.currentStatus.nextCleanupTime = DateTime.Now.AddMinutes(minutesBeforeCanReAdd);
-            return pendingCleanQueue.Remove(itemToRemove);
+            lock (pendingCleanQueue) return pendingCleanQueue.Remove(itemToRemove);
         }
 
         public bool RemoveRender(string name, DateTime minTimeToAddBack)
@@ -322,11 +328,12 @@ namespace RenderBoss.Renders
             undeletableFiles.RemoveAll(undel => undel.FullName.StartsWith(privatename, StringComparison.OrdinalIgnoreCase));
 
             foundit.currentStatus.nextCleanupTime = minTimeToAddBack;
-            return pendingCleanQueue.Remove(foundit);
+            lock (pendingCleanQueue) return pendingCleanQueue.Remove(foundit);
         }
 
         public RenderJob FindRenderByName(string name)
         {
+            lock (pendingCleanQueue)
             foreach (RenderJob job in pendingCleanQueue)
             {
                 if (job.getName().Equals(name, StringComparison.OrdinalIgnoreCase))

@@ -211,7 +211,7 @@ namespace RenderBoss.Renders
             {
                 return;
             }
-            ameRenders.Add(currentJob);
+            lock (ameRenders) ameRenders.Add(currentJob);
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace RenderBoss.Renders
                     }
                     if (remove)
                     {
-                        ameRenders.RemoveAt(i);
+                        lock (ameRenders) ameRenders.RemoveAt(i);
                         i--;
                     }
                     else
@@ -261,21 +261,21 @@ namespace RenderBoss.Renders
                             remove = true;
                         }
                         render.wasPutInAmeAgain = true;
-                        // The re-render process comes from currentJob, not from the listed render
-                        // being checked.
-                        currentJob.getNewRenderProcess(1, true).Start();
+                        render.getNewRenderProcess(1, true).Start();
                     }
                 }
-                // This loop doesn't sleep, so it finishes almost at once. If it returns early,
-                // ameThread is not cleared, and that blocks later starts of the checker.
+                // Waits up to 300 seconds, one check a second. Returning early also clears
+                // ameThread, so a later start of the checker is not blocked.
                 for (int i = 0; i < 300; i++)
                 {
                     if (RenderBoss.Exiting
                         || ameRenders.Count < 1)
                     {
                         log("Stopping Asleep AME Checker");
+                        ameThread = null;
                         return;
                     }
+                    Thread.Sleep(1000);
                 }
                 ameThread = null;
             });

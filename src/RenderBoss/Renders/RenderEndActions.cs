@@ -42,9 +42,10 @@ namespace RenderBoss.Renders
             currentRender.renderNotes = "<p>";
             if (currentRender.aepFileExists)
             {
-                // The sender also rendering it but failing to run AE points to the renderer
-                // install; the message text quotes the source machine name.
-                if (currentRender.bossInfoLocal.sourceMachine.Equals(MachineManager.ThisMachineName, StringComparison.OrdinalIgnoreCase))
+                // A render sent from another machine points to matching that machine's After
+                // Effects version, and the message text quotes its name; a local render points to
+                // the renderer install.
+                if (!currentRender.bossInfoLocal.sourceMachine.Equals(MachineManager.ThisMachineName, StringComparison.OrdinalIgnoreCase))
                 {
 
                     currentRender.renderNotes +=
@@ -247,7 +248,7 @@ namespace RenderBoss.Renders
 
             currentRender.analysisHtml.Add(
                 " <tr>" +
-                "<td>" + "<a href=\"../rendernode_" + QuaviBex.Tools.ThisMachineName().ToLower().UrlEncode() + ".html" + "\">" + currentRender.bossInfoLocal.sourceMachine.Capitalize(false) + "</a>" + "</td>" +
+                "<td>" + "<a href=\"../rendernode_" + currentRender.bossInfoLocal.sourceMachine.ToLower().UrlEncode() + ".html" + "\">" + currentRender.bossInfoLocal.sourceMachine.Capitalize(false) + "</a>" + "</td>" +
                 "<td>" + renderMachines + "</td>" +
                 "<td>" + currentRender.getTimeAdded() + "</td>" +
                 "<td>" + currentRender.getTimeFinished() + "</td>" +

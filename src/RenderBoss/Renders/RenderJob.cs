@@ -374,7 +374,7 @@ namespace RenderBoss.Renders
                 if (bossInfoLocal == null)
                     return false;
                 string osId = QuaviBex.Tools.GetOSId();
-                _sourceIsDifferentOS = osId.Equals(bossInfoLocal.sourceOs, StringComparison.OrdinalIgnoreCase);
+                _sourceIsDifferentOS = !osId.Equals(bossInfoLocal.sourceOs, StringComparison.OrdinalIgnoreCase);
                 return _sourceIsDifferentOS.Value;
             }
         }
@@ -556,10 +556,9 @@ namespace RenderBoss.Renders
 
             copy.renderQueueItems = new List<AERenderQueueItem>();
 
-            // The queue is walked from the last item to the first, so copy.renderQueueItems ends
-            // up in reverse order. Code that relies on list order, such as getRQIsUpToFrame and
-            // calculatePixelsRendered, sees that reversed order.
-            for (int x = original.renderQueueItems.Count - 1; x >= 0; x--)
+            // The queue is walked in order, so code that relies on list order, such as
+            // getRQIsUpToFrame and calculatePixelsRendered, sums the items as they render.
+            for (int x = 0; x < original.renderQueueItems.Count; x++)
             {
                 AERenderQueueItem rqi = original.renderQueueItems[x];
 
@@ -702,6 +701,12 @@ namespace RenderBoss.Renders
             }
             catch (Exception e) { Logger.Add(e, "Deserializing Render JSON", true, true); }
 
+            // Text that is not a job leaves no info to check; loading ends here like a failed read.
+            if (bossInfoLocal == null)
+            {
+                loading = false;
+                return;
+            }
 
             //Check if files exists/& load other status files
             if (currentStatus == null)
@@ -731,9 +736,10 @@ namespace RenderBoss.Renders
                 {
                     var generalStatus = new RenderJobStatus(statusFileAllMachines, this, RenderBoss.thisMachine);
 
-                    // The shared status file is copied in when the transition is allowed, or
-                    // always on the first load on this machine.
-                    if (this.canChangeStatusTo(generalStatus) || firstTimeLoadingInThisMachine)
+                    // The shared status file is copied in when the transition is allowed, or on the
+                    // first load on this machine unless the job was just skipped for its target.
+                    bool skippedForTarget = firstTimeLoadingInThisMachine && currentStatus.status == STATUS_Skipped;
+                    if (!skippedForTarget && (this.canChangeStatusTo(generalStatus) || firstTimeLoadingInThisMachine))
                     {
                         currentStatus.copyStatusFrom(generalStatus);
                         log("Copied Status From General (" + generalStatus.status + ")");
@@ -839,10 +845,9 @@ namespace RenderBoss.Renders
         internal string populateOutputDictionary(bool findAep)
         {
             var aepPath = bossInfoLocal.aepFilepath;
+            var sourceAepPath = bossInfoLocal.aepFilepath;
             if (findAep)
             {
-                // This mac-style search goes through findAEProjectFile, which returns empty once
-                // aepFileSearched is set. A repeat call therefore keeps the existing aepFilepath.
                 aepPath = findLocalFileEquivalentFromMac(bossInfoLocal.aepFilepath);
             }
             if (!string.IsNullOrWhiteSpace(aepPath))
@@ -869,10 +874,10 @@ namespace RenderBoss.Renders
                         macOutput = RenderBoss.folderDictionary.findLocalEquivalentInDictionary(item.filepath);
 
                     // When neither the Mac search nor the folder dictionary gives a path, the path
-                    // is converted by swapping the project folder. aepPath can be the same as
-                    // bossInfoLocal.aepFilepath by now, which makes that swap a no-op.
+                    // is converted by swapping the project folder: the one the job named for the
+                    // one found here.
                     if (macOutput == null)
-                        item.equivalentLocalFilepath = IO.ConvertPathOS(item.filepath, bossInfoLocal.aepFilepath, aepPath);
+                        item.equivalentLocalFilepath = IO.ConvertPathOS(item.filepath, sourceAepPath, aepPath);
                     else
                     {
                         item.equivalentLocalFilepath = macOutput;
@@ -976,11 +981,12 @@ namespace RenderBoss.Renders
                     try {
                     var equivalent = RenderBoss.folderDictionary.findLocalEquivalentInDictionary(rqi.filesNeeded[x]);
                     exists = System.IO.File.Exists(equivalent);
-                        // The second dictionary lookup uses the local-path form, but exists is not
-                        // updated after it, so its result is only used if the first lookup already
-                        // succeeded.
+                        // The second dictionary lookup uses the local-path form.
                         if (!exists)
+                        {
                             equivalent = RenderBoss.folderDictionary.findLocalEquivalentInDictionary(uri2local);
+                            exists = System.IO.File.Exists(equivalent);
+                        }
 
                         if (exists)
                             rqi.filesNeeded[x] = equivalent;
@@ -2202,10 +2208,9 @@ namespace RenderBoss.Renders
                         {
                             ro.matchingVideoOutputFile = ro.filepath.Substring(0, index);
 
-                            // The search for the matching video starts at the list position equal
-                            // to this item's rqIndex. This assumes the index is a list position,
-                            // and it only searches from there onward.
-                            for (int i = rqi.rqIndex; i < this.renderQueueItems.Count; i++)
+                            // The matching video is searched for in every item of the list, since
+                            // the enabled items' positions need not follow their rqIndex.
+                            for (int i = 0; i < this.renderQueueItems.Count; i++)
                             {
                                 if (i < 0)
                                     i = 0;
@@ -2745,10 +2750,8 @@ namespace RenderBoss.Renders
         }
         internal string findAEProjectFile(string sourceAep, string[] folderCandidates, bool osSearch)
         {
-            // Only the first call searches; every later call returns empty until aepFileSearched
-            // is reset. The call that finds the file sets the flag as well.
-            if (aepFileSearched)
-                return string.Empty;
+            // Every call searches, so each candidate of the Mac search is tried; aepFileSearched
+            // records that a search was made.
             // The separator used to split the source path depends on this machine's OS.
             char winSep = '/';
             if (QuaviBex.Tools.IsOSWindows())
@@ -3159,15 +3162,15 @@ namespace RenderBoss.Renders
 
             var rend = isRendering();
 
-            // Without force, the transition table is checked. For a change that does not apply to
-            // all machines, that result is replaced: only a change to Pending while this machine
-            // renders is refused.
+            // Without force, the transition table is checked. A change that does not apply to all
+            // machines may also move a Pending job to any status, and a change to Pending while
+            // this machine renders is refused.
             if (!forceChange)
             {
                 canChange = canChangeStatusTo(newStatus);
                 if (!appliesToAllMachines)
                 {
-                    canChange = !rend || newStatus != RenderJob.STATUS_Pending;
+                    canChange = (canChange || currentStatus.status == RenderJob.STATUS_Pending) && (!rend || newStatus != RenderJob.STATUS_Pending);
                 }
             }
             else

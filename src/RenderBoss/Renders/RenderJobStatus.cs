@@ -74,8 +74,7 @@ namespace RenderBoss.Renders
 
         /// <summary>
         /// Reads always return a copy, and an empty array when there are no entries. The setter
-        /// appends rather than replaces, so deserializing adds the stored entries to whatever is
-        /// already in the list.
+        /// replaces the list, so reading a status again does not repeat its entries.
         /// </summary>
         public string[] activity
         {
@@ -95,6 +94,7 @@ namespace RenderBoss.Renders
             }
             set
             {
+                activityList.Clear();
                 activityList.AddRange(value);
             }
         }
@@ -356,6 +356,7 @@ namespace RenderBoss.Renders
             }
 
             var fileInfo = file;
+            fileInfo.Refresh();
             if (!fileInfo.Exists)
             {
                 return;

@@ -53,9 +53,9 @@ namespace RenderBoss.Renders
             // log divides by 10 to show seconds (e.g. i = 35 prints 3.5 / 20 secs).
             for (int i = 0; i < max_wait_time; i++)
             {
-                if (!currentRender.loading) { break; }
-                // Loading is started only on the first pass, so a job that is not loading exits
-                // the loop at once without ever calling load.
+                if (!currentRender.loading && (currentRender.loaded || i > 0)) { break; }
+                // Loading is started only on the first pass, so a job that is neither loaded nor
+                // loading is loaded before the checks.
                 if (i == 0)
                 {
                     log("Loading " + this.currentRender.getPrettyName() + "...");
