@@ -86,6 +86,19 @@ namespace RenderBoss.Tests
 			Assert.Equal("Warning", StatusOf(false, true, false));
 			Assert.Equal("Stopped", StatusOf(true, true, true));
 			Assert.Equal("Success", StatusOf(false, false, false));
+
+			// Frames that found no machine for their video stop the render, also when the output
+			// analysis failed.
+			var noVideo = new RenderJob { bossInfoLocal = new BossFileInfo { notifyErrors = false, notifyRenderDone = false, outputCount = 1, sourceMachine = "other" }, currentStatus = new RenderJobStatus(),
+				aeExecuted = true, isLastMachineRendering = true, FramesMM = 10, file = new System.IO.FileInfo("Shot.jboss") };
+			noVideo.outputAnalysis = new RenderOutputAnalyzer(noVideo, false);
+			noVideo.videoDistributor = new VideoMachineDistributor(noVideo) { allResults = new string[0] };
+			Assert.Equal("Stopped", new EndOfRenderStatusCalculator(noVideo).calculateAll().status);
+
+			// Results merged from several machines count the videos of each.
+			var merged = new OutputFileCountResult { totalVideos = 1, videosFound = 1 };
+			merged.Add(new OutputFileCountResult { totalVideos = 1, videosFound = 1 });
+			Assert.StartsWith("Videos Found: 2/2", merged.getSummary());
 		}
 	}
 }

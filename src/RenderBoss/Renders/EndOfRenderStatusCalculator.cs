@@ -244,8 +244,8 @@ namespace RenderBoss.Renders
                 }
             }
 
-            // This is reported only when no final video was found.
-            if (render.noMachinesForVideoConversion && render.outputAnalysis.results.videosFound == 0)
+            // This is reported only when no final video was found, or no analysis counted any.
+            if (render.noMachinesForVideoConversion && (render.outputAnalysis.results?.videosFound ?? 0) == 0)
             {
                 EndOfRenderResult resultStopped = new EndOfRenderResult("Stopped");
                 resultStopped.reason = "No machines for video conversion";

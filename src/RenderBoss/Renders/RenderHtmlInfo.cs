@@ -287,9 +287,7 @@ namespace RenderBoss.Renders
         return string.Empty;
       }
 
-      // The quote closes after the background value, so text-align sits outside the style
-      // attribute. The warning style below keeps both inside.
-      string errorStyle = "style=\"background:" + this.ColorToHtmlHex(RenderJob.COLOR_Error) + "\"; text-align:center;";
+      string errorStyle = "style=\"background:" + this.ColorToHtmlHex(RenderJob.COLOR_Error) + "; text-align:center;\"";
 
 
       // Only framesWithErrors.Count decides whether this block runs. The lists actually shown are

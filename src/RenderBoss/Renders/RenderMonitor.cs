@@ -174,12 +174,15 @@ namespace RenderBoss.Renders
         /// </summary>
         private void addAeCommBuffer(string filepath)
         {
-            if (aeCommsBuffer.Contains(filepath))
+            lock (aeCommsBuffer)
             {
-                return;
-            }
+                if (aeCommsBuffer.Contains(filepath))
+                {
+                    return;
+                }
 
-            aeCommsBuffer.Add(filepath);
+                aeCommsBuffer.Add(filepath);
+            }
 
             processAeCommBuffer();
         }
@@ -246,8 +249,12 @@ namespace RenderBoss.Renders
                     AECommPacket[] packetResults;
                     while (aeCommsBuffer.Count > 0)
                     {
-                        var file = aeCommsBuffer[0];
-                        aeCommsBuffer.RemoveAt(0);
+                        string file;
+                        lock (aeCommsBuffer)
+                        {
+                            file = aeCommsBuffer[0];
+                            aeCommsBuffer.RemoveAt(0);
+                        }
                         // currentJob is read without a null check here, so this assumes a job
                         // exists while output files are changing.
                         AECommPacket[] parsed = currentJob.getPendingPackets(file);
@@ -795,9 +802,9 @@ namespace RenderBoss.Renders
                     int frameDifference = snap.FrameNumber - endSnap.FrameNumber;
                     #endregion
 
-                    // A zero frame difference with positive elapsed time would divide by zero
-                    // here; the caller's exception handling does not cover this call.
-                    if (millisDifference > 0)
+                    // A zero frame difference leaves the frame's own elapsed time, since dividing
+                    // by it would throw outside the caller's exception handling.
+                    if (millisDifference > 0 && frameDifference != 0)
                     {
                         globalMillisPerFrame = millisDifference / frameDifference;
                     }
@@ -1050,8 +1057,6 @@ namespace RenderBoss.Renders
             }
             else if (newLine.Contains("--- Frames Finished."))
             {
-                // As shown, the checking thread is created but never started, so this branch has
-                // no effect.
                 if (currentJob.videoDistributor?.videosForThisMachine != null)
                 {
                     if (currentJob.videoDistributor?.videosForThisMachine.Count > 0)
@@ -1074,7 +1079,7 @@ namespace RenderBoss.Renders
                                     log("Found Missing Frames. Swapping main thread");
                                     RenderBoss.ThreadManager.swapMainThread(10);
                                 }
-                            });
+                            }).Start();
                         }
                     }
                 }

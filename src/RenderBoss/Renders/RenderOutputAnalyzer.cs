@@ -109,6 +109,7 @@ namespace RenderBoss.Renders
                         startOffset = 0;
                 }
                 frameCountSoFar += (int)rqi.durationFrames;
+                int framesWithErrorsBefore = r.framesWithErrors.Count;
                 foreach (var output in rqi.outputs)
                 {
                     string fp = QuaviBex.IO.UriToLocalPath(output.filepath);
@@ -252,11 +253,11 @@ namespace RenderBoss.Renders
                                     if (affectRenderObject)
                                     {
                                         // Adds to the AE error count only when AE had reported
-                                        // none. When AE had, a good frame takes one off, unless
-                                        // existing frames were skipped.
+                                        // none. When AE had, a good frame takes one off, down to
+                                        // zero, unless existing frames were skipped.
                                         if (!goodFrame && prevErrors == 0)
                                             errorsReportedByAe++;//Add error for bad frame
-                                        if (goodFrame && prevErrors > 0 && !rqi.skipExistingFrames)
+                                        if (goodFrame && prevErrors > 0 && !rqi.skipExistingFrames && errorsReportedByAe > 0)
                                             errorsReportedByAe--;
                                     }
                                 }
@@ -279,7 +280,7 @@ namespace RenderBoss.Renders
                         }
                     }
                     if (affectRenderObject)
-                        rqi.errorsInFiles = r.framesWithErrors.Count > 0;
+                        rqi.errorsInFiles = r.framesWithErrors.Count > framesWithErrorsBefore;
                     // Output of items with no matching video item counts as final render size; the
                     // rest counts as frame size.
                     if (rqi.matchingVideoRqi == null)
@@ -354,8 +355,11 @@ namespace RenderBoss.Renders
         public void Add(OutputFileCountResult toAdd)
         {            
             this.totalFrames += toAdd.totalFrames;
+            this.totalVideos += toAdd.totalVideos;
             this.framesFound += toAdd.framesFound;
             this.videosFound += toAdd.videosFound;
+            this.framesTotalSize += toAdd.framesTotalSize;
+            this.finalRendersTotalSize += toAdd.finalRendersTotalSize;
             this.framesUnfinished = AddLists(this.framesUnfinished, toAdd.framesUnfinished);
             this.framesWithWrongDate = AddLists(this.framesWithWrongDate, toAdd.framesWithWrongDate);
             this.framesOfAbnormalSize = AddLists(this.framesOfAbnormalSize, toAdd.framesOfAbnormalSize);

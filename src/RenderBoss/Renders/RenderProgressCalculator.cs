@@ -102,8 +102,10 @@ namespace RenderBoss.Renders
             // If a single report claims at least the output's length minus the active thread count
             // beyond what is already counted, the frame number is distrusted. The count is then
             // taken again as if frame 0 had been reported. Example: with 100 frames and 4 threads,
-            // a jump of 96 or more triggers this.
-            if (currentRender?.currentRqi != null && calculatedFrame - currentRender.RenderedFrames >= currentRender.currentRqi.durationFrames - currentRender.activeThreadsInAllMachines)
+            // a jump of 96 or more triggers this. An output no longer than the thread count gives
+            // no such threshold.
+            if (currentRender?.currentRqi != null && currentRender.currentRqi.durationFrames > currentRender.activeThreadsInAllMachines
+                && calculatedFrame - currentRender.RenderedFrames >= currentRender.currentRqi.durationFrames - currentRender.activeThreadsInAllMachines)
             {
                 log(string.Format("Calculated Frame corrected. OG: {0} -> {1} ", currentRender.RenderedFrames, calculatedFrame), Logger.print_debug_ETA);
                 //Then the Calculated frame is wrong because of a MM glitch
@@ -149,10 +151,13 @@ namespace RenderBoss.Renders
 
             millisElapsedTotal = entry.timestamp - startTimestamp;
 
-            // Both averages start out as the full elapsed time, so the ETA has a non-zero seed.
-            // The recent-frames average is never updated after this seed.
+            // Both averages are seeded with the full elapsed time, so the ETA has a non-zero seed.
+            // The recent-frames average is then taken from the last maxSamples frame times.
             if (millisPerFrame_overall == 0) millisPerFrame_overall = millisElapsedTotal;
             if (millisPerFrame_recentFrames == 0) millisPerFrame_recentFrames = millisElapsedTotal;
+            frameMillisSamples.Add(millisElapsedCurrentFrame);
+            if (frameMillisSamples.Count > maxSamples) frameMillisSamples.RemoveAt(0);
+            millisPerFrame_recentFrames = useMedianForEta ? frameMillisSamples.OrderBy(m => m).ElementAt(frameMillisSamples.Count / 2) : (long)frameMillisSamples.Average();
 
             if (currentRender.RenderedFrames > 0)
             { //This is reset by RenderJob on localChildYields
@@ -284,11 +289,11 @@ namespace RenderBoss.Renders
                 if (combinedMillisPerFrame > 0 && currentRender.currentRqi?.totalPixels > 0 && usePixelsToCalculateEta)
                 {
                     //Use this to figure out accurate time of video
-                    double pixelsPerMillis = (double)currentRender.currentRqi?.totalPixels / (double)combinedMillisPerFrame;
+                    double pixelsPerMillis = (double)snap.PixelsPerFrame / (double)combinedMillisPerFrame;
                     long pixelsLeft = currentRender.totalPixels - currentRender.calculatePixelsRendered();
-                    // Pixels left over pixels per millisecond is then multiplied again by the
-                    // frames left.
-                    millisEstimated = (long)(pixelsLeft / pixelsPerMillis) * (totalNonVideoFrames - currentRender.RenderedFrames);
+                    // Pixels left over the pixels of one frame per millisecond gives the time for
+                    // all that is left.
+                    millisEstimated = (long)(pixelsLeft / pixelsPerMillis);
 
                     Logger.Add(string.Format("{0} - ETA in millis (using px): {1} | Pixels Left: {2} | Pixels Per Millis: {3}", id, millisEstimated, pixelsLeft, pixelsPerMillis), debug_str);
                 }
@@ -361,7 +366,9 @@ namespace RenderBoss.Renders
                 }
                 else if (currentRender.bossInfoLocal.finalVideoProcessing > 0 || totalVideoFrames == 0)
                 {
-                    percentageNew = (int)(100L * currentRender.RenderedFrames / totalNonVideoFrames);
+                    // A job with no frames outside its videos has no share to count here.
+                    if (totalNonVideoFrames > 0)
+                        percentageNew = (int)(100L * currentRender.RenderedFrames / totalNonVideoFrames);
                     log(string.Format("Rendering in AME. % = 100 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalNonVideoFrames, percentageNew), performanceBreakdown);
                 }
                 else if (currentRender.RenderedFrames > totalNonVideoFrames)

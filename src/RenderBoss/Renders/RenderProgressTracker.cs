@@ -21,7 +21,7 @@ namespace RenderBoss.Renders
         public bool mainThreadLaunched = false;
         public bool finished = false;
         public bool softErrors = false;
-        public DateTime etaUTC { get; set; } = DateTime.Now;
+        public DateTime etaUTC { get; set; } = DateTime.UtcNow;
         public int etaInSeconds { get; set; } = 0;
         public int aeFinishedLineCount { get; set; } = 0;
         internal bool HasYielded { get; set; } = false;

@@ -209,9 +209,9 @@ namespace RenderBoss.Renders
             {
                 long sum = 0;
                 int okTh = 0;
-                foreach (RenderProcess p in renderThreads)
+                foreach (RenderProcess p in renderThreads.ToArray())
                 {
-                    if (!p.HasExited)
+                    if (!p.HaveAllExited)
                     {
                         sum += p.adobeRamUsage;
                         if (p.adobeRamUsage > 0) { okTh++; }
@@ -587,7 +587,7 @@ namespace RenderBoss.Renders
         internal RenderProcess getThreadByID(int id)
         {
 
-            foreach (RenderProcess p in renderThreads)
+            foreach (RenderProcess p in renderThreads.ToArray())
             {
                 if (p.Id == id)
                 {
@@ -873,8 +873,7 @@ namespace RenderBoss.Renders
 
         public void removeLastThread()
         {
-            // This calls itself on the same manager, so it recurses until the stack overflows.
-            RenderBoss.ThreadManager.removeLastThread();
+            requestRemoveThread();
             RenderBoss.UI.showThreadNotice(RenderBoss.ThreadManager.getThreadNotice(), false);
         }
 
