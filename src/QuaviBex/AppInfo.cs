@@ -100,7 +100,7 @@ namespace QuaviBex
 
 			//Save Info and Files
 			SaveInfo(infoFile.FullName);
-			SaveFiles(filesFile.FullName);			
+			if (this.files != null) SaveFiles(filesFile.FullName);			
 		}
 
 		private void SaveInfo(string file)
@@ -463,7 +463,7 @@ namespace QuaviBex
 
 		public static string[] ConvertToSaveLines(AppFile[] files)
 		{
-			// A null list gives null, which WriteAllLines in SaveFiles does not accept.
+			// A null list gives null; Save writes no app.files without a file list.
 			if (files == null) return null;
 			string[] stringFiles= new string[files.Length];
 			for (int i = 0; i < files.Length; i++)

@@ -211,7 +211,7 @@ namespace QuaviBex
         {
             List<FileInfo> candidates = new List<FileInfo>();
             candidates.AddRange(getCandidateFiles());
-            for (int i = 0; i < candidates.Count; i++)
+            while (candidates.Count > 0)
             {
                 var chosen = getLatestFileToRead(candidates.ToArray());
                 try
@@ -232,7 +232,7 @@ namespace QuaviBex
         {
             List<FileInfo> candidates = new List<FileInfo>();
             candidates.AddRange(getCandidateFiles());
-            for (int i = 0; i < candidates.Count; i++)
+            while (candidates.Count > 0)
             {
                 var chosen = getLatestFileToRead(candidates.ToArray());
                 try

@@ -34,6 +34,8 @@ namespace QuaviBex
 
         public bool isThreadStopping(Thread th)
         {
+            // With no thread there is nothing to stop.
+            if (th == null) return false;
             if (threadIsStopping.TryGetValue(th, out bool b))
             {
                 return b;
@@ -45,6 +47,7 @@ namespace QuaviBex
         {
             // TryAdd fails when the thread already has an entry, and the indexer then overwrites
             // that entry.
+            if (th == null) return;
             if (!threadIsStopping.TryAdd(th, value))
             {
                 try
@@ -90,7 +93,7 @@ namespace QuaviBex
                 while (!isThreadStopping(localThread))
                 {
                     List<FileInfo> changedFiles = getFilesThatChanged();
-                    if (changedFiles.Count > 0)
+                    if (changedFiles?.Count > 0)
                     {
                         onFileChange?.Invoke(changedFiles);
                     }
@@ -101,7 +104,8 @@ namespace QuaviBex
                         Thread.Sleep(Interval);
                     }
                 }
-                checkerThread = null;
+                // A Start made since then has put its own thread in the field, which stays.
+                Interlocked.CompareExchange(ref checkerThread, null, localThread);
             });
 
             checkerThread.Start();

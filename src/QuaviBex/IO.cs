@@ -539,7 +539,7 @@ namespace QuaviBex {
 		}
 
 		public static void UnhideFile(string path) {
-			File.SetAttributes(path, File.GetAttributes(path) | FileAttributes.Normal);
+			File.SetAttributes(path, File.GetAttributes(path) & ~FileAttributes.Hidden);
 		}
 
 		public static bool SetDirHideState(DirectoryInfo di, bool hidden, bool throwException = false) {
@@ -845,7 +845,7 @@ namespace QuaviBex {
 			bool ret = TryWriteLinesToFile(newTemp, lines, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 5, 100, true, true);
 
 			Stopwatch st2 = Stopwatch.StartNew();
-			TryMoveFile(newTemp, filepath, true, 50, 20, true, throwException, onErrorUseNumberedFile);
+			ret = TryMoveFile(newTemp, filepath, true, 50, 20, true, throwException, onErrorUseNumberedFile) != null && ret;
 
 			if(reportTime)Console.WriteLine("Updated " + filepath + " in " + st2.ElapsedMilliseconds + " millis (" + st.ElapsedMilliseconds + " since operation started)");
 			return ret;
@@ -861,6 +861,8 @@ namespace QuaviBex {
 			File.Delete(newTemp);
 			if(System.IO.File.Exists(filepath)) {
 				File.Copy(filepath, newTemp);
+				//Files written here end without a line break, so the appended lines start on a new line
+				if(new FileInfo(filepath).Length > 0)lines = new string[] { "" }.Concat(lines).ToArray();
 			}
 
 			TryWriteLinesToFile(newTemp, lines, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, 50, 20, true, true);
@@ -1003,10 +1005,13 @@ namespace QuaviBex {
 			using(FileStream sourceStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 4096, useAsync: true)) {
 				StringBuilder sb = new StringBuilder();
 				byte[] buffer = new byte[0x1000];
+				//The decoder keeps a character split between two reads until its last bytes arrive
+				Decoder decoder = Encoding.UTF8.GetDecoder();
+				char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 				int numRead;
 				while((numRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length)) != 0) {
-					string text = Encoding.UTF8.GetString(buffer, 0, numRead);
-					sb.Append(text);
+					int numChars = decoder.GetChars(buffer, 0, numRead, chars, 0);
+					sb.Append(chars, 0, numChars);
 				}
 				return sb.ToString();
 			}
@@ -1520,7 +1525,7 @@ namespace QuaviBex {
 			if(Tools.IsOSWindows()) {
 				try {
 					using(ZipArchive archive = ZipFile.Open(zipPath, ZipArchiveMode.Read)) {
-						archive.ExtractToDirectory(destinationFolder);
+						archive.ExtractToDirectory(destinationFolder, overwrite);
 						return "File " + zipPath + " extracted successfully to " + destinationFolder;
 					}
 				}catch(Exception e) {

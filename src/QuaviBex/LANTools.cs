@@ -166,7 +166,7 @@ namespace QuaviBex
 		{
 			// The connection is opened here, before the timeouts are set, so connecting is not
 			// bound by timeout.
-			TcpClient client = new TcpClient(ip, port);
+			using TcpClient client = new TcpClient(ip, port);
 			NetworkStream stream = client.GetStream();
 			client.SendTimeout = timeout;
 			client.ReceiveTimeout = timeout;

@@ -10,7 +10,7 @@ namespace QuaviBex
 		{
 			int result = CompareVersions(optionA, optionB);
 			// Ties and a null optionB return optionA; two nulls return null.
-			if (result == -1) return optionB;
+			if (result < 0) return optionB;
 			return optionA;
 		}
 
@@ -32,7 +32,7 @@ namespace QuaviBex
 		{
 			if (a == null && b == null)
 			{
-				// -2 for both null, so callers testing only for -1 treat it as "a is not older".
+				// -2 for both null.
 				return -2;
 			}
 			if (a == null)
@@ -71,8 +71,8 @@ namespace QuaviBex
 				// "10" compares "09" with "10".
 				partsA[j] = partsA[j].PadLeft(width, '0');
 				partsB[j] = partsB[j].PadLeft(width, '0');
-				// Returns any sign from string.Compare, not only -1 or 1, so GetLatestVersion's -1
-				// test may miss a lower version.
+				// Returns any value from string.Compare, not only -1 or 1, so callers test the
+				// sign.
 				int comparison = string.Compare(partsA[j], partsB[j]);
 				if (comparison != 0)
 				{

@@ -117,10 +117,11 @@ namespace QuaviBex
 				DateTime start = DateTime.Now;
 				if (RenderBoss.RenderBoss.Exiting) return 0;
 				WebResponse resp = await requestFile.GetResponseAsync();
+				using (Stream body = resp.GetResponseStream()) await body.CopyToAsync(Stream.Null);
 				if (RenderBoss.RenderBoss.Exiting) return 0;
 				double dif = (DateTime.Now - start).TotalMilliseconds;
-				// Only the time to the response is measured and the body is not read, so this is
-				// kilobytes per millisecond for 3000 KB, e.g. 1500 ms gives 2.
+				// The time to download the whole body is measured, so this is kilobytes per
+				// millisecond for 3000 KB, e.g. 1500 ms gives 2.
 				return 3000 / dif;
 			}
 			catch (Exception)

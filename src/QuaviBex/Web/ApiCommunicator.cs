@@ -84,7 +84,7 @@ namespace QuaviBex.Web
                 }
 
                 // Non-success HTTP statuses throw WebException and are handled below.
-                StreamReader instr = new StreamReader(request.GetResponse().GetResponseStream());
+                using StreamReader instr = new StreamReader(request.GetResponse().GetResponseStream());
                 result = instr.ReadToEnd();
                 return result;
 
