@@ -16,7 +16,7 @@ namespace RenderBoss.Tests
 	/// </summary>
 	sealed class ProgramRun : IDisposable
 	{
-		static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(ProgramRun).Assembly.CodeBase).LocalPath);
+		public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(ProgramRun).Assembly.CodeBase).LocalPath);
 		public static readonly string StandInAE = Path.GetFullPath(Path.Combine(Folder, "../../../../stubs/AfterEffects"));
 
 		readonly Process process;
@@ -32,9 +32,10 @@ namespace RenderBoss.Tests
 		public string Log => File.Exists(Path.Combine(AppFolder, "Log.txt")) ? ReadShared(Path.Combine(AppFolder, "Log.txt")) : "";
 
 		/// <summary>
-		/// settings are written as the settings file (info.jat), which the program reads as plain JSON too.
+		/// settings are written as the settings file (info.jat), which the program reads as plain JSON too;
+		/// program is a copy of the program's folder to start instead.
 		/// </summary>
-		public ProgramRun(string home = null, object settings = null, string hostname = null, string workFolder = null, string temp = null)
+		public ProgramRun(string home = null, object settings = null, string hostname = null, string workFolder = null, string temp = null, string program = null)
 		{
 			ownsHome = home == null;
 			Home = home ?? NewFolder();
@@ -43,7 +44,7 @@ namespace RenderBoss.Tests
 			Directory.CreateDirectory(AppFolder);
 			if (settings != null)
 				File.WriteAllText(Path.Combine(AppFolder, "info.jat"), JsonConvert.SerializeObject(settings));
-			string harness = Path.Combine(Folder, "RenderBoss.TestHarness.exe");
+			string harness = Path.Combine(program ?? Folder, "RenderBoss.TestHarness.exe");
 			var start = hostname == null ? new ProcessStartInfo("mono", $"\"{harness}\"")
 				: new ProcessStartInfo("unshare", $"--uts --net sh -c \"ip link set lo up; hostname {hostname} && exec mono '{harness}'\"");
 			start.UseShellExecute = false;

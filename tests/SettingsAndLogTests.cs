@@ -54,6 +54,20 @@ namespace RenderBoss.Tests
 		}
 
 		[Fact]
+		public void AnInstallWhoseAppInfoNamesNoReleaseTrackStarts()
+		{
+			string program = ProgramRun.NewFolder();
+			foreach (string file in Directory.GetFiles(ProgramRun.Folder))
+				File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+			File.WriteAllText(Path.Combine(program, "app.info"), "AppName;Render Boss\nAppVersion;1.2.0.85x\n");
+			using (var app = new ProgramRun(program: program))
+			{
+				Assert.Contains("Track:  (", app.Log);
+			}
+			Directory.Delete(program, true);
+		}
+
+		[Fact]
 		public void AutoDecodeTextReadsEachEncodingAndFallsBackToTheRawText()
 		{
 			string json = "{\"playSounds\":false}";
