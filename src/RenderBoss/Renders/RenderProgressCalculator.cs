@@ -151,10 +151,9 @@ namespace RenderBoss.Renders
 
             millisElapsedTotal = entry.timestamp - startTimestamp;
 
-            // Both averages are seeded with the full elapsed time, so the ETA has a non-zero seed.
-            // The recent-frames average is then taken from the last maxSamples frame times.
+            // The overall average is seeded with the full elapsed time, so the ETA has a non-zero
+            // seed. The recent-frames average is taken from the last maxSamples frame times.
             if (millisPerFrame_overall == 0) millisPerFrame_overall = millisElapsedTotal;
-            if (millisPerFrame_recentFrames == 0) millisPerFrame_recentFrames = millisElapsedTotal;
             frameMillisSamples.Add(millisElapsedCurrentFrame);
             if (frameMillisSamples.Count > maxSamples) frameMillisSamples.RemoveAt(0);
             millisPerFrame_recentFrames = useMedianForEta ? frameMillisSamples.OrderBy(m => m).ElementAt(frameMillisSamples.Count / 2) : (long)frameMillisSamples.Average();
