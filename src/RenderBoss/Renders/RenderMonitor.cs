@@ -1,5 +1,4 @@
 using QuaviBex;
-using NvAPIWrapper;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -572,15 +571,6 @@ namespace RenderBoss.Renders
                 }
 
                 RenderBoss.UI.fillStatsPanel(statsFinishTime);
-
-                if (countRenderingMachines == 1)
-                {
-                    RenderBoss.UI.fillStatsPanel(statsFinishTime);
-                }
-                else
-                {
-                    RenderBoss.UI.fillStatsPanel(statsFinishTime);
-                }
             }
 
             #endregion
@@ -818,13 +808,11 @@ namespace RenderBoss.Renders
 
             #region LOG SecPerFrame
 
-            // The names look swapped: the "Global" value uses the local average and the "Local"
-            // value uses the global one. They only feed the log lines below.
-            long secRemainingRealGlobal = (currentJob.bossInfoLocal.totalFrames - snap.FrameNumber) * snap.AverageMillisPerFramePerLocalThread / 1000;
-            long secRemainingRealLocal = (currentJob.bossInfoLocal.totalFrames - snap.FrameNumber) * snap.AverageMillisPerFrameGlobal / 1000;
+            long secRemainingRealLocal = (currentJob.bossInfoLocal.totalFrames - snap.FrameNumber) * snap.AverageMillisPerFramePerLocalThread / 1000;
+            long secRemainingRealGlobal = (currentJob.bossInfoLocal.totalFrames - snap.FrameNumber) * snap.AverageMillisPerFrameGlobal / 1000;
             Logger.Add($"-- Current Frame {snap.FrameNumber}", Logger.print_etaDetails);
-            Logger.Add($"           Secs Per Frame per Thread: {(snap.AverageMillisPerFramePerLocalThread / 1000d).ToString("0.00")} secs / {threadsRenderingFrames} threads ({samplesUsed} samples). ETA:{DateTimeTools.SecondsToHumanReadable(secRemainingRealGlobal)}", Logger.print_etaDetails);
-            Logger.Add($"           Global Secs per frame: {(snap.AverageMillisPerFrameGlobal / 1000d).ToString("0.00")} secs / {rcRunningThreads} threads. ETA:{DateTimeTools.SecondsToHumanReadable(secRemainingRealLocal)}", Logger.print_etaDetails);
+            Logger.Add($"           Secs Per Frame per Thread: {(snap.AverageMillisPerFramePerLocalThread / 1000d).ToString("0.00")} secs / {threadsRenderingFrames} threads ({samplesUsed} samples). ETA:{DateTimeTools.SecondsToHumanReadable(secRemainingRealLocal)}", Logger.print_etaDetails);
+            Logger.Add($"           Global Secs per frame: {(snap.AverageMillisPerFrameGlobal / 1000d).ToString("0.00")} secs / {rcRunningThreads} threads. ETA:{DateTimeTools.SecondsToHumanReadable(secRemainingRealGlobal)}", Logger.print_etaDetails);
 
             #endregion
 
@@ -1302,8 +1290,8 @@ namespace RenderBoss.Renders
             {
                 return;
             }
-            var rr = currentJob.checkAllFrames(deleteUnfinished);
-            List<AEFrame> missing = rr.framesWithErrors;
+            var countResult = currentJob.checkAllFrames(deleteUnfinished);
+            List<AEFrame> missing = countResult.framesWithErrors;
 
             // framesPending is set to the number of frames reported with errors (missing or
             // unfinished) on this machine.
@@ -1431,7 +1419,6 @@ namespace RenderBoss.Renders
                 {
                     var rqis = currentJob.getRQIsUpToFrame(lastFrameLimit);
 
-                    RenderBoss.ThreadManager.maxRqiToWrite = 0;
                     RenderBoss.ThreadManager.maxRqiToWrite = 0;
                     if (rqis != null && rqis.Count > 0)
                     {
