@@ -41,7 +41,7 @@ namespace RenderBoss.Renders
 
                 if (currentRender?.bossInfoLocal == null) return 0;
 
-                if (currentRender?.bossInfoLocal.finalVideoProcessing > 0) return 0;
+                if (currentRender.bossInfoLocal.finalVideoProcessing > 0) return 0;
 
                 return currentRender.FramesVid;
             }
@@ -126,8 +126,6 @@ namespace RenderBoss.Renders
 
             long frameDelta = calculatedFrame - currentRender.RenderedFrames;
 
-            long getFramesOriginalValue = calculatedFrame;
-            
             millisElapsedCurrentFrame = entry.elapsed;
 
             //We've jumped (only happens on first frame rendered on a Render job where rendering original frames - video only in output) (May only happen if Frame Delta > 1)
@@ -247,9 +245,8 @@ namespace RenderBoss.Renders
         /// </summary>
         internal Tuple<FrameTelemetrySnapshot, string> calculateETA(FrameTelemetrySnapshot snap, bool usePixelsToCalculateEta)
         {
-            string debug_str = Logger.print_debug_ETA;
             long averageMillisPerFrameRqi = currentRender.telemetry.getRqiAverageMillis(snap);
-            string th = string.Format("TH:{0} ", snap.RenderingThreadCount);
+            string etaLine = string.Format("TH:{0} ", snap.RenderingThreadCount);
 
             //it's very hard to tell where a video begins.
 
@@ -266,17 +263,17 @@ namespace RenderBoss.Renders
             else if (currentRender.RenderedFrames > 1)
             {
                 //permilliseconds
-                int D = 2; //Per Frame ammount
-                int C = 3; //Per Frame in current job
-                int S = 1; //Per Frame in current RQI
+                int overallWeight = 2; //Per Frame overall
+                int recentWeight = 3; //Per Frame in recent frames
+                int outputWeight = 1; //Per Frame in current RQI
 
                 //If Avg RQI is 0 then remove it from calc
-                if (averageMillisPerFrameRqi == 0) S = 0;
+                if (averageMillisPerFrameRqi == 0) outputWeight = 0;
 
                 // Weighted mean of recent:overall:output averages in the ratio 3:2:1. The output
                 // average is dropped when it is zero. Example: 1200, 1000 and 900 ms give
                 // (3600+2000+900)/6 = 1083 ms.
-                combinedMillisPerFrame = ((millisPerFrame_recentFrames * C) + (millisPerFrame_overall * D) + (averageMillisPerFrameRqi * S)) / (D + C + S);
+                combinedMillisPerFrame = ((millisPerFrame_recentFrames * recentWeight) + (millisPerFrame_overall * overallWeight) + (averageMillisPerFrameRqi * outputWeight)) / (overallWeight + recentWeight + outputWeight);
             }
 
             long millisEstimated = 0;
@@ -288,13 +285,13 @@ namespace RenderBoss.Renders
                 if (combinedMillisPerFrame > 0 && currentRender.currentRqi?.totalPixels > 0 && usePixelsToCalculateEta)
                 {
                     //Use this to figure out accurate time of video
-                    double pixelsPerMillis = (double)snap.PixelsPerFrame / (double)combinedMillisPerFrame;
+                    double pixelsPerMillis = (double)snap.PixelsPerFrame / combinedMillisPerFrame;
                     long pixelsLeft = currentRender.totalPixels - currentRender.calculatePixelsRendered();
                     // Pixels left over the pixels of one frame per millisecond gives the time for
                     // all that is left.
                     millisEstimated = (long)(pixelsLeft / pixelsPerMillis);
 
-                    Logger.Add(string.Format("{0} - ETA in millis (using px): {1} | Pixels Left: {2} | Pixels Per Millis: {3}", id, millisEstimated, pixelsLeft, pixelsPerMillis), debug_str);
+                    Logger.Add(string.Format("{0} - ETA in millis (using px): {1} | Pixels Left: {2} | Pixels Per Millis: {3}", id, millisEstimated, pixelsLeft, pixelsPerMillis), Logger.print_debug_ETA);
                 }
                 else
                 {
@@ -308,12 +305,12 @@ namespace RenderBoss.Renders
                         // is 1 - 40*0.6/50 = 0.52.
                         double adjMultiplier = 1 - (halfWayPoint - currentRender.RenderedFrames) * (adjustedBias / halfWayPoint);
                         millisEstimated = (long)((totalNonVideoFrames - currentRender.RenderedFrames) * adjMultiplier * combinedMillisPerFrame);
-                        Logger.Add(string.Format("{0} - ETA in millis: {1} (Adjusted, factor: {2}) | Output Average: {3}", id, millisEstimated, adjMultiplier, averageMillisPerFrameRqi), debug_str);
+                        Logger.Add(string.Format("{0} - ETA in millis: {1} (Adjusted, factor: {2}) | Output Average: {3}", id, millisEstimated, adjMultiplier, averageMillisPerFrameRqi), Logger.print_debug_ETA);
                     }
                     else
                     {
                         millisEstimated = ((totalNonVideoFrames - currentRender.RenderedFrames) * combinedMillisPerFrame);
-                        Logger.Add(string.Format("{0} - ETA in millis: {1} | Output Average: {2}", id, millisEstimated, averageMillisPerFrameRqi), debug_str);
+                        Logger.Add(string.Format("{0} - ETA in millis: {1} | Output Average: {2}", id, millisEstimated, averageMillisPerFrameRqi), Logger.print_debug_ETA);
                     }
 
                 }
@@ -336,22 +333,20 @@ namespace RenderBoss.Renders
             //Just load this in because currently video seconds is hard to monitor
             currentRender.VideoFramesToRender = totalVideoFrames;
 
-            string ative = QuaviBex.DateTimeTools.MillisToHumanReadable(millisEstimated);
+            string timeLeft = QuaviBex.DateTimeTools.MillisToHumanReadable(millisEstimated);
             string elapsed = QuaviBex.DateTimeTools.SecondsToHumanReadable((int)(DateTime.Now - currentRender.getTimeStarted()).TotalSeconds);
 
             DateTime eta = DateTime.Now.AddMilliseconds(millisEstimated);
-            th += "  ETA: " + eta.ToLongTimeString() + " | " + ative + " | Elapsed: " + elapsed;
+            etaLine += "  ETA: " + eta.ToLongTimeString() + " | " + timeLeft + " | Elapsed: " + elapsed;
 
             //UI Update
             snap.EstimatedMillisRemaining = millisEstimated;
-            return new Tuple<FrameTelemetrySnapshot, string>(snap, th);
+            return new Tuple<FrameTelemetrySnapshot, string>(snap, etaLine);
         }
 
         internal int calculatePercentageDone(FrameTelemetrySnapshot snap)
         {
-
-            string performanceBreakdown = Logger.print_debug_percentDone;
-            log(string.Format("Total Frames: {0} | Non-Video Frames: {1} (MM {2} + IMG {3}) | Video Frames: {4}", totalFrames, totalNonVideoFrames, currentRender.FramesMM, currentRender.FramesImg, totalVideoFrames), performanceBreakdown);
+            log(string.Format("Total Frames: {0} | Non-Video Frames: {1} (MM {2} + IMG {3}) | Video Frames: {4}", totalFrames, totalNonVideoFrames, currentRender.FramesMM, currentRender.FramesImg, totalVideoFrames), Logger.print_debug_percentDone);
             int percentageNew = 0;
             
             if (totalFrames > 0)
@@ -361,14 +356,14 @@ namespace RenderBoss.Renders
                     // Without multimachinify, progress is simply rendered frames over the job's
                     // total frames.
                     percentageNew = (int)(100L * currentRender.RenderedFrames / currentRender.bossInfoLocal.totalFrames);
-                    log(string.Format("No MM on Render. % = 100 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalFrames, percentageNew), performanceBreakdown);
+                    log(string.Format("No MM on Render. % = 100 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalFrames, percentageNew), Logger.print_debug_percentDone);
                 }
                 else if (currentRender.bossInfoLocal.finalVideoProcessing > 0 || totalVideoFrames == 0)
                 {
                     // A job with no frames outside its videos has no share to count here.
                     if (totalNonVideoFrames > 0)
                         percentageNew = (int)(100L * currentRender.RenderedFrames / totalNonVideoFrames);
-                    log(string.Format("Rendering in AME. % = 100 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalNonVideoFrames, percentageNew), performanceBreakdown);
+                    log(string.Format("Rendering in AME. % = 100 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalNonVideoFrames, percentageNew), Logger.print_debug_percentDone);
                 }
                 else if (currentRender.RenderedFrames > totalNonVideoFrames)
                 {
@@ -377,12 +372,12 @@ namespace RenderBoss.Renders
                     // Frames make up 0-90% and videos the last 10%. Example: 20 of 40 video frames
                     // done gives 95%.
                     percentageNew = 90 + (int)(10 * numVideoFramesRend / totalVideoFrames);
-                    log(string.Format("Rendering Videos. % = 90 + (10 * {0} / {1}) = {2}%", numVideoFramesRend, totalVideoFrames, percentageNew), performanceBreakdown);
+                    log(string.Format("Rendering Videos. % = 90 + (10 * {0} / {1}) = {2}%", numVideoFramesRend, totalVideoFrames, percentageNew), Logger.print_debug_percentDone);
                 }
                 else
                 {
                     percentageNew = (int)(90L * currentRender.RenderedFrames / totalNonVideoFrames);
-                    log(string.Format("Rendering Frames. % = 90 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalNonVideoFrames, percentageNew), performanceBreakdown);
+                    log(string.Format("Rendering Frames. % = 90 * {0} / {1} = {2}%", currentRender.RenderedFrames, totalNonVideoFrames, percentageNew), Logger.print_debug_percentDone);
                 }
             }
 
