@@ -23,13 +23,12 @@ namespace RenderBoss.Renders
         {
             bool shouldAnalyze = render.isLastMachineRendering;
             bool hasErrors = render.linesWithErrors.Count > 0 || render.outputAnalysis.errorsReportedByAe > 0;
-            // This is true when no soft errors were found.
-            bool isSoftError = !render.softErrors;
+            bool noSoftErrors = !render.softErrors;
 
             // Errors count when this is the last machine rendering, or when there are no soft
             // errors. AE never executing is always an error, whatever the line counts are.
             if (
-                        ((shouldAnalyze) | isSoftError) && hasErrors
+                        (shouldAnalyze || noSoftErrors) && hasErrors
                         ||
                         (!render.aeExecuted)
                         )
@@ -202,7 +201,7 @@ namespace RenderBoss.Renders
                         resultStopped.reason = $"Missing " + shortMissingList;
                     }
                 }
-                if (render.bossInfoLocal.notifyErrors || render.bossInfoLocal.notifyErrors)
+                if (render.bossInfoLocal.notifyErrors)
                 {
                     resultStopped.notification = new NotificationInfo();
                     resultStopped.notification.title = MachineManager.ThisMachineName + " Stopped";
@@ -431,7 +430,7 @@ namespace RenderBoss.Renders
                 NotificationInfo n = result.notification;
                 // Notifications are dropped for a stop on the source machine, or when the source
                 // itself requested the stop.
-                if (isStopped & isSourceMachine) // REMOVE NOTIFICATION IF USER STOPPED RENDER (NOT IN LIST BECAUSE IT MIGHT GET DISABLED)
+                if (isStopped && isSourceMachine) // REMOVE NOTIFICATION IF USER STOPPED RENDER (NOT IN LIST BECAUSE IT MIGHT GET DISABLED)
                 {
                     result.notification = null;
                 }
