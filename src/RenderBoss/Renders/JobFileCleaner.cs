@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using QuaviBex;
 
@@ -37,9 +36,9 @@ namespace RenderBoss.Renders
         }
 
         //CONSTRUCTORS
-        public JobFileCleaner(JobManager boss)
+        public JobFileCleaner(JobManager manager)
         {
-            this.manager = boss;
+            this.manager = manager;
 
             pendingCleanQueue = new List<RenderJob>();
         }
@@ -49,14 +48,14 @@ namespace RenderBoss.Renders
         {
             lock (pendingCleanQueue)
             {
-                var tempm = new string[this.pendingCleanQueue.Count];
+                var names = new string[this.pendingCleanQueue.Count];
 
                 for (int i = 0; i < this.pendingCleanQueue.Count; i++)
                 {
-                    tempm[i] = this.pendingCleanQueue[i].getName();
+                    names[i] = this.pendingCleanQueue[i].getName();
                 }
 
-                return tempm;
+                return names;
             }
         }
 
@@ -98,7 +97,6 @@ namespace RenderBoss.Renders
                     return;
                 }
 
-                var itemName = renderJob.getName();
                 var myLoc = renderJob.filepath;
                 lock (pendingCleanQueue)
                 {
@@ -550,15 +548,15 @@ namespace RenderBoss.Renders
                     item.statusFileAllMachines
                 };
 
-                var logFile = new FileInfo(item.filepath);
-                var parentDir = logFile.Directory;
+                var jobFile = new FileInfo(item.filepath);
+                var parentDir = jobFile.Directory;
                 // Picks up every per-machine and per-output file that shares the job's base name.
                 if (parentDir.Exists)
                 {
-                    toDelete.AddRange(parentDir.GetFiles(logFile.Name.Replace(".jboss", "*.machinestatus"), SearchOption.TopDirectoryOnly));
-                    toDelete.AddRange(parentDir.GetFiles(logFile.Name.Replace(".jboss", "*.status"), SearchOption.TopDirectoryOnly));
-                    toDelete.AddRange(parentDir.GetFiles(logFile.Name.Replace(".jboss", ".rbneg"), SearchOption.TopDirectoryOnly));
-                    toDelete.AddRange(parentDir.GetFiles(logFile.Name.Replace(".jboss", "*.outputResults"), SearchOption.TopDirectoryOnly));
+                    toDelete.AddRange(parentDir.GetFiles(jobFile.Name.Replace(".jboss", "*.machinestatus"), SearchOption.TopDirectoryOnly));
+                    toDelete.AddRange(parentDir.GetFiles(jobFile.Name.Replace(".jboss", "*.status"), SearchOption.TopDirectoryOnly));
+                    toDelete.AddRange(parentDir.GetFiles(jobFile.Name.Replace(".jboss", ".rbneg"), SearchOption.TopDirectoryOnly));
+                    toDelete.AddRange(parentDir.GetFiles(jobFile.Name.Replace(".jboss", "*.outputResults"), SearchOption.TopDirectoryOnly));
                 }
 
                 log("Cleaning up render files (" + item.filepath + " and " + item.bossInfoLocal.aepFilepath + ")");
@@ -657,49 +655,49 @@ namespace RenderBoss.Renders
 
 
             var aepLogDir = new DirectoryInfo(IO.NormalizeDir(renderToArchive.bossInfoLocal.aepFilepath + " Logs", '|'));
-            var aepArcDir = IO.NormalizeDir(IO.NormalizeDir(RenderBoss.Settings.workfolder, '|') + "Finished Boss Files", '|');
-            var aepArcDir2 = IO.NormalizeDir(IO.NormalizeDir(RenderBoss.Settings.workfolder, '|') + "Finished After Effects Files", '|');
-            Directory.CreateDirectory(aepArcDir);
-            Directory.CreateDirectory(aepArcDir2);
+            var bossFilesArchiveDir = IO.NormalizeDir(IO.NormalizeDir(RenderBoss.Settings.workfolder, '|') + "Finished Boss Files", '|');
+            var aeFilesArchiveDir = IO.NormalizeDir(IO.NormalizeDir(RenderBoss.Settings.workfolder, '|') + "Finished After Effects Files", '|');
+            Directory.CreateDirectory(bossFilesArchiveDir);
+            Directory.CreateDirectory(aeFilesArchiveDir);
 
-            var toMoveFile = aepArcDir + renderToArchive.getFilename(true, false);
-            var toMoveFile2 = aepArcDir2 + renderToArchive.getFilename(true, false).Replace(".jboss", ".aep");
-            var toMoveDir = toMoveFile2 + " Logs";
-
-            try
-            {
-                File.Delete(toMoveFile);
-            }
-            catch (Exception e)
-            {
-                LogError(e, "Deleting " + toMoveFile);
-            }
+            var archivedJobFile = bossFilesArchiveDir + renderToArchive.getFilename(true, false);
+            var archivedAepFile = aeFilesArchiveDir + renderToArchive.getFilename(true, false).Replace(".jboss", ".aep");
+            var toMoveDir = archivedAepFile + " Logs";
 
             try
             {
-                File.Delete(toMoveFile2);
+                File.Delete(archivedJobFile);
             }
             catch (Exception e)
             {
-                LogError(e, "Deleting " + toMoveFile2);
+                LogError(e, "Deleting " + archivedJobFile);
             }
 
             try
             {
-                File.Move(renderToArchive.filepath, toMoveFile);
+                File.Delete(archivedAepFile);
             }
             catch (Exception e)
             {
-                LogError(e, "Trying to move " + renderToArchive.filepath + " -> " + toMoveFile);
+                LogError(e, "Deleting " + archivedAepFile);
             }
 
             try
             {
-                File.Move(renderToArchive.bossInfoLocal.aepFilepath, toMoveFile2);
+                File.Move(renderToArchive.filepath, archivedJobFile);
             }
             catch (Exception e)
             {
-                LogError(e, "Trying to move " + renderToArchive.bossInfoLocal.aepFilepath + " -> " + toMoveFile2);
+                LogError(e, "Trying to move " + renderToArchive.filepath + " -> " + archivedJobFile);
+            }
+
+            try
+            {
+                File.Move(renderToArchive.bossInfoLocal.aepFilepath, archivedAepFile);
+            }
+            catch (Exception e)
+            {
+                LogError(e, "Trying to move " + renderToArchive.bossInfoLocal.aepFilepath + " -> " + archivedAepFile);
             }
 
             try

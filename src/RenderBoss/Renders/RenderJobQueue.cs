@@ -22,9 +22,9 @@ namespace RenderBoss.Renders
         private readonly JobManager manager;
         private string BossFilesChecksum = "";
         private bool updatingFromFiles = false;
-        public RenderJobQueue(JobManager dad)
+        public RenderJobQueue(JobManager manager)
         {
-            this.manager = dad;           
+            this.manager = manager;           
         }
 
         /// <summary>
@@ -100,20 +100,20 @@ namespace RenderBoss.Renders
                             result = string.Compare(rjm1, rjm2, StringComparison.Ordinal);
                             break;
                         case 3: //Date added
-                            var totalTime = rj1_.getTimeAdded();
-                            var elapsedTime = rj2_.getTimeAdded();
-                            result = totalTime.CompareTo(elapsedTime);
+                            var added1 = rj1_.getTimeAdded();
+                            var added2 = rj2_.getTimeAdded();
+                            result = added1.CompareTo(added2);
                             break;
                         case 4: //Date started
-                            var totalTime2 = rj1_.getTimeStarted();
-                            var elapsedTime2 = rj2_.getTimeStarted();
-                            result = totalTime2.CompareTo(elapsedTime2);
+                            var started1 = rj1_.getTimeStarted();
+                            var started2 = rj2_.getTimeStarted();
+                            result = started1.CompareTo(started2);
                             break;
                         case 5: //Date ended
                             {
-                                var totalTime3 = rj1_.getTimeFinished();
-                                var elapsedTime3 = rj2_.getTimeFinished();
-                                result = totalTime3.CompareTo(elapsedTime3);
+                                var finished1 = rj1_.getTimeFinished();
+                                var finished2 = rj2_.getTimeFinished();
+                                result = finished1.CompareTo(finished2);
                             }
                             break;
                         default:
