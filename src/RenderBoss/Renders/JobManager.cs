@@ -441,14 +441,12 @@ namespace RenderBoss.Renders
             RenderBoss.Jobs.monitor.setMonitorFilesEnabled(true);
             currentJob.calculateTotalPixels();
             currentJob.setTimeStarted();
-            log(string.Format("{0} - Time Started: {1} ☼ {2} Total Frames:{3} MM:{4}", new object[]
-            {
+            log(string.Format("{0} - Time Started: {1} ☼ {2} Total Frames:{3} MM:{4}",
                 currentJob.getName(),
                 currentJob.getTimeStarted().ToShortTimeString(),
                 currentJob.filepath.FilenameOnly(false),
                 currentJob.bossInfoLocal.totalFrames,
-                currentJob.FramesMM
-            }), Logger.print_renderStartInfo);
+                currentJob.FramesMM), Logger.print_renderStartInfo);
             RenderBoss.Remote.sendAction("remove cleanup:" + currentJob.getName(), null, false, true);
 
             currentJob.setStatus("Rendering");
@@ -752,8 +750,7 @@ namespace RenderBoss.Renders
                 DateTime started = item.getTimeStarted();
                 DateTime finished = item.getTimeFinished();
                 TimeSpan duration = finished - started;
-                Row row = new Row();
-                row = new Row(new string[]{
+                Row row = new Row(new string[]{
                         item.getName(),
                         item.getStatusForUI(),
                         item.bossInfoLocal?.sourceMachine,
@@ -768,14 +765,14 @@ namespace RenderBoss.Renders
                     // The first word of Status picks the cell color. If the lookup fails, only an
                     // error is logged and the default back color is kept.
                     string rawStatus = item.Status.Split(' ')[0];
-                    Color cellColor = (Color)RenderJob.ColorPerStatus[rawStatus];
+                    Color cellColor = RenderJob.ColorPerStatus[rawStatus];
                     row.cells[1].BackColor = cellColor;
                 }
                 catch (Exception ex)
                 {
                     SelfLogging.LogError(ex, "Finding Color for Cell based on RenderJob Status");
                 }
-                row.cells[1].ForeColor = QuaviBex.Tools.GetTextColor((Color)row.cells[1].BackColor);
+                row.cells[1].ForeColor = QuaviBex.Tools.GetTextColor(row.cells[1].BackColor);
                 table.addRow(row);
             }
             cachedTable = table;
@@ -834,7 +831,7 @@ namespace RenderBoss.Renders
         {
             // Char 1 and the replacement character U+FFFD are turned into spaces before the line
             // is shown and stored.
-            string printLine = newLine.Replace((char)1, ' ').Replace((char)65533, ' ');
+            string printLine = newLine.Replace('\x01', ' ').Replace('\uFFFD', ' ');
             if (threadNum > 0
                 && currentJob.FramesMM > 0)
             {                
@@ -938,8 +935,7 @@ namespace RenderBoss.Renders
             RenderBoss.ThreadManager.writeThreadNum(0);
             this.addToAMEChecker();
             this.startTimedAMECheck();
-            bool flag = askConfirmation;
-            if (flag)
+            if (askConfirmation)
             {
                 if (aeSelfStop)
                 {
@@ -968,9 +964,7 @@ namespace RenderBoss.Renders
             }
             else
             {
-                // The non-short-circuit & evaluates both sides. It is still safe here, because
-                // currentJob is only read inside the body.
-                if (currentJob != null & affectStoppedStatus)
+                if (currentJob != null && affectStoppedStatus)
                 {
                     currentJob.stopped = true;
                 }
@@ -1298,21 +1292,19 @@ namespace RenderBoss.Renders
             log("   AE Executed:" + currentJob.aeExecuted.ToString(), Logger.print_renderFinish);
             log("   Notify Errors:" + currentJob.bossInfoLocal.notifyErrors.ToString());
             log("   Notify Finished:" + currentJob.bossInfoLocal.notifyRenderDone.ToString());
-            log(string.Concat(new string[]
-            {
-                    "   Render Result: ",
-                    endOfRenderCalculation.status,
-                    " reason: ",
-                    endOfRenderCalculation.reason,
-                    "\n    Errors:",
-                    currentJob.outputAnalysis.errorsReportedByAe.ToString(),
-                    "\n    Warnings:",
-                    currentJob.linesWithWarnings.Count.ToString(),
-                    "\n    Is Last Machine:",
-                    currentJob.isLastMachineRendering.ToString(),
-                    "\n    Errors are flexible:",
-                    currentJob.softErrors.ToString()
-            }), Logger.print_renderFinish);
+            log("   Render Result: " +
+                    endOfRenderCalculation.status +
+                    " reason: " +
+                    endOfRenderCalculation.reason +
+                    "\n    Errors:" +
+                    currentJob.outputAnalysis.errorsReportedByAe.ToString() +
+                    "\n    Warnings:" +
+                    currentJob.linesWithWarnings.Count.ToString() +
+                    "\n    Is Last Machine:" +
+                    currentJob.isLastMachineRendering.ToString() +
+                    "\n    Errors are flexible:" +
+                    currentJob.softErrors.ToString(),
+                    Logger.print_renderFinish);
 
             RenderBoss.UI.setJobQueueToUpdate();
 
