@@ -327,15 +327,15 @@ namespace RenderBoss.Renders
             // one helper is adopted per exit.
             for (int i = lines.Length - 1; i >= 0; i--)
             {
-                string then = lines[i];
+                string line = lines[i];
                 // Lines shorter than 2 characters are skipped, which covers blank lines and stray
                 // line endings.
-                if (then.Length < 2)
+                if (line.Length < 2)
                 {
                     continue;
                 }
 
-                string[] parts = then.Split(';');
+                string[] parts = line.Split(';');
                 if (int.TryParse(parts[0], out int pid))
                 {
                     // A PID already linked to a tracked worker, either as its main process or its
@@ -458,7 +458,7 @@ namespace RenderBoss.Renders
 
             for (int i = 0; i < numberOfThreads; i++)
             {
-                if (renderThreads.Count > i && ((renderThreads[i] != MainTh) | (includeMainThread)))
+                if (renderThreads.Count > i && (renderThreads[i] != MainTh || includeMainThread))
                 {
                     killThread(renderThreads[i]);
                 }
@@ -801,8 +801,6 @@ namespace RenderBoss.Renders
         /// </summary>
         internal void MainThread_Exited(object sender, EventArgs e)
         {
-            Process t = (Process)sender;
-
             RenderProcess origRenderTh = null;
             try
             {
@@ -1136,7 +1134,7 @@ namespace RenderBoss.Renders
 
                         }
 
-                        log(string.Format("Thread {0} (#{1}) Alive:{2} Executed:{3}", new object[]{i, renderThreads[i].threadNumber, isAlive, aeExecuted}), Logger.print_debug_threads);
+                        log(string.Format("Thread {0} (#{1}) Alive:{2} Executed:{3}", i, renderThreads[i].threadNumber, isAlive, aeExecuted), Logger.print_debug_threads);
 
 
                         if (countThis)
@@ -1148,7 +1146,7 @@ namespace RenderBoss.Renders
                 catch (Exception)
                 { }
             }
-            logmsg = string.Format("Counted {0} threads {1}{2}(Total {3})", new object[]{count, includeRunning ? "running " : "", includeExecuted ? "where AE Executed " : "", renderThreads.Count});
+            logmsg = string.Format("Counted {0} threads {1}{2}(Total {3})", count, includeRunning ? "running " : "", includeExecuted ? "where AE Executed " : "", renderThreads.Count);
 
             // The summary is logged only when it changes, to avoid repeating the same line on
             // every count.
