@@ -26,7 +26,7 @@ namespace RenderBoss.Renders
         public const string RENDER_FILETYPE = ".jboss";
         public const string MACHINE_STATUS_FILETYPE = ".machinestatus";
         public const string OUTPUT_RESULTS_FILETYPE = ".outputResults";
-        public const string ALLMACHINES_FILEYPE = ".status";
+        public const string ALLMACHINES_FILETYPE = ".status";
         public const string TEMP_PREFIX = "_BossTMP_";
         public const string VIDEO_NEGOTIATION_FILETYPE = ".rbneg";
         public const string STATUS_Error = "Error";
@@ -201,7 +201,7 @@ namespace RenderBoss.Renders
             get
             {
                 if (_videoRQIs == null)
-                    _videoRQIs = getVideoOutputs2();
+                    _videoRQIs = getVideoOutputs();
                 return _videoRQIs;
             }
         }
@@ -220,7 +220,7 @@ namespace RenderBoss.Renders
 
         internal bool loaded = false;
         internal bool notificationSound = true; 
-        internal bool isOnlyMachineRendering = false;
+        internal bool isRenderingInOtherMachines = false;
         internal bool firstTimeLoadingInThisMachine = false;
         internal bool firstTimeLoadingInAllMachines = false;
         internal bool isLastMachineRendering = false;
@@ -435,7 +435,7 @@ namespace RenderBoss.Renders
         }
         public FileInfo statusFileAllMachines
         {
-            get => IO.GetFileInDir(this.file.Directory, this.file.Name.Replace(RENDER_FILETYPE, RenderJob.ALLMACHINES_FILEYPE));
+            get => IO.GetFileInDir(this.file.Directory, this.file.Name.Replace(RENDER_FILETYPE, RenderJob.ALLMACHINES_FILETYPE));
         }
 
         private List<RenderJobStatus> statusOtherMachines = new List<RenderJobStatus>();
@@ -1699,15 +1699,14 @@ namespace RenderBoss.Renders
                     totalVideoMillis += rqiMillisSingle;
                 }
             }
-            var tuple = new Tuple<int, int, long>(totalHeight, totalFrames, totalVideoMillis);
-            return tuple;
+            return new Tuple<int, int, long>(totalHeight, totalFrames, totalVideoMillis);
         }
 
         /// <summary>
         /// Video items are all items that do not skip existing frames. The result is cached in
         /// _videoRQIs the first time it is read.
         /// </summary>
-        private AERenderQueueItem[] getVideoOutputs2()
+        private AERenderQueueItem[] getVideoOutputs()
         {
             var list = new List<AERenderQueueItem>();
 
@@ -1997,9 +1996,9 @@ namespace RenderBoss.Renders
                     var frameInfo = toDelete[n];
                     FileInfo imgOutputFile = new FileInfo(frameInfo.filepath);
 
-                    long flenth = 0;
+                    long frameLength = 0;
                     if(imgOutputFile.Exists)
-                        flenth = imgOutputFile.Length;
+                        frameLength = imgOutputFile.Length;
 
                 try
                     {
@@ -2009,7 +2008,7 @@ namespace RenderBoss.Renders
                         {
                             result.framesDeleted.Add(frameInfo);
 
-                            log($"   Deleted frame {imgOutputFile.Name} ({flenth})", Logger.print_frameCounterDetails);
+                            log($"   Deleted frame {imgOutputFile.Name} ({frameLength})", Logger.print_frameCounterDetails);
                         }
 
                         if (deleteContainingFolder)
@@ -2024,7 +2023,7 @@ namespace RenderBoss.Renders
                                 catch (Exception e) { }
                             }
                         }
-                        catch (IOException e) { log($"   Couldn't delete frame {imgOutputFile.Name} ({flenth}) - {e.Message}", Logger.print_frameCounterDetails); }
+                        catch (IOException e) { log($"   Couldn't delete frame {imgOutputFile.Name} ({frameLength}) - {e.Message}", Logger.print_frameCounterDetails); }
                 }
             }
 
@@ -2893,8 +2892,7 @@ namespace RenderBoss.Renders
                 }
             }
 
-            string[] res = list.ToArray();
-            return res;
+            return list.ToArray();
         }
 
 
@@ -3160,7 +3158,7 @@ namespace RenderBoss.Renders
         {
             bool canChange = true;
 
-            var rend = isRendering();
+            var rendering = isRendering();
 
             // Without force, the transition table is checked. A change that does not apply to all
             // machines may also move a Pending job to any status, and a change to Pending while
@@ -3170,7 +3168,7 @@ namespace RenderBoss.Renders
                 canChange = canChangeStatusTo(newStatus);
                 if (!appliesToAllMachines)
                 {
-                    canChange = (canChange || currentStatus.status == RenderJob.STATUS_Pending) && (!rend || newStatus != RenderJob.STATUS_Pending);
+                    canChange = (canChange || currentStatus.status == RenderJob.STATUS_Pending) && (!rendering || newStatus != RenderJob.STATUS_Pending);
                 }
             }
             else
@@ -3179,7 +3177,7 @@ namespace RenderBoss.Renders
             }
 
             if (!canChange)
-                Console.WriteLine("Not Changing this file status. From " + currentStatus.status + " to " + newStatus + " - Rendering: " + rend );
+                Console.WriteLine("Not Changing this file status. From " + currentStatus.status + " to " + newStatus + " - Rendering: " + rendering );
             
             if (canChange)
             {

@@ -131,8 +131,8 @@ namespace RenderBoss.Renders
             }
 
             // This call passes true, so machine state is refreshed from files before the
-            // machine-needed check reads isOnlyMachineRendering.
-            currentRender.isOnlyMachineRendering = isRenderingInOtherMachines(true);
+            // machine-needed check reads isRenderingInOtherMachines.
+            currentRender.isRenderingInOtherMachines = isRenderingInOtherMachines(true);
 
             //Skip If not needed (OUTPUT_FILES LOCKED)
             var machineResult = precheck_isThisMachineNeeded();
@@ -389,7 +389,7 @@ namespace RenderBoss.Renders
         private QuaviBex.Result precheck_isThisMachineNeeded()
         {
             var locked = currentRender.areAllOutputsFilesLocked();
-            log("All Locked: " + locked.ToString() + "\nOther Machines Rendering: " + currentRender.isOnlyMachineRendering.ToString(), "RenderSetup");
+            log("All Locked: " + locked.ToString() + "\nOther Machines Rendering: " + currentRender.isRenderingInOtherMachines.ToString(), "RenderSetup");
 
             var machinesWorking = currentRender.getAllMachinesUsingFileByStatus("Rendering", false);
 
