@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-
 namespace RenderBoss.Renders {
     public class AEFrame {
         public AERenderQueueItem rqi;

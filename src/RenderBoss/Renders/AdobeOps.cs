@@ -77,8 +77,8 @@ namespace RenderBoss.Renders
             // KNOWN ERRORS
             for (int i = 0; i < knownErrors.GetLength(0); i++)
             {
-                string error_correct = knownErrors[i, 0];
-                if (lower.Contains(error_correct.ToLower()))
+                string knownErrorText = knownErrors[i, 0];
+                if (lower.Contains(knownErrorText.ToLower()))
                 {
                     Log("Known Error Found: " + newLine);
                     currentJob.linesWithErrors.Add(knownErrors[i, 1]);

@@ -147,28 +147,28 @@ namespace RenderBoss.Renders
             {
                 try
                 {
-                    RenderJobStatus readRrs = null;
+                    RenderJobStatus readStatus = null;
                     try
                     {
-                        readRrs = JsonConvert.DeserializeObject<RenderJobStatus>(readText);
+                        readStatus = JsonConvert.DeserializeObject<RenderJobStatus>(readText);
                     }
                     catch (Newtonsoft.Json.JsonReaderException)
                     {
                         // A second decode is tried only when the JSON reader rejects the text.
                         // readFile has already URL-decoded it once.
-                        readRrs = JsonConvert.DeserializeObject<RenderJobStatus>(TextTools.UrlDecode(readText));
+                        readStatus = JsonConvert.DeserializeObject<RenderJobStatus>(TextTools.UrlDecode(readText));
                     }
 
-                    if (readRrs != null)
+                    if (readStatus != null)
                     {
                         // The lists are public fields, not properties, so they are assigned by
                         // hand after the property copy. They are replaced by reference, not
                         // merged.
-                        Tools.CopyPropertiesT(readRrs, this);
-                        warningLines = readRrs.warningLines;
-                        errorLines = readRrs.errorLines;
-                        missingEffects = readRrs.missingEffects;
-                        missingEffectWarnings = readRrs.missingEffectWarnings;
+                        Tools.CopyPropertiesT(readStatus, this);
+                        warningLines = readStatus.warningLines;
+                        errorLines = readStatus.errorLines;
+                        missingEffects = readStatus.missingEffects;
+                        missingEffectWarnings = readStatus.missingEffectWarnings;
                     }
                 }
                 catch (Exception)
@@ -328,8 +328,6 @@ namespace RenderBoss.Renders
         /// </summary>
         public void read(bool force)
         {
-            var __ = parent;
-
             string machineRead = null;
             // Takes the machine name from a path like "job.PC1.machinestatus", which gives "PC1".
             // It stays null for other file types or when nothing follows the dot.
@@ -365,7 +363,7 @@ namespace RenderBoss.Renders
             LogDebug($"Reading {fileInfo.Length} chars in {fileInfo.Name}");
             var lastFileWriteTime = fileInfo.LastWriteTime;
             string readText = "";
-            RenderJobStatus readRrs = null;
+            RenderJobStatus readStatus = null;
 
             string[] readmethods = new string[] 
             {
@@ -406,7 +404,7 @@ namespace RenderBoss.Renders
                         {
                             try
                             {
-                                readRrs = JsonConvert.DeserializeObject<RenderJobStatus>(textToRead);
+                                readStatus = JsonConvert.DeserializeObject<RenderJobStatus>(textToRead);
                                 if (jj > 0 || ii > 0)
                                 {
                                     SelfLogging.Log($"Read Status JSON ({readmethods[jj]}, attempt {ii+1})");
@@ -422,7 +420,7 @@ namespace RenderBoss.Renders
                         }
                     }
                 }
-                if (readRrs != null) { break;  }
+                if (readStatus != null) { break;  }
                 Thread.Sleep(new Random().Next(20, 100));
             }
 
@@ -433,10 +431,10 @@ namespace RenderBoss.Renders
                 return;
             }
 
-            LogDebug($"   Read. JSON is valid: {readRrs != null} | {fileInfo.Name}");
-            if (readRrs != null)
+            LogDebug($"   Read. JSON is valid: {readStatus != null} | {fileInfo.Name}");
+            if (readStatus != null)
             {
-                Tools.CopyPropertiesT(readRrs, this);
+                Tools.CopyPropertiesT(readStatus, this);
             }
             else
             {
@@ -492,13 +490,13 @@ namespace RenderBoss.Renders
         /// </summary>
         public string getStatusForUI()
         {
-            string tempSet = status;
+            string statusText = status;
             if (!String.IsNullOrEmpty(reason))
             {
-                tempSet = tempSet + " - " + reason;
+                statusText = statusText + " - " + reason;
             }
 
-            return tempSet;
+            return statusText;
         }
     }
 }

@@ -374,10 +374,10 @@ namespace RenderBoss.Renders
                 this.averageFrameFileSize = (toAdd.averageFrameFileSize * toAdd.averageSamples + this.averageFrameFileSize * this.averageSamples) / newAVGSamples;
                 this.averageSamples = newAVGSamples;
             }
-            foreach(var rqi in toAdd.videosMissing)
+            foreach(var video in toAdd.videosMissing)
             {
-                if(!this.videosMissing.Contains(rqi))
-                    this.videosMissing.Add(rqi);
+                if(!this.videosMissing.Contains(video))
+                    this.videosMissing.Add(video);
             }
         }
 

@@ -1,5 +1,3 @@
-using AppKit;
-
 namespace RenderBoss.Renders
 {
   /// <summary>
