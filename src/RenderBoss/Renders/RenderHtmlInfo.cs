@@ -523,7 +523,7 @@ namespace RenderBoss.Renders
 
             // Assets and fonts
 
-            string[] allFilesNeeded = rqi?.matchingFramesRqi?.filesNeeded ?? null;
+            string[] allFilesNeeded = rqi?.matchingFramesRqi?.filesNeeded;
             // If multimachinifying, what effects are needed for a temp frame may be different from those used 
             // in the final frame sequence (i.e. MOV): instead of relying on matchingFramesRqi, we'll use who's on this RQI:
             if (job.bossInfoLocal.multimachinifyOnRender)

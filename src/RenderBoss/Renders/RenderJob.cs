@@ -599,7 +599,7 @@ namespace RenderBoss.Renders
 
             // A non-short-circuit AND; both sides are plain bools, so the result is the same as
             // with &&.
-            if (loaded & skipIfAlreadyLoaded)
+            if (loaded && skipIfAlreadyLoaded)
                 return;
 
             if (!File.Exists(this.filepath))
@@ -1040,19 +1040,19 @@ namespace RenderBoss.Renders
                 // If there is no list for the exact AE version, only the major version is kept and
                 // a wildcard is added. For example, "17.5.1" becomes "17*"; a version with no dot
                 // becomes "*".
-                string v = "*";
+                string majorVersion = "*";
                 int dotIndex = bossInfoLocal.aeVersion.IndexOf('.');
                 if(dotIndex != -1)
                 {
-                    v = bossInfoLocal.aeVersion.Substring(0, dotIndex) + "*";
+                    majorVersion = bossInfoLocal.aeVersion.Substring(0, dotIndex) + "*";
                 }
-                currentEffects = AdobeTools.GetAEEffectsList(v);
+                currentEffects = AdobeTools.GetAEEffectsList(majorVersion);
 
-                if (currentEffects == null & updateIfNecessary)
+                if (currentEffects == null && updateIfNecessary)
                 {
                     log("Refreshing AE Effects list because not found for AE Version " + bossInfoLocal.aeVersion);
                     AdobeTools.UpdateEffectsListAE();
-                    currentEffects = AdobeTools.GetAEEffectsList(v);
+                    currentEffects = AdobeTools.GetAEEffectsList(majorVersion);
                 }
                 
             }
@@ -1860,7 +1860,7 @@ namespace RenderBoss.Renders
                     var file = IO.UriToLocalPath(output.filepath);
                     var isSplitVideoShot = file.Contains("[#");
                         //if output is match for multimachinified frames
-                        if (rqi.matchingFramesRqi != null | bossInfoLocal.multimachinifyOnRender)
+                        if (rqi.matchingFramesRqi != null || bossInfoLocal.multimachinifyOnRender)
                     {
                     
 
@@ -1940,7 +1940,7 @@ namespace RenderBoss.Renders
 
                             FileInfo imgOutputFile = new FileInfo(outputFile);
 
-                            if (deleteMMFrames && (!isSplitVideoShot | deleteOutputFrames))
+                            if (deleteMMFrames && (!isSplitVideoShot || deleteOutputFrames))
                             {
                                 toDelete.Add(frameInfo);
                             }
@@ -3113,7 +3113,7 @@ namespace RenderBoss.Renders
             // or afterfx.com is missing next to it.
             bool aeFolderInvalid = !originalInfo.Exists || !originalInfo.Directory.Exists || !originalInfoAfterFx.Exists;
 
-            if (aeFolderInvalid | forceAeVersionPath)
+            if (aeFolderInvalid || forceAeVersionPath)
             {
                 var infoOfflinePath = $"Original AE EXE: {this.bossInfoLocal.aeExe}<br>Exists: {originalInfo.Exists}<br>afterfx exists: {originalInfoAfterFx.Exists}<br>Folder Exists: {originalInfo.Directory.Exists}<br>";
                 var infoOfflinePathLocal = this.bossInfoLocal.aeExe;
