@@ -1,11 +1,3 @@
-using QuaviBex;
-using Newtonsoft.Json;
-using RestSharp;
-using System.Net;
-using System.Net.WebSockets;
-using System.Windows.Forms;
-using WebUtility = SoftwareKobo.Net.WebUtility;
-
 namespace RenderBoss
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Management;
 using Newtonsoft.Json;
 using Foundation;
 using AppKit;
-using SoftwareKobo.Net.WebUtility;
 using QuaviBex;
 using RenderBoss;
 using RenderBoss.Renders;

@@ -1,7 +1,5 @@
 // Stand-in for macOS's frameworks (Xamarin.Mac's System.nfloat, CoreGraphics, WebKit, AVFoundation
 // and ObjCRuntime), which these machines lack. Nothing is drawn or played: what would be is printed.
-// It also holds the namespace SoftwareKobo.Net.WebUtility, which the program imports and uses
-// nothing from, and which no registry serves.
 using System;
 using Foundation;
 
@@ -101,13 +99,6 @@ namespace AVFoundation
 namespace ObjCRuntime
 {
 	public static class Runtime
-	{
-	}
-}
-
-namespace SoftwareKobo.Net.WebUtility
-{
-	public static class WebUtility
 	{
 	}
 }
