@@ -840,7 +840,7 @@ namespace RenderBoss
 				int yLegendHeight = 10;
 				int normalBarWidth = 0;
 				int normalBarHeight = 0;
-				int identif刻度 = 0;
+				int scaleValue = 0;
 				// The y legend widens with the number of digits in the largest speed so the labels
 				// are not clipped.
 				if (maxChartPoint > 999999)
@@ -873,10 +873,10 @@ namespace RenderBoss
 				int count = performanceHistoryChartPoints.Count;
 				CGPoint connectFrom = START_POINT;
 
-				int deltaD = 1;
-				int d = 5;
-				int nliD = 20;
-				int sliD = 15;
+				int threadLabelSide = 1;
+				int threadLabelGap = 5;
+				int threadLabelWidth = 20;
+				int threadLabelHeight = 15;
 
 				NSFont scaleFont = OutputLabel.Font.GetFont(9);
 
@@ -915,7 +915,7 @@ namespace RenderBoss
 
 					int yLabelXAdjusted = yLegendHeight + 1;
 					NSTextAlignment alignment = NSTextAlignment.Center;
-					identif刻度 = minFrame + (int)(i * offsetValueDelta);
+					scaleValue = minFrame + (int)(i * offsetValueDelta);
 
 					if (i == performanceHistoryChartScaleStepCountX)
 					{
@@ -929,7 +929,7 @@ namespace RenderBoss
 					{
 						ChartBar bar = perfHistoryScaleLabelsX[i];
 						bar.bar.SetFrameOrigin(new CGPoint(xOffset, normalBarHeight));
-						bar.yLabel.StringValue = identif刻度.ToString();
+						bar.yLabel.StringValue = scaleValue.ToString();
 						bar.yLabel.Alignment = alignment;
 						bar.yLabel.SetFrameOrigin(new CGPoint((float)normalBarWidth, (float)yLabelXAdjusted));
 
@@ -952,7 +952,7 @@ namespace RenderBoss
 						BarItem = GetItemForGraph(normalBar, chartScaleColor);
 
 						CGRect labelFrame = new CGRect((float)normalBarWidth, (float)yLabelXAdjusted, (float)yLegendWidth, (float)yLegendHeight);
-						label = GetTransparentLabel(labelFrame, identif刻度.ToString(), alignment);
+						label = GetTransparentLabel(labelFrame, scaleValue.ToString(), alignment);
 						label.Font = scaleFont;
 
 						ChartBar bar = new ChartBar
@@ -984,7 +984,7 @@ namespace RenderBoss
 				{
 					int yPos = (int)(heightAvailable + i * yOffsetDelta);
 					int yLeftLabelYPos = yPos - yLegendHeight / 2;
-					identif刻度 = minChartPoint + i * yValueDelta; // scale (ms)
+					scaleValue = minChartPoint + i * yValueDelta; // scale (ms)
 
 					if (i == performanceHistoryChartScaleStepCountY)
 					{
@@ -992,7 +992,7 @@ namespace RenderBoss
 						yLeftLabelYPos -= yLegendHeight / 3;
 					}
 
-					string labelText = identif刻度.ToString();
+					string labelText = scaleValue.ToString();
 
 					if (i < perfHistoryScaleLabelsY.Count)
 					{
@@ -1035,8 +1035,8 @@ namespace RenderBoss
 
 				float sampleWidth = width;
 
-				float identifyWidth = (float)(sampleWidth / (float)count);
-				float identifyWidth2 = (float)sampleWidth / performanceHistoryChartPoints.Count;
+				float pointWidth = sampleWidth / count;
+				float pointSpacing = sampleWidth / performanceHistoryChartPoints.Count;
 				int countThreshold = 1;
 				// Thinning starts only when there are more than two points per pixel. Example:
 				// 1000 points across 300 pixels gives countThreshold (int)(1000/300) = 3, so every
@@ -1048,7 +1048,7 @@ namespace RenderBoss
 				for (int i = 0; i < performanceHistoryChartPoints.Count; i+=countThreshold)
                 {
 					LinePoint lp = performanceHistoryChartPoints[i];
-					normalBarWidth = (int)(i * identifyWidth2 + widthAvailable);
+					normalBarWidth = (int)(i * pointSpacing + widthAvailable);
 					// The y position runs from minChartPoint, where the y labels start, to
 					// yScaleMax, which is maxChartPoint: the largest speed truncated to an int plus
 					// one, so the highest point stays just below the top. Example: speeds 10 to
@@ -1056,7 +1056,7 @@ namespace RenderBoss
 					// the bottom padding.
 					normalBarHeight = (int)((lp.speed - minChartPoint) * height / (yScaleMax - minChartPoint) + heightAvailable);
 
-					CGRect lpFrame = new CGRect(normalBarWidth, normalBarHeight, identifyWidth, 1);
+					CGRect lpFrame = new CGRect(normalBarWidth, normalBarHeight, pointWidth, 1);
 
 					bool isMainLineNew = true;
 					bool isConnectLineNew = true;
@@ -1107,28 +1107,28 @@ namespace RenderBoss
 
 					if (lp.isThreadChange)
 					{
-						lp.mainLine.SetFrameSize(new CGSize(identifyWidth, 5));
+						lp.mainLine.SetFrameSize(new CGSize(pointWidth, 5));
 						lp.mainLine.BackgroundColor = NSColor.Orange;
 
 
 						// Thread-count labels alternate above and below the line so neighbouring
 						// change markers do not overlap. Near the bottom the label is forced
 						// above, and near the top it is forced below.
-						if (normalBarHeight < sliD)
+						if (normalBarHeight < threadLabelHeight)
 						{
-							deltaD = 1;
+							threadLabelSide = 1;
 						}
-						if (normalBarHeight > height - sliD * 2)
+						if (normalBarHeight > height - threadLabelHeight * 2)
 						{
-							deltaD = -1;
+							threadLabelSide = -1;
 						}
 
-						int sliDHeight = deltaD * d;
-						// A label placed below must also be shifted down by its own height (sliD)
-						// so that its top edge, not its bottom, sits d pixels under the line.
-						if (deltaD < 0) sliDHeight -= sliD;
+						int threadLabelOffset = threadLabelSide * threadLabelGap;
+						// A label placed below must also be shifted down by its own height (threadLabelHeight)
+						// so that its top edge, not its bottom, sits threadLabelGap pixels under the line.
+						if (threadLabelSide < 0) threadLabelOffset -= threadLabelHeight;
 
-						lpFrame = new CGRect((float)normalBarWidth, (float)(normalBarHeight + sliDHeight), Math.Max(identifyWidth, (float)nliD), (float)sliD);
+						lpFrame = new CGRect((float)normalBarWidth, (float)(normalBarHeight + threadLabelOffset), Math.Max(pointWidth, (float)threadLabelWidth), (float)threadLabelHeight);
 
 						if (lp.xLabel == null)
                         {
@@ -1143,9 +1143,9 @@ namespace RenderBoss
 							lp.xLabel.StringValue = lp.threadCount.ToString();
                         }
 						
-						deltaD *= -1;
+						threadLabelSide *= -1;
 					}
-					connectFrom = new CGPoint(normalBarWidth + identifyWidth, normalBarHeight);
+					connectFrom = new CGPoint(normalBarWidth + pointWidth, normalBarHeight);
 
 					// LinePoint is a struct, so the views assigned to lp live only in this copy.
 					// Writing it back into the list keeps them for the next redraw and for
@@ -1381,10 +1381,7 @@ namespace RenderBoss
 		{
 			try
 			{
-                NSMenuItem mi1 = this.JobContext_OpenRenderedFileMenu;
-                NSMenuItem mi2 = this.JobContext_OpenOutputFolderMenu;
-                NSMenuItem mi3 = this.JobContext_RevealProjectFile;
-				var dict = RenderBossUI.GetOpenRenderMenus(mi1, mi2, mi3);
+				var dict = RenderBossUI.GetOpenRenderMenus(this.JobContext_OpenRenderedFileMenu, this.JobContext_OpenOutputFolderMenu, this.JobContext_RevealProjectFile);
 
 				foreach (var kvp in dict)
 				{
