@@ -99,17 +99,17 @@ namespace RenderBoss
                         return;
                     }
 
-                    DirectoryInfo nodesDir = GetRenderJobsDir();
+                    DirectoryInfo jobsDir = GetRenderJobsDir();
 
                     // Status files are kept only for jobs that still have a .jboss file. For
                     // "A.jboss" the kept names match "A*.machinestatus" and "A*.status". Every
                     // other file with those extensions is deleted.
-                    FileInfo[] bossFiles = nodesDir.GetFiles("*.jboss");
+                    FileInfo[] bossFiles = jobsDir.GetFiles("*.jboss");
                     List<string> excludeFiles = new List<string>();
                     foreach (var file in bossFiles)
                     {
-                        excludeFiles.AddRange(Directory.GetFiles(nodesDir.FullName, file.Name.Replace(".jboss", "*.machinestatus")));
-                        excludeFiles.AddRange(Directory.GetFiles(nodesDir.FullName, file.Name.Replace(".jboss", "*.status")));
+                        excludeFiles.AddRange(Directory.GetFiles(jobsDir.FullName, file.Name.Replace(".jboss", "*.machinestatus")));
+                        excludeFiles.AddRange(Directory.GetFiles(jobsDir.FullName, file.Name.Replace(".jboss", "*.status")));
                     }
 
                     string[] oldFileExtensions = new string[2] { ".status", ".machinestatus" };
@@ -118,7 +118,7 @@ namespace RenderBoss
 
                     foreach (string extension in oldFileExtensions)
                     {
-                        foreach (string statusFile in Directory.GetFiles(nodesDir.FullName, "*" + extension))
+                        foreach (string statusFile in Directory.GetFiles(jobsDir.FullName, "*" + extension))
                         {
                             if (!excludeFiles.Contains(statusFile))
                             {
@@ -575,13 +575,13 @@ namespace RenderBoss
             List<string> data = new List<string>();
             foreach(DirectoryInfo di in allWorkFolders)
             {
-                // boom keeps "invalid path" only when reading FullName itself throws, for example
+                // folderPath keeps "invalid path" only when reading FullName itself throws, for example
                 // when a folder is null. ValidateFolder would report that case as "Folder is not
                 // set".
-                string boom = "invalid path";
+                string folderPath = "invalid path";
                 try
                 {
-                    boom = di.FullName;
+                    folderPath = di.FullName;
                     var cur = ValidateFolder(di);
                     if (!cur.result)
                     {
@@ -594,10 +594,10 @@ namespace RenderBoss
                 }
                 catch (UnauthorizedAccessException UAEx)
                 {
-                    LogError(UAEx, "No access to " + boom,true);
+                    LogError(UAEx, "No access to " + folderPath,true);
                     r.reason = "No read and write permissions in Work Folder.";
                     r.result = false;
-                    data.Add("Error '" + boom + "' - " + UAEx.Message);
+                    data.Add("Error '" + folderPath + "' - " + UAEx.Message);
                     // A permission error stops the scan at the first folder that fails. Other
                     // exceptions mark the result as failed, and the remaining folders are still
                     // checked so all problems get collected.
@@ -605,9 +605,9 @@ namespace RenderBoss
                 }
                 catch (Exception e)
                 {
-                    LogError(e, "Validating " + boom,true);
+                    LogError(e, "Validating " + folderPath,true);
                     r.result = false;
-                    data.Add("Error '" + boom + "' - " + e.Message);
+                    data.Add("Error '" + folderPath + "' - " + e.Message);
                 }
             }
 
@@ -680,18 +680,18 @@ namespace RenderBoss
             if (!Settings.watchWorkFolder) return false;
             if (AlreadyNotifiedAboutWorkFolderError) return false;
 
-            string t = "Work Folder is invalid.";
+            string message = "Work Folder is invalid.";
             try
             {
                 // A path starting with \\ is treated as a UNC network share, which selects the
                 // network hint. A null workfolder throws here and only the generic text is used.
                 if ( Settings.workfolder.StartsWith(@"\\")) // Is Network ?
                 {
-                    t += " Make sure you have network access.";
+                    message += " Make sure you have network access.";
                 }
                 else
                 {
-                    t += " Check Folder Permissions.";
+                    message += " Check Folder Permissions.";
                 }
                 
             } catch(NullReferenceException NRE) { log.add("Work Folder is null"); }
@@ -699,8 +699,8 @@ namespace RenderBoss
             // The flag is set after ToggleAutoStart. That call may reach code that calls this
             // method again, and at that point watchWorkFolder is already false, so it returns
             // early.
-            ToggleAutoStart(false, ("Paused. " + t).Trim());
-            UI.trayMessage(t, Info.Name + " stopped", NSAlertStyle.Critical, 15000);
+            ToggleAutoStart(false, ("Paused. " + message).Trim());
+            UI.trayMessage(message, Info.Name + " stopped", NSAlertStyle.Critical, 15000);
             AlreadyNotifiedAboutWorkFolderError = true;
             
             AutoReporting.ReportWorkFolderIssue("Invalid Work Folder - StopBecauseInvalidWorkFolderLocation()");
@@ -1375,27 +1375,27 @@ namespace RenderBoss
             }
             else
             {
-                string b = string.Empty;
+                string trayText = string.Empty;
                 string msg = string.Empty;
                 
                 msg = string.Format("Deleted {0} frames", fcr.framesDeleted.Count);
 
                 if (jobList.Length == 1)
                 {
-                    b = msg + " from '" + jobList[0].getName() + "'";
+                    trayText = msg + " from '" + jobList[0].getName() + "'";
                 }
                 else
                 {
                     msg = string.Format("{0} from {1} jobs.",msg, jobList.Length);
-                    b = msg;
+                    trayText = msg;
                 }
 
-                b += string.Format("\nTotal Frames in render{0}: {1}\nTotal Frames Found: {2}\nUnfinished Frames Found: {3}\nTotal Frames Deleted: {4}",
+                trayText += string.Format("\nTotal Frames in render{0}: {1}\nTotal Frames Found: {2}\nUnfinished Frames Found: {3}\nTotal Frames Deleted: {4}",
                    jobList.Length != 1 ? "s" : "",
                     fcr.totalFrames, fcr.framesFound, fcr.framesUnfinished.Count, fcr.framesDeleted.Count);
                 
                 UI.setStatusLabel(msg, false, true, 5);
-                UI.trayMessage(b, Info.Name, NSAlertStyle.Informational);
+                UI.trayMessage(trayText, Info.Name, NSAlertStyle.Informational);
             }
         }
 
@@ -1563,14 +1563,14 @@ namespace RenderBoss
                 // The loading page stays up for at least 500 ms to avoid a flicker. For example,
                 // if building the HTML took 120 ms, the thread sleeps a further 380 ms.
                 long millisecondsShowingLoading = 500;
-                Stopwatch sw2 = Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
 
                 RenderHtmlInfo h = new RenderHtmlInfo(job);
                 info = h.GetHtmlForInfoWindow();
                 // When alwaysShow is true, empty HTML is shown as it is. When it is false, an
                 // error page replaces it.
                 if (string.IsNullOrWhiteSpace(info) && !alwaysShow) info = RenderHtmlInfo.GetHtml("<h3>Error</h3>");
-                long millisecondsElapsed = sw2.ElapsedMilliseconds;
+                long millisecondsElapsed = sw.ElapsedMilliseconds;
                 Log("Got HTML Info in " + millisecondsElapsed + " millis");
 
                 if (millisecondsElapsed < millisecondsShowingLoading)

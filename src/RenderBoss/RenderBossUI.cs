@@ -375,8 +375,7 @@ namespace RenderBoss
         {
             if (text == null)
             {
-                var TM = RenderBoss.ThreadManager;
-                text = TM?.getThreadNotice();
+                text = RenderBoss.ThreadManager?.getThreadNotice();
             }
             try
             {
@@ -598,7 +597,7 @@ namespace RenderBoss
         {
             try
             {
-                var cpuFree = PerformanceData.GetCpuUsage();
+                var cpuUsage = PerformanceData.GetCpuUsage();
                 var ramFree = PerformanceData.GetFreeRam();
                 var gpuVramFree = PerformanceData.GetGpuFreeRam();
 
@@ -616,10 +615,10 @@ namespace RenderBoss
                 else
                     ram = QuaviBex.Tools.MegabytesToHumanReadable((long)ramFree);
 
-                if (cpuFree == 0)
+                if (cpuUsage == 0)
                     cpu = "";
                 else
-                    cpu = ((int)cpuFree).ToString() + "%";
+                    cpu = ((int)cpuUsage).ToString() + "%";
 
                 // A negative VRAM value means GPU monitoring is unavailable. The notice about it
                 // is shown only once per instance, because gpuNoticeGiven is set here.
