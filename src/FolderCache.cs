@@ -119,18 +119,18 @@ public class FolderCache
             
             // FileShare.ReadWrite lets the file be read while another writer has it open.
             FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            StreamReader str = new StreamReader(fs);
+            StreamReader reader = new StreamReader(fs);
             
-            while (!str.EndOfStream)
+            while (!reader.EndOfStream)
             {            
-                if (str.ReadLine().Equals(folder, StringComparison.OrdinalIgnoreCase))
+                if (reader.ReadLine().Equals(folder, StringComparison.OrdinalIgnoreCase))
                 {
-                    try { str.Close(); fs.Close(); return true; } 
+                    try { reader.Close(); fs.Close(); return true; } 
                     catch(Exception ex) { RenderBoss.Logger.LogError(ex, "Closing reader and FS in FolderCache.Exists (1)"); }                
                 }
             }
             
-            try { str.Close(); fs.Close(); } 
+            try { reader.Close(); fs.Close(); } 
             catch(Exception ex) { RenderBoss.Logger.LogError(ex, "Closing reader and fs in FolderCache.Exists (2)"); }
         }
         else

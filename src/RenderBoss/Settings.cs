@@ -260,16 +260,16 @@ namespace RenderBoss {
                             // A decrypted payload that contains '>' already looks like
                             // "NAME>value" lines, so it is used directly and the base64 attempts
                             // are skipped.
-                            var isLikely1082 = false;
+                            var isOldLineFormat = false;
                             string decrypted = Decrypt(decoded);
                             if (decrypted != null) {
                                 if (decrypted.Contains(">")) {
                                     decoded = decrypted;
                                     log.add("Encoding: Version 1.0.3.81 and below");
-                                    isLikely1082 = true;
+                                    isOldLineFormat = true;
                                 }
                             }
-                            if(!isLikely1082) {
+                            if(!isOldLineFormat) {
                                 log.add("Encoding: Version 1.1.0.x and below");
                                 // The candidates are tried in order, and the first one that is not
                                 // null wins. If all three are null, decoded keeps the JWT result.

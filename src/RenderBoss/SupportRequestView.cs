@@ -92,7 +92,7 @@ namespace RenderBoss
                 // s, then awaits the upload. Controls are touched only through InvokeOnMainThread.
                 // The field values are read before the thread starts, because the window may be
                 // minimized or closed while the thread runs.
-                Thread sadd = new Thread(new ThreadStart(async () => {
+                Thread sendThread = new Thread(new ThreadStart(async () => {
 
                     while (support.filesReady == false)
                     {
@@ -135,7 +135,7 @@ namespace RenderBoss
 
                 }));
 
-                sadd.Start();
+                sendThread.Start();
 
 
             }
