@@ -52,8 +52,7 @@ namespace RenderBoss {
 		return result;
 		}
 		System.IO.DirectoryInfo GetUpdateDir(){
-		System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(IO.FileInFolder(System.IO.Path.GetTempPath(), "Render Boss Updates\\"));
-		return dir;
+		return new System.IO.DirectoryInfo(IO.FileInFolder(System.IO.Path.GetTempPath(), "Render Boss Updates\\"));
 		}
 
 		internal UpdateResult checkKPUpdatesAzure(bool isCustomVersion = false, string releaseTrack = null) {
@@ -76,8 +75,7 @@ namespace RenderBoss {
 		if (string.IsNullOrWhiteSpace(s)) { return new UpdateResult() {allowed = false, reason = "No response from server. You can try the Downloads link from the Help menu."}; }
 		if (s.StartsWith("::")) { return new UpdateResult() {allowed = false, reason = s.Replace(":::", "").Trim()}; }
 		try {
-			UpdateResult result = JsonConvert.DeserializeObject<UpdateResult>(s);
-			return result;
+			return JsonConvert.DeserializeObject<UpdateResult>(s);
 		} catch (Exception ex) { return new UpdateResult() {allowed = false, reason = "EXCEPTION " + ex.GetType() + ": Couldn't parse response: " + ex.Message}; }
 		}
 
