@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 
 namespace RenderBoss
 {
@@ -103,7 +102,7 @@ namespace RenderBoss
                         machine1 = newlist[k + 1];
                         machine2 = newlist[k];
                     }
-                    int compered = 0;
+                    int compared = 0;
                     try
                     {
                         switch (valueToSortFor)
@@ -111,29 +110,29 @@ namespace RenderBoss
                             case 1:
                                 string status1 = machine1.getMachineStatus();
                                 string status2 = machine2.getMachineStatus();
-                                compered = String.Compare(status1, status2, StringComparison.OrdinalIgnoreCase);
+                                compared = String.Compare(status1, status2, StringComparison.OrdinalIgnoreCase);
                                 break;
                             case 2:
-                                string statuse1 = machine1.currentRender?.getName();
-                                string statuse2 = machine2.currentRender?.getName();
+                                string render1 = machine1.currentRender?.getName();
+                                string render2 = machine2.currentRender?.getName();
                                 // A machine with no current render yields a null name, which
                                 // String.Compare places before any non-null name.
-                                compered = String.Compare(statuse1, statuse2, StringComparison.OrdinalIgnoreCase);
+                                compared = String.Compare(render1, render2, StringComparison.OrdinalIgnoreCase);
                                 break;
                             case 3:
                                 int p1 = machine1.VideoRenderPolicy;
                                 int p2 = machine2.VideoRenderPolicy;
-                                compered = p1.CompareTo(p2);
+                                compared = p1.CompareTo(p2);
                                 break;
                             case 4:
                                 string v1 = machine1.AppVersion;
                                 string v2 = machine2.AppVersion;
-                                compered = Versioning.CompareVersions(v1, v2);
+                                compared = Versioning.CompareVersions(v1, v2);
                                 break;
                         }
                         // A pair out of order for the direction moves the later machine in front;
                         // any positive value from the comparer counts.
-                        if (compered > 0)
+                        if (compared > 0)
                         {
                             RenderMachine temp = machine2;
                             if (!ascendent)
@@ -200,20 +199,20 @@ namespace RenderBoss
             // Output from this run's logger channel is turned off so routine file reads do not
             // flood the console.
             Logger.setPrintChannel(machineFileUpdateTracker.channel, false);
-            DirectoryInfo sdir = RenderBoss.GetMachinesDir();
-            if (sdir == null)
+            DirectoryInfo machinesDir = RenderBoss.GetMachinesDir();
+            if (machinesDir == null)
             {
                 return;
             }
-            if (!sdir.Exists)
+            if (!machinesDir.Exists)
             {
                 return;
             }
             try
             {
                 List<FileInfo> sheets = new List<FileInfo>();
-                sheets.AddRange(sdir.GetFiles($"*{MACHINE_FILETYPE}"));
-                sheets.AddRange(sdir.GetFiles($"*{JSON_MACHINE_FILETYPE}"));
+                sheets.AddRange(machinesDir.GetFiles($"*{MACHINE_FILETYPE}"));
+                sheets.AddRange(machinesDir.GetFiles($"*{JSON_MACHINE_FILETYPE}"));
                 List<RenderMachine> machinesProcessed = new List<RenderMachine>();
                 // Files are handled in last-write order, and each machine is merged only once per
                 // pass through machinesProcessed.
