@@ -117,7 +117,7 @@ namespace RenderBoss {
 		}
 		int getDirection(FrameGroupStats threadGroup) {return getDirection(threadGroup.isFasterThanPrevious, threadGroup.isFasterThanNext);}
 		int getDirection(bool fasterThanPrev, bool fasterThanNext) {
-		if (fasterThanPrev & fasterThanNext) return 0;
+		if (fasterThanPrev && fasterThanNext) return 0;
 		if (fasterThanPrev) return 1;
 		return -1;
 		}
@@ -175,8 +175,7 @@ namespace RenderBoss {
 			Log($" Threads: {fgs.id} Millis:{fgs.lastSample.AverageMillisPerFramePerLocalThread}  Direction:{fgs.trendingDirection}  Faster than (previous, next): {fgs.isFasterThanPrevious.ToString().ToUpper()}, {fgs.isFasterThanNext.ToString().ToUpper()}");
 
 		//Load into return type
-		ThreadCountResults result = new ThreadCountResults() {fastestThreadCount = fastestThreadCount, lastEntry = lastEntry, validTestedThreadCounts = validTestedThreadCounts};
-		return result;
+		return new ThreadCountResults() {fastestThreadCount = fastestThreadCount, lastEntry = lastEntry, validTestedThreadCounts = validTestedThreadCounts};
 		}
 
 		bool calculateCanChangeThreads(FrameTelemetrySnapshot snap, FrameGroupStats threadCountStats, long theoreticalMillisPerVideoFrame){

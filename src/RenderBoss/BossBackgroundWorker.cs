@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 
 using QuaviBex;
 
@@ -478,7 +477,7 @@ namespace RenderBoss
 			bool firstSecond = masterLoopSeconds == 1;
 
 			// NODE FILES  (every 12 seconds || first second)
-			if ((masterLoopSeconds % 12 == 0) | firstSecond)
+			if ((masterLoopSeconds % 12 == 0) || firstSecond)
 			{
 				try
 				{
@@ -531,13 +530,11 @@ namespace RenderBoss
 				}
 				catch (Exception caughtEx)
 				{
-					UnauthorizedAccessException uae = new UnauthorizedAccessException();
-
 					// This is an exact type comparison, so subclasses of
 					// UnauthorizedAccessException take the generic log path. Either way, any
 					// failure while reading the machines folder stops the worker through
 					// StopBecauseInvalidWorkFolderLocation.
-					if (caughtEx.GetType() == uae.GetType())
+					if (caughtEx.GetType() == typeof(UnauthorizedAccessException))
 					{
 						RenderBoss.NotifyAboutAccessError(caughtEx, "loop_updateRenderMachines");
 					}
