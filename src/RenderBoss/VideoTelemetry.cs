@@ -117,9 +117,9 @@ namespace RenderBoss
                 if (isHeadMachine)
                 {
                     log($"Calculating Video Distribution ({rendStatus.Count} Machines rendering same file)");
-                    foreach (Renders.RenderJobStatus iii in rendStatus)
+                    foreach (Renders.RenderJobStatus machineStatus in rendStatus)
                     {
-                        log("     -" + iii.machineName);
+                        log("     -" + machineStatus.machineName);
                     }
                     // get minimum policy
                     int videoPolicy = 1;
@@ -282,13 +282,13 @@ namespace RenderBoss
 
 
                     log("   Results: ");
-                    List<string> neg = new List<string>();
+                    List<string> negotiationLines = new List<string>();
                     for (int i = 0; i < totalFrames.Length; i++)
                     {
                         string msg = (i + 1) + ". " + rendStatus[i].machineName;
                         // Each distribution-file line is "machine;share;". Readers take pair[1]
                         // after splitting on ';'.
-                        neg.Add(rendStatus[i].machineName + ";" + thisMachinePairs[i] + ";");
+                        negotiationLines.Add(rendStatus[i].machineName + ";" + thisMachinePairs[i] + ";");
                         if (RenderBoss.thisMachine.IsSameMachine(rendStatus[i].machineName)) {
                             thisInd = i;
                             msg = msg + "*";
@@ -304,7 +304,7 @@ namespace RenderBoss
 
                     string originalHash = resultsHash;
 
-                    allResults = neg.ToArray();
+                    allResults = negotiationLines.ToArray();
                     string newHash = resultsHash;
 
                     // The file is rewritten, and a renegotiation sent, only when the assignment
@@ -317,7 +317,7 @@ namespace RenderBoss
                         try
                         {
                             log("Writing neg file for other machines.");
-                            writeFile(neg.ToArray());
+                            writeFile(negotiationLines.ToArray());
                         }
                         catch (Exception ex)
                         {
@@ -815,8 +815,8 @@ namespace RenderBoss
                         else
                         {
                             int inv = 1 - i; // Index of value that is already there.
-                            long first = Math.Abs((long)Px - (long)pixelsLeftAndRight[i]);
-                            long second = Math.Abs((long)Px - (long)pair.Key);
+                            long first = Math.Abs(Px - pixelsLeftAndRight[i]);
+                            long second = Math.Abs(Px - pair.Key);
                             if (pixelsLeftAndRight[inv] != 0 && pixelsLeftAndRight[inv] != pair.Key && second < first)
                             {
                                 pixelsLeftAndRight[i] = pixelsLeftAndRight[inv];
