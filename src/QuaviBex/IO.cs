@@ -181,8 +181,8 @@ namespace QuaviBex {
 
 			if(target == GetThisOS() && source == GetThisOS()) {
 				try {
-					FileInfo pi = new FileInfo(sourcePath);
-					if(pi.Directory.Exists)return NormalizeDirSeparators(sourcePath);
+					FileInfo sourceFile = new FileInfo(sourcePath);
+					if(sourceFile.Directory.Exists)return NormalizeDirSeparators(sourcePath);
 				}catch(Exception) { }
 			}
 
@@ -225,7 +225,7 @@ namespace QuaviBex {
 			}
 
 			String[] winParts = winReference.Split(separators);
-			String[] macParts2 = macReference.Split(separators);
+			String[] macReferenceParts = macReference.Split(separators);
 			int start = directory_mac.Length;
 			if(source == OS.Windows) start = directory_win.Length - 1;
 			string distance = "";
@@ -257,7 +257,7 @@ namespace QuaviBex {
 
 					prev = String.Empty;
 					if(isSpecialCase) {
-						foreach(String part in macParts2) {
+						foreach(String part in macReferenceParts) {
 							if(prev != String.Empty && part.Equals(prev)) {
 								isSpecialCase = false;
 								break;
@@ -287,11 +287,11 @@ namespace QuaviBex {
 					//WE DON'T HAVE TO USE THE SELECTED ROOT
 					selected_root = NormalizeFileInFolder(selected_root, distance, '/');
 				}
-			} else if(winParts.Length > 1 && macParts2.Length > 1) { //IF BOTH HAVE A ROOT (#/####)
+			} else if(winParts.Length > 1 && macReferenceParts.Length > 1) { //IF BOTH HAVE A ROOT (#/####)
 				//rebuild windows without this part
 
 				String winReference2 = String.Join("/", winParts, 0, winParts.Length - 1);
-				String macReference2 = String.Join("/", macParts2, 0, macParts2.Length - 1);
+				String macReference2 = String.Join("/", macReferenceParts, 0, macReferenceParts.Length - 1);
 				selected_root = ConvertPathOS(sourcePath, macReference2, winReference2, source, target);
 			} else {
 				int sep;
