@@ -43,8 +43,8 @@ namespace QuaviBex
 			{
 				return 1;
 			}
-			List<string> partsA = a.Split('.').ToList<string>();
-			List<string> partsB = b.Split('.').ToList<string>();
+			List<string> partsA = a.Split('.').ToList();
+			List<string> partsB = b.Split('.').ToList();
 			for (int i = 0; i < 10; i++)
 			{
 				if (partsA.Count < partsB.Count)

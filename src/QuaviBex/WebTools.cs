@@ -119,10 +119,10 @@ namespace QuaviBex
 				WebResponse resp = await requestFile.GetResponseAsync();
 				using (Stream body = resp.GetResponseStream()) await body.CopyToAsync(Stream.Null);
 				if (RenderBoss.RenderBoss.Exiting) return 0;
-				double dif = (DateTime.Now - start).TotalMilliseconds;
+				double elapsedMillis = (DateTime.Now - start).TotalMilliseconds;
 				// The time to download the whole body is measured, so this is kilobytes per
 				// millisecond for 3000 KB, e.g. 1500 ms gives 2.
-				return 3000 / dif;
+				return 3000 / elapsedMillis;
 			}
 			catch (Exception)
 			{
