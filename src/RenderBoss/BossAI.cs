@@ -62,7 +62,7 @@ namespace RenderBoss {
 		if (telemetry.AllSamples.Count == 0) {canChangeThreads = false; return null;}
 
 		running = true;
-		// Any exception below still clears running, so later recalculations are not locked out.
+		// Every way out clears running, an exception included, so later recalculations are not locked out.
 		try {
 
 		FrameTelemetrySnapshot snap = telemetry.lastSnap;
@@ -80,7 +80,6 @@ namespace RenderBoss {
 
 		if (threadCountStats == null) {
 			canChangeThreads = false;
-			running = false;
 			return null;
 		}
 
@@ -92,7 +91,6 @@ namespace RenderBoss {
 		canChangeThreads = calculateCanChangeThreads(snap, threadCountStats, theoreticalMillisPerVideoFrame);
 
 		if (!canChangeThreads) {
-			running = false;
 			return null;
 		}
 
@@ -104,7 +102,6 @@ namespace RenderBoss {
 			newSuggestion = decideBetweenSuggestions(snap, newSuggestion);
 		}
 
-		running = false;
 		return newSuggestion;
 		} finally { running = false; }
 		}
